@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+
+namespace GarmeZa.STA
+{
+   /// <summary>
+   /// Command with no body, sent unconverted because IsCKQ is set.
+   /// </summary>
+   class ClearWhitelist : STACmdBase
+   {
+      internal override IEnumerable<byte> CommandBytes
+      {
+         get { return new byte[] { 0x43, 0x4B, 0x51, 0x0A }; }
+      }
+
+      internal override bool IsCKQ => true;
+
+      internal override byte ControlField => 0;
+   }
+}
