@@ -44,9 +44,9 @@ namespace CeUpgrader
             _statisticsProvider = statisticsProvider;
             _sessionProvider = sessionProvider;
             _logger = logger;
-            // Due time of -1 ms means the timer is created disabled and never fires until Change
-            // is called; the 10-minute period applies only once it is started.
-            _statTimer = new Timer(CheckSaveDate, null, TimeSpan.FromMilliseconds(-1), TimeSpan.FromMinutes(10));
+            // Started here: first fires after one period, so the start-up's own database access
+            // is not raced, then every 10 minutes.
+            _statTimer = new Timer(CheckSaveDate, null, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(10));
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace CeUpgrader
 		/// with no matching property are skipped; a value that fails to convert is logged at Debug
 		/// and skipped, so the rest are still set.
 		/// </summary>
-		internal static void FillProperties<T>(T target, Dictionary<string, object> props, ILogger logger = null)
+		internal static void FillProperties<T>(this T target, Dictionary<string, object> props, ILogger logger = null)
 		{
 			var targetType = target.GetType();
 			//Устанавливаем свойства динамическими библиотками

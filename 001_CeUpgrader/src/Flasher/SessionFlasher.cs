@@ -11,6 +11,7 @@ using System.Timers;
 using CeUpgrader.Logger;
 using CeUpgraderCommon;
 using CeUpgrader.DirectAccess;
+using CSharpFunctionalExtensions;
 
 namespace CeUpgrader.Flasher
 {

@@ -215,7 +215,10 @@ namespace CeUpgrader.SaveLoadProviders
                 using var dbContext = GetDBContext();
 
                 // ToList materializes before the context is disposed at the end of the lock scope.
-                return dbContext.ConnectionSettings.Where(x => x.Hash == hash).ToConnectionSettings(this).ToList();
+                var settings = dbContext.ConnectionSettings.Where(x => x.Hash == hash).ToConnectionSettings(this).ToList();
+                // Handed-out settings stay busy until the caller frees the hash.
+                if (settings.Any()) BusyHash(hash);
+                return settings;
             }
         }
 

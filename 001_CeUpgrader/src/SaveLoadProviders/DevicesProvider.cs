@@ -42,7 +42,7 @@ namespace CeUpgrader.SaveLoadProviders
 
             // Tracking is needed so devices added to the session's collection are saved as new
             // rows.
-            var findSessionResult = await GetSessionModelAsync(sessionGuid, trackChanges: true, dbContext, token);
+            var findSessionResult = await GetSessionModelAsync(sessionGuid, needTrack: true, dbContext, token);
 
             if (findSessionResult.IsFailure)
             {
@@ -126,7 +126,7 @@ namespace CeUpgrader.SaveLoadProviders
         public async Task<Result> RemoveDevicesAsync(Guid sessionGuid, IEnumerable<Guid> deviceGuids, CancellationToken token)
         {
             using var dbContext = GetDBContext();
-            var findSessionResult = await GetSessionModelAsync(sessionGuid, trackChanges: true, dbContext, token);
+            var findSessionResult = await GetSessionModelAsync(sessionGuid, needTrack: true, dbContext, token);
 
             if (findSessionResult.IsFailure)
             {
