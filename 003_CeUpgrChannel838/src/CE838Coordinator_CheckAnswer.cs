@@ -1,3 +1,7 @@
+using CSharpFunctionalExtensions;
+
+using CeUpgraderCommon;
+
 using System;
 using System.Linq;
 
@@ -5,6 +9,23 @@ namespace CeUpgrChannel838
 {
     public partial class CE838Coordinator
     {
+        /// <summary>
+        /// Splits what one read brought at each closing 0xC0 and returns the first frame, still
+        /// escaped, that CheckAnswer accepts; otherwise the last frame's code.
+        /// </summary>
+        private Result<Memory<byte>, Helpers.MessageCodes> ParseMessage(byte[] buffer)
+        {
+            var code = Helpers.MessageCodes.EmptyMessage;
+            foreach (var range in Helpers.SplitListByC0(buffer))
+            {
+                var answer = CheckAnswer(buffer.AsSpan(range));
+                if (answer.ContinueReceiv)
+                    return buffer.AsMemory(range);
+                code = answer.ErrorCode;
+            }
+            return code;
+        }
+
         /// <summary>
         /// Classifies a raw framed reply; ContinueReceiv true means the reply is accepted.
         /// </summary>

@@ -78,6 +78,14 @@ namespace CeUpgrChannel838
         }
 
         /// <summary>
+        /// A reply ends in the CRC of the bytes before it, high byte first.
+        /// </summary>
+        internal static bool CheckHash(Span<byte> bytes)
+        {
+            return bytes.Length >= 2 && Crc16Ccitt(bytes[..^2]) == (bytes[^2] << 8 | bytes[^1]);
+        }
+
+        /// <summary>
         /// Splits at each 0xC0 that ends a frame; the range includes that 0xC0, and any trailing
         /// bytes without one form the last range.
         /// </summary>

@@ -205,7 +205,7 @@ namespace CeUpgrChannelUDP
 			var firstPart = hexString.Substring(0, 3);
 			IPv6.Append(firstPart.TrimStart('0'));
 			IPv6.Append(":");
-			var sectPart = hexString.Substring(3, 4).TrimStart('0');
+			var sectPart = hexString.Substring(3, 4).TrimStart('0').PadLeft(1, '0');
 			IPv6.Append(sectPart);
 			return IPv6.ToString().ToLowerInvariant();
 		}
