@@ -1,4 +1,3 @@
-using CeUpgrSpds2.Models;
 using Gurux.DLMS;
 using Gurux.DLMS.Enums;
 using Gurux.DLMS.Objects.Enums;
@@ -16,7 +15,7 @@ namespace CeUpgrSpds2
             dc.Standard = Standard.DLMS;
             // Any interface setting other than HDLC falls back to the WRAPPER framing, so only
             // these two link types are ever used.
-            dc.InterfaceType = settings.Interface == InterfaceType.HDLC ? InterfaceType.HDLC : InterfaceType.WRAPPER;
+            dc.InterfaceType = settings.Interface == InterfaceTypeSett.Hdlc ? InterfaceType.HDLC : InterfaceType.WRAPPER;
             dc.ClientAddress = settings.ClientAddress;
             dc.Authentication = settings.Authentication == AuthenticationType.Gmac ? Authentication.HighGMAC : Authentication.High;
             dc.ServerAddress = GXDLMSClient.GetServerAddress(1, settings.DeviceID, 4);

@@ -26,11 +26,11 @@ namespace CeUpgrSpds2
                 DeviceID = jsonRoot.GetProperty ("DeviceID").GetInt32 ();
                 // The key is read as "ClientAdress", so JSON must use that spelling.
                 ClientAddress = jsonRoot.GetProperty ("ClientAdress").GetInt32 ();
-                // Any value containing "High" or "2" selects HighGMAC, and anything else gives
-                // Low. For example, "HighGMAC" → HighGMAC and "Low" → Low.
-                Authentication = jsonRoot.GetProperty ("Authentication").GetString().Contains ("High") || jsonRoot.GetProperty ("Authentication").GetString().Contains ("2") ? AuthenticationType.HighGMAC : AuthenticationType.Low;
-                // The match is case-sensitive, so "Hdlc" selects Hdlc and "HDLC" falls to Wrapper.
-                Interface = jsonRoot.GetProperty ("Interface").GetString ().Contains ("Hdlc") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapper;
+                // Any value containing "High" or "2" selects Gmac, and anything else gives
+                // High. For example, "HighGMAC" → Gmac and "Low" → High.
+                Authentication = jsonRoot.GetProperty ("Authentication").GetString().Contains ("High") || jsonRoot.GetProperty ("Authentication").GetString().Contains ("2") ? AuthenticationType.Gmac : AuthenticationType.High;
+                // The match is case-sensitive, so "Hdlc" selects Hdlc and "HDLC" falls to Wrapped.
+                Interface = jsonRoot.GetProperty ("Interface").GetString ().Contains ("Hdlc") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapped;
                 Password = jsonRoot.GetProperty ("Password").GetString ();
                 AuthenticationKey = jsonRoot.GetProperty ("AuthenticationKey").GetString ();
                 BlockChiperKey = jsonRoot.GetProperty ("BlockChiperKey").GetString ();
@@ -61,13 +61,13 @@ namespace CeUpgrSpds2
                 {
                     DeviceID = int.Parse(vs[0]);
                     ClientAddress = int.Parse(vs[1]);
-                    // Only the number 2 selects HighGMAC.
-                    Authentication = int.Parse(vs[2]) == 2 ? AuthenticationType.HighGMAC : AuthenticationType.Low;
+                    // Only the number 2 selects Gmac.
+                    Authentication = int.Parse(vs[2]) == 2 ? AuthenticationType.Gmac : AuthenticationType.High;
                     Password = vs[3];
                     AuthenticationKey = vs[4];
                     BlockChiperKey = vs[5];
                     // This format matches "HDLC" in capitals, unlike the JSON reader.
-                    Interface = vs[6].Contains("HDLC") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapper;
+                    Interface = vs[6].Contains("HDLC") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapped;
                 }
                 catch (System.Exception ex)
                 {

@@ -106,7 +106,7 @@ namespace GarmeZa
             return buffer.Slice(4, buffer.Length - 2 - 4);
         }
 
-        public static string GetReversedString(Span<byte> buffer, Encoding encoding=null)
+        public static string GetReversedString(this Span<byte> buffer, Encoding encoding=null)
         {
             // Reverses the caller's bytes in place.
             buffer.Reverse();
@@ -121,7 +121,7 @@ namespace GarmeZa
             return ToHexString(buffer);
         }
 
-        public static string ToHexString(Span<byte> buffer)
+        public static string ToHexString(this Span<byte> buffer)
         {
             var builder = new StringBuilder();
             for (int i = 0; i < buffer.Length; i++)

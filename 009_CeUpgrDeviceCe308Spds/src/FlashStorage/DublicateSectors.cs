@@ -76,6 +76,7 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
 					}
 					else//если это не так то это будет последний сектор в диапазоне а первый в нвоом
 					{
+						range.Add(sectorsWithEqualsBytes[i]);
 						mAllRanges.Add(range);
 
 						range = new List<Sector>();
@@ -109,7 +110,7 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
 			
 
 			/// <summary>
-			/// Keeps the range whose count is smallest among the ranges, starting from the first;
+			/// Keeps the range whose count is largest among the ranges, starting from the first;
 			/// ties keep the earlier one.
 			/// </summary>
 			private void FindMax()
@@ -125,7 +126,7 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
 
 				foreach (var item in mAllRanges)
 				{
-					if (max > item.Count)
+					if (max < item.Count)
 					{
 						MaxRange = item;
 
