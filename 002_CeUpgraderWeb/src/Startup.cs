@@ -56,6 +56,10 @@ namespace CeUpgraderWeb
                            .AllowAnyHeader()
                            .WithExposedHeaders("Grpc-Status", "Grpc-Message", "Grpc-Encoding", "Grpc-Accept-Encoding", "X-Grpc-Web", "User-Agent");
                 }));
+
+            services.AddGrpc();
+            // GettersService takes IUpdater: it resolves to the one UpdaterWorker singleton.
+            services.AddSingleton<IUpdater>(sp => sp.GetRequiredService<UpdaterWorker>());
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline.
@@ -70,6 +74,7 @@ namespace CeUpgraderWeb
             // CORS sits between routing and authentication so preflight requests are answered
             // before authorization is checked.
             app.UseCors("AllowAll");
+            app.UseGrpcWeb();
             app.UseAuthentication();
             app.UseAuthorization();
             app.UseEndpoints(endpoints =>
@@ -77,6 +82,7 @@ namespace CeUpgraderWeb
                 endpoints.MapControllerRoute(
                     name: "default",
                     pattern: "{controller=Home}/{action=Index}/{id?}");
+                endpoints.MapGrpcService<GettersService>().EnableGrpcWeb();
             });
             // UseSpa goes last so any request no endpoint matched falls back to the single-page
             // front end.

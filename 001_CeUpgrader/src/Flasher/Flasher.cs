@@ -100,15 +100,15 @@ namespace CeUpgrader.Flasher
             }
             
             var cts = new CancellationTokenSource();
+            // Registered before the task is started, so a very fast task cannot end first and
+            // leave the entry behind.
+            ActiveSession(sessionGuid, cts);
             #pragma warning disable 4014
             // Runs without being awaited; on completion, including failure or cancel, the session
             // is removed from the active set.
             StartFlash(session, cts.Token).ContinueWith(t => DropActiveSession(sessionGuid));
             #pragma warning restore 4014
             
-            // Registered after the task is started, so a very fast task may end before this line
-            // and leave the entry behind.
-            ActiveSession(sessionGuid, cts);
             return Result.Success(session);
         }
 
