@@ -109,6 +109,7 @@ namespace Device_MCP
             // all ok - good answer
             if (flag_err == 0)
             {
+                last_err_code = 0;
                 switch ((MCP_CODES)(mcp_buf[index]))
                 {
                     case MCP_CODES.MCP_FU_STATUS_CODE:

@@ -417,9 +417,9 @@ namespace Device_MCP
                 if (MCP.answer_check(ref answer, (uint)answer.Length) != 0xFFFF)
                 {
                     // The map is decoded only after the request for the last part, the one with
-                    // fewer than 128 bytes left. For example, 1500 blocks give 187 bytes: part 0,
+                    // 128 bytes or fewer left. For example, 1500 blocks give 187 bytes: part 0,
                     // then 59 bytes left, so part 128 is requested and then decoded.
-                    if (ln_need < 128)
+                    if (ln_need <= 128)
                     {
                         ln_need = 0;
                         missBlocks.Clear();

@@ -613,15 +613,14 @@ namespace CeUpgrDeviceM2.NCP
             cmd = Ncpcmd.DeffApply;
             DeferredTime = defTime;
             ArrayList packet = new ArrayList();
-            // Hours become seconds as a 32-bit value; 2 h gives 7200. Above about 596523 h the
-            // multiplication overflows int.
-            Utils.pack(packet, defTime * 3600);
+            // The delay is sent in seconds as a 32-bit value.
+            Utils.pack(packet, defTime);
             dataBytes = (byte[])packet.ToArray(typeof(byte));
         }
 
         public override String ToString()
         {
-            return "Команда на отложенную перепрошивку (" + Convert.ToString(DeferredTime) + " ч.) отправлена";
+            return "Команда на отложенную перепрошивку (" + Convert.ToString(DeferredTime) + " с.) отправлена";
         }
     }
 
@@ -641,13 +640,13 @@ namespace CeUpgrDeviceM2.NCP
             ArrayList packet = new ArrayList();
             Utils.pack(packet, PARAMETERS_SIZE);
             Utils.pack(packet, M2_MODE_DELAPPLY);
-            Utils.pack(packet, defTime * 3600);
+            Utils.pack(packet, defTime);
             dataBytes = (byte[])packet.ToArray(typeof(byte));
         }
 
         public override String ToString()
         {
-            return "Команда на отложенную перепрошивку (" + Convert.ToString(DeferredTime) + " ч.) отправлена";
+            return "Команда на отложенную перепрошивку (" + Convert.ToString(DeferredTime) + " с.) отправлена";
         }
     }
 
