@@ -10,6 +10,7 @@ using CeUpgraderCommon;
 using DeviceStandIn;
 using Newtonsoft.Json;
 using Xunit;
+using static Flashing.Tests.FlashHelpers;
 
 namespace Flashing.Tests
 {
@@ -22,28 +23,6 @@ namespace Flashing.Tests
 	/// </summary>
 	public class FlashingTests
 	{
-		private static readonly Lazy<Main> Program = new Lazy<Main>(() =>
-		{
-			var folder = Directory.CreateTempSubdirectory("flashing-tests").FullName;
-			foreach (var sub in new[] { "Comm", "Devices" })
-			{
-				Directory.CreateDirectory(Path.Combine(folder, sub));
-				foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, sub)))
-					File.Copy(file, Path.Combine(folder, sub, Path.GetFileName(file)));
-			}
-			Directory.SetCurrentDirectory(folder);
-			return new Main();
-		});
-
-		private static readonly Random Random = new Random(4);
-
-		private static byte[] Bytes(int count)
-		{
-			var bytes = new byte[count];
-			Random.NextBytes(bytes);
-			return bytes;
-		}
-
 		[Fact]
 		public async Task CoordinatorIsFlashed()
 		{
@@ -126,87 +105,5 @@ namespace Flashing.Tests
 			Assert.Equal(5, missed.Value.First());
 		}
 
-		/// <summary>Header (CRC-32, size, Id 5 Ver 2 Var 0 Hard 2 Fmt 1, integrity), one region, trailer.</summary>
-		private static byte[] M2Image(byte[] data)
-		{
-			var crc = BitConverter.GetBytes(StandInDevice.Crc32(data));
-			return new byte[] { 0, 0 }.Concat(crc).Concat(BitConverter.GetBytes(data.Length))
-				.Concat(new byte[] { 5, 2, 0, 2, 1 }).Concat(crc)
-				.Concat(BitConverter.GetBytes(0x08004000)).Concat(BitConverter.GetBytes(data.Length)).Concat(data)
-				.Concat(new byte[4]).ToArray();
-		}
-
-		/// <summary>54-byte header: format 1, 46-byte descriptor (V0 3, V1 2, V2 8, data length, data CRC), then data.</summary>
-		private static byte[] McpImage(byte[] data)
-		{
-			var image = new byte[54];
-			image[0] = 1;
-			image[6] = 46;
-			image[8] = 3;
-			image[10] = 2;
-			image[12] = 8;
-			BitConverter.GetBytes(data.Length).CopyTo(image, 26);
-			BitConverter.GetBytes(StandInDevice.Crc16(data, 0xFFFF)).CopyTo(image, 30);
-			return image.Concat(data).ToArray();
-		}
-
-		/// <summary>The plug-in as the program loaded it, talking to the stand-in in-process.</summary>
-		private static IDeviceLib Plugin(string name, StandInDevice device, byte[] firmware, int blockSize)
-		{
-			var factory = Program.Value.DynamicLibStorage.DeviceFactory;
-			var plugin = (IDeviceLib)Activator.CreateInstance(factory.GetLibType(name).Value, new StandInChannel(device), null);
-			plugin.Settings = (ProtocolSettings)Activator.CreateInstance(factory.GetLibSettingsType(name).Value);
-			plugin.Settings.Timeout = TimeSpan.FromSeconds(1);
-			Assert.True(plugin.LoadContainer(new FirmwareContainer { FirmwareBytesMemory = firmware, BlockSize = blockSize }).IsSuccess);
-			return plugin;
-		}
-
-		private static string HexLine(int address, byte[] data)
-		{
-			var record = new byte[] { (byte)data.Length, (byte)(address >> 8), (byte)address, 0 }.Concat(data).ToList();
-			record.Add((byte)-record.Sum(b => b));
-			return ":" + Convert.ToHexString(record.ToArray()) + "\r\n";
-		}
-
-		/// <summary>
-		/// Container, channel, session and device made through the program's providers, then
-		/// StartFlash; the device must end Updated.
-		/// </summary>
-		private static async Task Flash(StandInDevice device, string libName, byte[] firmware, int blockSize, string version,
-			Dictionary<string, object> deviceSettings)
-		{
-			var main = Program.Value;
-			device.DropBlocks.Add(1);
-			using var server = new TcpDeviceServer(device, 0);
-			server.Start();
-
-			var container = libName.Replace(' ', '_') + ".json";
-			File.WriteAllText(Path.Combine("Containers", container), JsonConvert.SerializeObject(new
-			{
-				Name = libName, Version = version, Author = "tests", CreationDate = DateTime.Now, BlockSize = blockSize,
-				Firmware = Convert.ToBase64String(firmware)
-			}));
-			var channel = main.ConnectionLibProvider.CreateDefaultConnectionSettings("TcpIpDirect").Value;
-			main.ConnectionLibProvider.AddSettings(channel);
-			Assert.True(main.ConnectionLibProvider.PutConnectionSettings(channel.Id, libName,
-				new Dictionary<string, object> { ["Port"] = server.Port }).IsSuccess);
-
-			var session = main.SessionProvider.CreateSession(libName, container).Value;
-			session.Settings.ApplyWaitTime = TimeSpan.Zero;
-			session.ProtocolSettings.Timeout = TimeSpan.FromSeconds(2);
-			await main.SessionProvider.AddSessionAsync(session, default);
-			var state = new DeviceState
-			{
-				Name = libName, ConnectionSettingId = channel.Id, Settings = deviceSettings, IsIECDirectAccess = device.IecDirectAccess
-			};
-			Assert.True((await main.DevicesProvider.AddDevicesAsync(session.Guid, new[] { state }, default)).IsSuccess);
-
-			Assert.True((await main.Flasher.StartFlash(session.Guid, default)).IsSuccess);
-			for (int i = 0; i < 600 && main.Flasher.IsActiveSession(session.Guid); i++)
-				await Task.Delay(200);
-			var flashed = (await main.DevicesProvider.GetDeviceAsync(state.Guid, default)).Value;
-			Assert.Equal(ErrorsStateEnum.Updated, flashed.ErrorsState);
-			Assert.Equal(version, flashed.VersionNew.ToString());
-		}
 	}
 }
