@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using CSharpFunctionalExtensions;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace CeUpgraderCommon
 {
@@ -25,34 +25,25 @@ namespace CeUpgraderCommon
 		public ReadOnlyMemory<byte> FirmwareBytesMemory { get; set; }
 		public int BlockSize { get; set; }
 
-		private class ContainerFile
-		{
-			public string Name { get; set; }
-			public string Version { get; set; }
-			public string Author { get; set; }
-			public DateTime CreationDate { get; set; }
-			public int BlockSize { get; set; }
-			public string Firmware { get; set; }
-		}
-
 		public static Result<FirmwareContainer, Error> LoadFirmware(string path)
 		{
 			try
 			{
-				var file = JsonConvert.DeserializeObject<ContainerFile>(File.ReadAllText(path));
-				var parts = (file?.Version ?? string.Empty).Split('.');
-				if (file?.Name == null || parts.Length != 4 || file.Firmware == null || file.BlockSize <= 0)
+				var file = JObject.Parse(File.ReadAllText(path));
+				var parts = ((string)file["Version"] ?? string.Empty).Split('.');
+				var blockSize = (int?)file["BlockSize"] ?? 0;
+				if (file["Name"] == null || parts.Length != 4 || file["Firmware"] == null || blockSize <= 0)
 					return Error.DeviceError($"Неверный формат контейнера {Path.GetFileName(path)}");
 
 				return new FirmwareContainer
 				{
-					Name = file.Name,
+					Name = (string)file["Name"],
 					Version = new DeviceVersion(parts[0], parts[1], parts[2], parts[3]),
-					Author = file.Author,
-					CreationDate = file.CreationDate,
-					BlockSize = file.BlockSize,
+					Author = (string)file["Author"],
+					CreationDate = (DateTime?)file["CreationDate"] ?? default,
+					BlockSize = blockSize,
 					JsonFirmwareName = Path.GetFileName(path),
-					FirmwareBytesMemory = Convert.FromBase64String(file.Firmware)
+					FirmwareBytesMemory = Convert.FromBase64String((string)file["Firmware"])
 				};
 			}
 			catch (Exception e)
