@@ -93,6 +93,8 @@ namespace CeUpgrChannel838
 
             if (message[0] == (int)DeviceType.M1
                 || message[0] == (int)DeviceType.Coordinator
+                // the coordinator answers its block, apply and clear commands (0x42-0x44) with their own code
+                || _settings.WorkWith == DeviceType.Coordinator && message[0] >= 0x42 && message[0] <= 0x44
                 || message[0] == (int)DeviceType.NCP
                 || message[0] == (int)DeviceType.Meter)
                 return (true, Helpers.MessageCodes.Success);

@@ -1,16 +1,13 @@
 using System.IO;
-using System.Threading;
 
 namespace CeUpgrChannelCE901
 {
     /// <summary>
-    /// Carries the stream and token into the read callback, and brings back the number of bytes
-    /// read.
+    /// Carries the stream into the read callback, and brings back the number of bytes read.
     /// </summary>
     internal class AsyncState
     {
         internal int Read { get; set; }
         internal Stream Stream { get; set; }
-        internal CancellationToken Token { get; set; }
     }
 }

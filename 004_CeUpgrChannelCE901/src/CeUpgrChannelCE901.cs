@@ -17,6 +17,7 @@ namespace CeUpgrChannelCE901
         private SerialPort _serialPort;
         private readonly byte[] _receiveBuffer = new byte[BUFFER_SIZE];
         private readonly ManualResetEventSlim _resetEvent = new(false);
+        private AsyncState _pendingRead;
         internal DeviceInfo _currentDevice = new();
         internal string connectedDevice = string.Empty;
         /// <summary>
@@ -208,27 +209,28 @@ namespace CeUpgrChannelCE901
         {
             try
             {
-                // The event is reset before the read starts, so a Set left from an earlier read
-                // cannot release the wait early.
-                _resetEvent.Reset();
-
                 Stream stream = _serialPort.BaseStream;
                 token.ThrowIfCancellationRequested();
 
-                AsyncState state = new AsyncState()
+                // A read left pending on this port by a cancelled receive is waited for again, so
+                // the bytes it brings are not lost.
+                if (_pendingRead?.Stream != stream)
                 {
-                    Stream = stream,
-                    Token = token,
-                };
-                await Task.Delay(25);
-                // One read returns whatever bytes are available, up to 2048, so a reply may arrive
-                // in several reads.
-                stream.BeginRead(_receiveBuffer, 0, BUFFER_SIZE, ReadCallback, state);
+                    // The event is reset before the read starts, so a Set left from an earlier
+                    // read cannot release the wait early.
+                    _resetEvent.Reset();
+                    _pendingRead = new AsyncState() { Stream = stream };
+                    await Task.Delay(25);
+                    // One read returns whatever bytes are available, up to 2048, so a reply may
+                    // arrive in several reads.
+                    stream.BeginRead(_receiveBuffer, 0, BUFFER_SIZE, ReadCallback, _pendingRead);
+                }
                 // The wait blocks the calling thread until the callback sets the event or the
                 // token is cancelled.
                 _resetEvent.Wait(token);
 
-                int received = state.Read;
+                int received = _pendingRead.Read;
+                _pendingRead = null;
                 // Only the bytes read are copied out, because the shared buffer is reused by the
                 // next read.
                 byte[] read = _receiveBuffer[..received];
@@ -251,15 +253,15 @@ namespace CeUpgrChannelCE901
         private void ReadCallback(IAsyncResult asyncResult)
         {
             AsyncState state = (AsyncState)asyncResult.AsyncState;
-            // After cancellation the callback returns without EndRead or Set; the waiter has
-            // already left through the token.
-            if (state.Token.IsCancellationRequested)
-            {
-                return;
-            }
-
             Stream stream = state.Stream;
-            state.Read = stream.EndRead(asyncResult);
+            try
+            {
+                state.Read = stream.EndRead(asyncResult);
+            }
+            catch (Exception)
+            {
+                // The port was closed under a read left pending: nothing was read.
+            }
             _resetEvent.Set();
         }
 
