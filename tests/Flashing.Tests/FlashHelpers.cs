@@ -103,14 +103,29 @@ namespace Flashing.Tests
 
 		/// <summary>
 		/// Container, channel, session and device made through the program's providers, then
-		/// StartFlash until the session ends; gives the stored device.
+		/// StartFlash until the session ends; gives the stored device. The container file is
+		/// named after the library unless `container` names it.
 		/// </summary>
 		public static async Task<DeviceState> FlashThrough(string channelLib, Dictionary<string, object> channelSettings,
 			string libName, byte[] firmware, int blockSize, string version, Dictionary<string, object> deviceSettings,
-			bool iecDirectAccess = false, Action<Session> configure = null)
+			bool iecDirectAccess = false, Action<Session> configure = null, string container = null)
+		{
+			var state = new DeviceState { Name = libName, Settings = deviceSettings, IsIECDirectAccess = iecDirectAccess };
+			var session = await NewSession(channelLib, channelSettings, libName, firmware, blockSize, version,
+				container ?? libName.Replace(' ', '_') + ".json", configure, state);
+			return (await Run(session.Guid, state))[0];
+		}
+
+		/// <summary>
+		/// Container file in Containers/, channel, session (ApplyWaitTime zero, Timeout 2 s, then
+		/// configure) and the devices on that channel, stored through the program's providers; not started.
+		/// </summary>
+		public static async Task<Session> NewSession(string channelLib, Dictionary<string, object> channelSettings,
+			string libName, byte[] firmware, int blockSize, string version, string container, Action<Session> configure,
+			params DeviceState[] devices)
 		{
 			var main = Program.Value;
-			var container = libName.Replace(' ', '_') + ".json";
+			await Database.Value;
 			File.WriteAllText(Path.Combine("Containers", container), JsonConvert.SerializeObject(new
 			{
 				Name = libName, Version = version, Author = "tests", CreationDate = DateTime.Now, BlockSize = blockSize,
@@ -125,16 +140,23 @@ namespace Flashing.Tests
 			session.ProtocolSettings.Timeout = TimeSpan.FromSeconds(2);
 			configure?.Invoke(session);
 			await main.SessionProvider.AddSessionAsync(session, default);
-			var state = new DeviceState
-			{
-				Name = libName, ConnectionSettingId = channel.Id, Settings = deviceSettings, IsIECDirectAccess = iecDirectAccess
-			};
-			Assert.True((await main.DevicesProvider.AddDevicesAsync(session.Guid, new[] { state }, default)).IsSuccess);
+			foreach (var device in devices)
+				device.ConnectionSettingId = channel.Id;
+			Assert.True((await main.DevicesProvider.AddDevicesAsync(session.Guid, devices, default)).IsSuccess);
+			return session;
+		}
 
-			Assert.True((await main.Flasher.StartFlash(session.Guid, default)).IsSuccess);
-			for (int i = 0; i < 600 && main.Flasher.IsActiveSession(session.Guid); i++)
+		/// <summary>The Sessions database, made once: two contexts making it at once (tests side by side) fail.</summary>
+		private static readonly Lazy<Task> Database = new Lazy<Task>(() => Program.Value.SessionProvider.GetSessionModelsAsync(default));
+
+		/// <summary>StartFlash, then waits (two minutes at most) until the session ends; gives the stored devices.</summary>
+		public static async Task<DeviceState[]> Run(Guid session, params DeviceState[] devices)
+		{
+			var main = Program.Value;
+			Assert.True((await main.Flasher.StartFlash(session, default)).IsSuccess);
+			for (int i = 0; i < 600 && main.Flasher.IsActiveSession(session); i++)
 				await Task.Delay(200);
-			return (await main.DevicesProvider.GetDeviceAsync(state.Guid, default)).Value;
+			return await Task.WhenAll(devices.Select(async d => (await main.DevicesProvider.GetDeviceAsync(d.Guid, default)).Value));
 		}
 	}
 }

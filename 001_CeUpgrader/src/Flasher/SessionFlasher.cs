@@ -201,9 +201,9 @@ namespace CeUpgrader.Flasher
                 if (listForUpdate.Values.All(l => !CheckDeviceListForUpdate(l)))
                 {
                     _logger.Warning("Нет доступных для обновления устройств");
-                    return;
                 }
-                do
+                // если ни одна из групп не нуждается в обновлении - выходим из сессии
+                while (listForUpdate.Values.Any(l => CheckDeviceListForUpdate(l)))
                 {
                     // Lazy query, so IsBusy is evaluated again on every Any and on the foreach.
                     var availableSettings = listForUpdate.Where(val => !_libProvider.IsBusy(val.Key));
@@ -315,8 +315,6 @@ namespace CeUpgrader.Flasher
                     await Task.WhenAll(taskList).ConfigureAwait(false);
                     _logger.Debug("Tasks completed");
                 }
-                // если ни одна из групп не нуждается в обновлении - выходим из сессии
-                while (listForUpdate.Values.Any(l => CheckDeviceListForUpdate(l)));
             }
             catch (OperationCanceledException)
             {
@@ -415,8 +413,8 @@ namespace CeUpgrader.Flasher
         }
         /// <summary>
         /// Runs one attempt on one device and saves its state after each step so an interrupted
-        /// attempt can resume. Any non-success, including the deferred-apply wait, returns a
-        /// failure.
+        /// attempt can resume. In deferred mode, success means the blocks are delivered and the
+        /// device waits for the group's apply.
         /// </summary>
         private async Task<Result> AddressFlash(Device device, CancellationToken token)
         {
@@ -487,7 +485,7 @@ namespace CeUpgrader.Flasher
                 if (settings.DeferredApplyTime > TimeSpan.Zero)
                 {
                     _logger.Info($"{device.Name} Ожидание отложенного применения");
-                    return Result.Failure("DeferredApply");
+                    return Result.Success();
                 }
 
                 var apply = await device.Apply(settings.DeferredApplyTime, settings.ApplyWaitTime, SaveFlashState, token);

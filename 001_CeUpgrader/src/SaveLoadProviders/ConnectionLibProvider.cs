@@ -23,7 +23,6 @@ namespace CeUpgrader.SaveLoadProviders
 
         public event EventHandler<string> FreeHashEvent;
 
-        private readonly MD5 _hasher = MD5.Create();
         /// <summary>
         /// A list, not a set: marking the same hash busy twice needs two frees before IsBusy
         /// returns false, since Remove drops one entry.
@@ -95,7 +94,7 @@ namespace CeUpgrader.SaveLoadProviders
 
             var str = builder.ToString();
 
-            var data = _hasher.ComputeHash(Encoding.ASCII.GetBytes(str));
+            var data = MD5.HashData(Encoding.ASCII.GetBytes(str));
 
             // Raw hash bytes are turned into text with ASCII, so bytes above 127 become '?', and
             // distinct hashes can collide into one string.
