@@ -104,17 +104,5 @@ namespace DeviceStandIn
 				chars[i] = (char)(bytes[i] & 0x7F);
 			return new string(chars);
 		}
-
-		/// <summary>Appends the BCC: XOR after the first SOH/STX through ETX, 7 bits.</summary>
-		private static string Bcc(string message)
-		{
-			int bcc = 0;
-			foreach (var c in message[1..])
-				bcc ^= c;
-			return message + (char)(bcc & 0x7F);
-		}
-
-		private static byte[] Parity(string message) => Encoding.ASCII.GetBytes(message)
-			.Select(b => (byte)(b | (System.Numerics.BitOperations.PopCount(b) & 1) << 7)).ToArray();
 	}
 }

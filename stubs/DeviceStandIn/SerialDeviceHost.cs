@@ -3,9 +3,7 @@
 // (e.g. socat's `pty,raw,echo=0,link=...`) as a plain file, cuts the raw byte stream into requests
 // with the device's FrameLength and writes each reply in one write, raw.
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -36,28 +34,9 @@ namespace DeviceStandIn
 
 		private async Task ServeAsync()
 		{
-			var buffer = new List<byte>();
-			var chunk = new byte[4096];
 			try
 			{
-				int n;
-				while ((n = await _line.ReadAsync(chunk, _stop.Token)) > 0)
-				{
-					buffer.AddRange(chunk[..n]);
-					int length;
-					while (buffer.Count > 0 && (length = Device.FrameLength(CollectionsMarshal.AsSpan(buffer))) > 0)
-					{
-						var request = buffer.GetRange(0, length).ToArray();
-						buffer.RemoveRange(0, length);
-						var reply = Device.Handle(request);
-						Log?.WriteLine($"<< {Convert.ToHexString(request)}");
-						if (reply == null)
-							continue;
-						_line.Write(reply);
-						_line.Flush();
-						Log?.WriteLine($">> {Convert.ToHexString(reply)}");
-					}
-				}
+				await TcpDeviceServer.Serve(Device, _line, TimeSpan.Zero, Log, _stop.Token);
 			}
 			catch (Exception e) when (!_stop.IsCancellationRequested)
 			{

@@ -193,7 +193,7 @@ namespace DeviceStandIn
 		}
 
 		/// <summary>Appends the BCC: XOR after the first SOH/STX through ETX, 7 bits.</summary>
-		private static string Bcc(string message)
+		protected static string Bcc(string message)
 		{
 			int bcc = 0;
 			foreach (var c in message[1..])
@@ -201,7 +201,7 @@ namespace DeviceStandIn
 			return message + (char)(bcc & 0x7F);
 		}
 
-		private static byte[] Parity(string message) => Encoding.ASCII.GetBytes(message)
+		protected static byte[] Parity(string message) => Encoding.ASCII.GetBytes(message)
 			.Select(b => (byte)(b | (System.Numerics.BitOperations.PopCount(b) & 1) << 7)).ToArray();
 	}
 }

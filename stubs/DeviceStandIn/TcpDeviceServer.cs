@@ -63,29 +63,9 @@ namespace DeviceStandIn
 			using (client)
 			{
 				client.NoDelay = true;
-				var stream = client.GetStream();
-				var buffer = new List<byte>();
-				var chunk = new byte[4096];
 				try
 				{
-					int n;
-					while ((n = await stream.ReadAsync(chunk, _stop.Token)) > 0)
-					{
-						buffer.AddRange(chunk[..n]);
-						int length;
-						while (buffer.Count > 0 && (length = Device.FrameLength(CollectionsMarshal.AsSpan(buffer))) > 0)
-						{
-							var request = buffer.GetRange(0, length).ToArray();
-							buffer.RemoveRange(0, length);
-							var reply = Device.Handle(request);
-							Log?.WriteLine($"<< {Convert.ToHexString(request)}");
-							if (reply == null)
-								continue;
-							await Task.Delay(ReplyDelay, _stop.Token);
-							await stream.WriteAsync(reply, _stop.Token);
-							Log?.WriteLine($">> {Convert.ToHexString(reply)}");
-						}
-					}
+					await Serve(Device, client.GetStream(), ReplyDelay, Log, _stop.Token);
 				}
 				catch (Exception e) when (!_stop.IsCancellationRequested)
 				{
@@ -93,6 +73,35 @@ namespace DeviceStandIn
 				}
 				catch (Exception)
 				{
+				}
+			}
+		}
+
+		/// <summary>
+		/// Cuts a byte stream into requests with the device's FrameLength and writes each reply in
+		/// one write after replyDelay.
+		/// </summary>
+		internal static async Task Serve(StandInDevice device, Stream stream, TimeSpan replyDelay, TextWriter log, CancellationToken token)
+		{
+			var buffer = new List<byte>();
+			var chunk = new byte[4096];
+			int n;
+			while ((n = await stream.ReadAsync(chunk, token)) > 0)
+			{
+				buffer.AddRange(chunk[..n]);
+				int length;
+				while (buffer.Count > 0 && (length = device.FrameLength(CollectionsMarshal.AsSpan(buffer))) > 0)
+				{
+					var request = buffer.GetRange(0, length).ToArray();
+					buffer.RemoveRange(0, length);
+					var reply = device.Handle(request);
+					log?.WriteLine($"<< {Convert.ToHexString(request)}");
+					if (reply == null)
+						continue;
+					await Task.Delay(replyDelay, token);
+					await stream.WriteAsync(reply, token);
+					await stream.FlushAsync(token);
+					log?.WriteLine($">> {Convert.ToHexString(reply)}");
 				}
 			}
 		}

@@ -20,7 +20,7 @@ namespace Channels.Tests
 		private static async Task FlashBehindG3(StandInDevice device, string workWith, string libName, byte[] firmware,
 			int blockSize, string version, Dictionary<string, object> deviceSettings)
 		{
-			using var coordinator = new G3CoordinatorServer(device, 0);
+			using var coordinator = new TcpDeviceServer(new G3Coordinator(device), 0);
 			coordinator.Start();
 			var flashed = await FlashThrough("G3 CE838",
 				new Dictionary<string, object> { ["IP"] = "127.0.0.1", ["Port"] = coordinator.Port, ["WorkWith"] = workWith },
