@@ -45,11 +45,11 @@ namespace CeUpgraderWeb
                             var token = storage.GetUserToken(tokenToValidate);
                             if (token != null)
                             {
-                                // The date is read before the refresh so this request is judged by
-                                // the old expiry; refreshing first would accept an already expired
-                                // token.
+                                // Only a token that has not yet expired is refreshed, so an expired
+                                // one stays refused on every later request.
                                 var date = token.TokenDate;
-                                storage.RefreshToken(token);
+                                if (date > DateTime.UtcNow)
+                                    storage.RefreshToken(token);
                                 return date > DateTime.UtcNow;
                             }
                             return false;

@@ -12,6 +12,7 @@ using Grpc.Core;
 using Grpc.Net.Client;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
+using Microsoft.IdentityModel.JsonWebTokens;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -131,6 +132,17 @@ namespace CeUpgraderWeb.Tests
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)login["access_token"]);
             Assert.Equal(OK, (await F.Send(Post, "Auth/CheckToken", client: client)).Code);
             Assert.Equal(OK, (await F.Send(Post, "Auth/Logout", client: client)).Code);
+            Assert.Equal(Unauthorized, (await F.Send(Post, "Auth/CheckToken", client: client)).Code);
+        }
+
+        [Fact]
+        public async Task Auth_ExpiredToken_StaysRefused()
+        {
+            var client = F.Factory.CreateClient();
+            var jwt = (string)(await F.Send(Post, "Auth/Login", new { Name = HostFixture.OtherUser, HostFixture.Password }, client)).Body["access_token"];
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", jwt);
+            Auth.TokenStorage.TokenStorageInstance.GetUserToken(new JsonWebToken(jwt)).TokenDate = DateTime.UtcNow.AddSeconds(-1);
+            Assert.Equal(Unauthorized, (await F.Send(Post, "Auth/CheckToken", client: client)).Code);
             Assert.Equal(Unauthorized, (await F.Send(Post, "Auth/CheckToken", client: client)).Code);
         }
 

@@ -1,5 +1,5 @@
 using System;
-using System.Text;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
@@ -15,7 +15,8 @@ namespace CeUpgraderWeb.Auth
         public static string ISSUER { get; } = "SOFT OBLATIA CeUpgrader";
         public static string AUDIENCE { get; } = "WEB CLIENT";
         
-        private static string KEY { get; } = "<JWT_SIGNING_KEY_PLACEHOLDER_AT_LEAST_32_CHARACTERS_LONG>";
+        // Made anew at each start: issued tokens live only in the in-memory token storage.
+        private static byte[] KEY { get; } = RandomNumberGenerator.GetBytes(32);
 
         /// <summary>
         /// Tokens issued with this lifetime expire one hour after issue.
@@ -29,9 +30,8 @@ namespace CeUpgraderWeb.Auth
 
         public static SymmetricSecurityKey SymmetricSecurityKey()
         {
-            // The key bytes come from ASCII encoding, so any non-ASCII character in KEY becomes
-            // '?'. HMAC-SHA256 signing needs at least 32 bytes.
-            return new SymmetricSecurityKey(Encoding.ASCII.GetBytes(KEY));
+            // HMAC-SHA256 signing needs at least 32 bytes.
+            return new SymmetricSecurityKey(KEY);
         }
     }
 }

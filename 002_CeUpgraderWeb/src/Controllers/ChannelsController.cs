@@ -103,8 +103,8 @@ namespace CeUpgraderWeb.Controllers
                 // The client's settings name overwrites whatever name the defaults were created
                 // with.
                 defSettings.Name = createDTO.SettingsName;
-                // The result of AddSettings is ignored, so the created settings are returned even
-                // if the add does not succeed.
+                // AddSettings throws when the settings are not stored, which the catch below turns
+                // into a bad request.
                 _connectionLibProvider.AddSettings(defSettings);
 
                 return defSettings;

@@ -9,7 +9,7 @@ namespace CeUpgraderWeb.Workers
             // Only double quotes are escaped, so the text stays inside the quoted -c argument,
             // though other shell syntax in it still runs.
             var escapedArgs = cmd.Replace("\"", "\\\"");
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -23,6 +23,7 @@ namespace CeUpgraderWeb.Workers
             process.Start();
             // Blocks until the process closes its output; standard error is not captured.
             string result = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
             return result;
         }
     }

@@ -35,9 +35,10 @@ namespace CeUpgraderWeb.Workers
             
             Flasher = UpgraderMain.Flasher;
             
-            // Not awaited: the constructor returns while sessions are still being loaded, and
-            // failures there are not observed.
-            AutoStartSessions(CancellationToken.None);
+            // Not awaited: the constructor returns while sessions are still being loaded; a failure
+            // there is logged.
+            AutoStartSessions(CancellationToken.None).ContinueWith(t => Logger.UnexpectedError(t.Exception.InnerException),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public async Task AutoStartSessions(CancellationToken token)
