@@ -15,14 +15,15 @@ namespace CeUpgrSpds2
         public int MaxInfoRX { get; set; } = 600;
 
         /// <summary>
-        /// Returns false if a key is missing or has the wrong type. Properties assigned before that
-        /// key keep their new values.
+        /// Returns false if the text is not JSON or a key is missing or has the wrong type.
+        /// Properties assigned before that key keep their new values.
         /// </summary>
         public bool TryParseFromJson (string settingsString)
         {
-            var jsonRoot = System.Text.Json.JsonDocument.Parse (settingsString).RootElement;
             try
             {
+                using var jsonDocument = System.Text.Json.JsonDocument.Parse (settingsString);
+                var jsonRoot = jsonDocument.RootElement;
                 DeviceID = jsonRoot.GetProperty ("DeviceID").GetInt32 ();
                 // The key is read as "ClientAdress", so JSON must use that spelling.
                 ClientAddress = jsonRoot.GetProperty ("ClientAdress").GetInt32 ();
@@ -55,7 +56,7 @@ namespace CeUpgrSpds2
 
             var state = true;
             string[] vs = settingsString.Split('~');
-            if (vs.Length >= 6)
+            if (vs.Length >= 7)
             {
                 try
                 {

@@ -40,8 +40,7 @@ namespace CeUpgrSpds2
         {
             // Both '.' and ',' separate parts; missing or non-numeric parts stay 0.
             var s1 = str.Split(new char[] { '.', ',' });
-            // A single part with no separator leaves V0 at 0 as well.
-            if (s1.Length > 1)
+            if (s1.Length > 0)
             {
                 if (int.TryParse(s1[0], out int val))
                 {

@@ -58,6 +58,46 @@ namespace Protocols.Tests
 		}
 
 		[Fact]
+		public async Task Nak_AndBadBcc_AreDeviceErrors()
+		{
+			var nak = new ScriptedChannel(Par("\u0015"));
+			var res = await Mek(nak).ReadCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, CancellationToken.None);
+			Assert.True(res.IsFailure && res.Error.IsDeviceError);
+			Assert.Single(nak.Sent);
+
+			var bad = Frame("SNUMB(123)");
+			bad[^1] ^= 1;
+			var err = await Mek(new ScriptedChannel(bad)).WriteBroadCast("DATE_(24.01.01)", CancellationToken.None);
+			Assert.True(err.IsFailure && err.Error.IsDeviceError);
+		}
+
+		/// <summary>
+		/// Answers every request with the same frame.
+		/// </summary>
+		class RepeatingChannel : ScriptedChannel
+		{
+			readonly byte[] _reply;
+			public RepeatingChannel(byte[] reply) => _reply = reply;
+			public override Task<CSharpFunctionalExtensions.Result<Memory<byte>, Error>> ReceiveAsync(CancellationToken token) =>
+				Task.FromResult(CSharpFunctionalExtensions.Result.Success<Memory<byte>, Error>(_reply.ToArray()));
+		}
+
+		[Fact]
+		public async Task Reads_EndWithDeviceError_WhenAKeyIsNeverAnswered()
+		{
+			static MekProtocol Quick(byte[] reply) =>
+				new MekProtocol(new RepeatingChannel(reply), null) { Settings = new ProtocolSettings { Timeout = TimeSpan.FromMilliseconds(200) }, Ident = "1" };
+			using var guard = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+
+			var one = await Quick(Frame("OTHER(1)")).ReadCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, guard.Token);
+			Assert.True(one.IsFailure && one.Error.IsDeviceError);
+			var group = await Quick(Frame("VOLTA(ERR22)")).ReadGroupCommandArray(new List<GroupValuesReqwest> { new("VOLTA()", 2) }, guard.Token);
+			Assert.True(group.IsFailure && group.Error.IsDeviceError);
+			var named = await Quick(Frame("GRAPE(ERR22)")).ReadOneNamedGroupCommandArray(new List<GroupValuesReqwest> { new("GRAPE(1)"), new("GRAPE(2)") }, guard.Token);
+			Assert.True(named.IsFailure && named.Error.IsDeviceError);
+		}
+
+		[Fact]
 		public void FlashStorage_LaysOutBlocks_AndFindsLongestUniformRun()
 		{
 			// BlockSize 4 of 2-byte frames, 2 blocks per sector, 8 sectors; sectors 1-3 and 5-6 are uniform.

@@ -29,6 +29,13 @@ namespace Protocols.Tests
 		}
 
 		[Fact]
+		public void Settings_MalformedJson_IsFalse()
+		{
+			Assert.False(new DlmsExchangeSettings().TryParseFromJson(""));
+			Assert.False(new DlmsExchangeSettings().TryParseFromJson("{\"DeviceID\":17,"));
+		}
+
+		[Fact]
 		public void Client_IsCiphered_ForGmac_AndUsesPassword_OtherWise()
 		{
 			var gmac = DlmsClientHelper.CreateDlmsClient(new DlmsExchangeSettings { Authentication = AuthenticationType.Gmac, AuthenticationKey = "A", BlockChiperKey = "B", Interface = InterfaceTypeSett.Hdlc });

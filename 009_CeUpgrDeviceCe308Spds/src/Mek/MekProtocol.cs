@@ -19,7 +19,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 		private const byte STX = 0x02;
 		private const byte ETX = 0x03;
 		private const byte ACK = 0x06;
-		private const byte NAK = 0x0F;
+		private const byte NAK = 0x15;
 
 
 		private readonly IConnectionLib _connection;
@@ -210,8 +210,8 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			// <----------------------------------------------------------------------
 			try
 			{
-				var cts = new System.Threading.CancellationTokenSource(Settings.Timeout);
-				token.Register(() => cts.Cancel());
+				using var cts = new System.Threading.CancellationTokenSource(Settings.Timeout);
+				using var registration = token.Register(() => cts.Cancel());
 				PariTyHelpers.AddParity(buffer.Span);
 				var resPost = await _connection.SendAsync(buffer, cts.Token);
 				if (resPost.IsFailure)
@@ -239,9 +239,10 @@ namespace ceUpgrDeviceCe308Spds.Mek
 					var all = IsAllResive(resultBuffer, cmd);
 					if (all != RecivesResult.Waite)
 					{
-						// Error results are only logged here; the buffer is still returned as
-						// text, so callers check the content for errors themselves.
+						// Error results are logged and returned as a device error with the reply text.
 						IntepreterResultMekExecute(all);
+						if (all != RecivesResult.Ok)
+							return Error.DeviceError(Encoding.ASCII.GetString(resultBuffer.ToArray()));
 						break;
 					}
 				}
@@ -315,9 +316,9 @@ namespace ceUpgrDeviceCe308Spds.Mek
 				{
 					var words = line.Split(delimiterChars);
 					var name = words[0];
-					var value = words[1];
 					if (words.Length >= 2)
 					{
+						var value = words[1];
 						if (name.Length == 0 && value.Length != 0)
 						{
 							name = prev;
@@ -366,8 +367,8 @@ namespace ceUpgrDeviceCe308Spds.Mek
 
 		/// <summary>
 		/// Keys are the first five characters of each Param, so every Param needs at least five.
-		/// Requests are repeated until every key has an accepted answer. A key that never gets one
-		/// is sent again on every pass.
+		/// Requests are repeated until every key has an accepted answer; when no key is accepted for
+		/// Settings.Timeout, the call ends with a device error.
 		/// </summary>
 		public async Task<Result<Dictionary<string, string[]>, Error>> ReadGroupCommandArray(System.Collections.Generic.List<GroupValuesReqwest> readCommands, System.Threading.CancellationToken token)
 		{
@@ -379,6 +380,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			// request.
 			int maxcnt = 160 - Ident.Length - 17;//10% чтоб на всякий случай - для "(ERR41)"
 			string str = "";
+			var deadline = DateTime.Now + Settings.Timeout;
 			while (isNeedRead)
 			{
 				readList.Clear();
@@ -400,6 +402,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 					if (tempRes.IsFailure)
 						return tempRes.Error;
 					var res = tempRes.Value;
+					var accepted = dict.Count;
 
 					for (int i = 0; i < readCommands.Count; i++)
 					{
@@ -421,6 +424,10 @@ namespace ceUpgrDeviceCe308Spds.Mek
 							}
 						}
 					}
+					if (dict.Count > accepted)
+						deadline = DateTime.Now + Settings.Timeout;
+					else if (DateTime.Now > deadline)
+						return Error.DeviceError($"Нет ответа на {str}");
 				}
 				else
 					isNeedRead = false;
@@ -430,7 +437,8 @@ namespace ceUpgrDeviceCe308Spds.Mek
 		/// <summary>
 		/// Every command is expected to answer under the first command's five-character key. Up to
 		/// six Params go in each request. The list is consumed from the front, one command per
-		/// value that is not ERR22, and the call loops until the list is empty.
+		/// value that is not ERR22, and the call loops until the list is empty; when no command is
+		/// consumed for Settings.Timeout, the call ends with a device error.
 		/// </summary>
 		public async Task<Result<Dictionary<string, string[]>, Error>> ReadOneNamedGroupCommandArray(System.Collections.Generic.List<GroupValuesReqwest> readCommands, System.Threading.CancellationToken token)
 		{
@@ -440,6 +448,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			int maxcnt = 160 - Ident.Length - 17;//10% чтоб на всякий случай - для "(ERR41)"
 			string str = "";
 			string param = readCommands[0].Param.Substring(0, 5);
+			var deadline = DateTime.Now + Settings.Timeout;
 			while (readCommands.Count > 0)
 			{
 				str = "";
@@ -459,6 +468,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 					return tempRes.Error;
 
 				var res = tempRes.Value;
+				var left = readCommands.Count;
 				string[] getString;
 				if (res.TryGetValue(param, out getString))
 				{
@@ -472,6 +482,10 @@ namespace ceUpgrDeviceCe308Spds.Mek
 						}
 					}
 				}
+				if (readCommands.Count < left)
+					deadline = DateTime.Now + Settings.Timeout;
+				else if (DateTime.Now > deadline)
+					return Error.DeviceError($"Нет ответа на {str}");
 			}
 			dict.Add(param, readList.ToArray());
 			return dict;
@@ -479,11 +493,13 @@ namespace ceUpgrDeviceCe308Spds.Mek
 
 		/// <summary>
 		/// Sends one request per command. When the reply lacks the command's key, i-- sends the
-		/// same command again, with no limit on retries.
+		/// same command again until Settings.Timeout passes with no key found, then the call ends
+		/// with a device error.
 		/// </summary>
 		public async Task<Result<Dictionary<string, string[]>, Error>> ReadCommandArray(List<GroupValuesReqwest> readCommands, System.Threading.CancellationToken token)
 		{
 			var dict = new Dictionary<string, string[]>(readCommands.Count);
+			var deadline = DateTime.Now + Settings.Timeout;
 
 			for (int i = 0; i < readCommands.Count; i++)
 			{
@@ -505,6 +521,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 				var key = readCommands[i].Param.Substring(0, 5);
 				if (res.ContainsKey(key))
 				{
+					deadline = DateTime.Now + Settings.Timeout;
 					var getString = res[key];
 					if (readCommands[i].CountValuesInResponse == 1 ||
 						(getString.Length > readCommands[i].CountValuesInResponse))
@@ -512,10 +529,12 @@ namespace ceUpgrDeviceCe308Spds.Mek
 						dict.Add(key, getString);
 					}
 				}
-				else
+				else if (DateTime.Now < deadline)
 				{
 					i--;
 				}
+				else
+					return Error.DeviceError($"Нет ответа на {readCommands[i].Param}");
 			}
 			return dict;
 		}

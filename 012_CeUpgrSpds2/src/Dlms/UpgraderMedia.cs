@@ -33,8 +33,8 @@ namespace CeUpgrSpds2.Dlms
             try
             {
                 // The timeout source is linked to the caller's token, so either one ends the wait.
-                var cts = new CancellationTokenSource(Timeout);
-                token.Register(() => cts.Cancel());
+                using var cts = new CancellationTokenSource(Timeout);
+                using var registration = token.Register(() => cts.Cancel());
                 var responseBuffer = await _channel.ReceiveAsync(cts.Token);
                 LastExchangeTime = DateTime.Now;
                 if (responseBuffer.IsFailure)

@@ -112,8 +112,8 @@ namespace GarmeZa.STA
 
          var body = new List<byte>(cmdBase.CommandBytes);
          body.AddRange(cmdBase.MessageBody());
-         // Length is body count mod 255, so a 255-byte body would give 0.
-         bytes.Add((byte)(body.Count() % 255));
+         // Length is the body count as one byte.
+         bytes.Add((byte)body.Count());
 
          if (cmdBase.IsCKQ)
          {
