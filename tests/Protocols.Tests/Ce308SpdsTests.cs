@@ -58,17 +58,26 @@ namespace Protocols.Tests
 		}
 
 		[Fact]
-		public async Task Nak_AndBadBcc_AreDeviceErrors()
+		public async Task Nak_AndBadBcc_AreTransmissionErrors()
 		{
-			var nak = new ScriptedChannel(Par("\u0015"));
+			var nak = new ScriptedChannel(Par("\u0015"), Frame("SNUMB(123)"));
 			var res = await Mek(nak).ReadCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, CancellationToken.None);
-			Assert.True(res.IsFailure && res.Error.IsDeviceError);
-			Assert.Single(nak.Sent);
+			Assert.True(res.IsFailure);
+			Assert.Equal((ErrorType.ConnectionError, 1, 1), (res.Error.ErrorType, nak.Sent.Count, nak.Replies.Count));
 
 			var bad = Frame("SNUMB(123)");
 			bad[^1] ^= 1;
 			var err = await Mek(new ScriptedChannel(bad)).WriteBroadCast("DATE_(24.01.01)", CancellationToken.None);
-			Assert.True(err.IsFailure && err.Error.IsDeviceError);
+			Assert.True(err.IsFailure && err.Error.ErrorType == ErrorType.ConnectionError);
+		}
+
+		[Fact]
+		public async Task EchoedRequest_IsSkipped_WhenIdentHasOne()
+		{
+			var echo = Par("/?12345678!\u0001R1\u0002GRPNM(SNUMB())\u0003" + Bcc("R1\u0002GRPNM(SNUMB())\u0003"));
+			var ch = new ScriptedChannel(echo.Concat(Frame("SNUMB(123)")).ToArray());
+			var res = await Mek(ch).ReadGroupCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, CancellationToken.None);
+			Assert.Equal(new[] { "123" }, res.Value["SNUMB"]);
 		}
 
 		/// <summary>

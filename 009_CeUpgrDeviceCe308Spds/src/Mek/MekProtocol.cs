@@ -129,7 +129,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			if (posSTX > 0)
 			{
 				posSOH = bytes.IndexOf(SOH);
-				if (posSOH >= 0 && bytes.IndexOf(0x31) == posSOH + 2 && bytes.IndexOf(STX) == posSOH + 3)
+				if (posSOH >= 0 && bytes.IndexOf(0x31, posSOH) == posSOH + 2 && bytes.IndexOf(STX) == posSOH + 3)
 				{
 					bytes.RemoveRange(0, posSOH + 4);
 					posSTX = bytes.IndexOf(STX);
@@ -239,10 +239,13 @@ namespace ceUpgrDeviceCe308Spds.Mek
 					var all = IsAllResive(resultBuffer, cmd);
 					if (all != RecivesResult.Waite)
 					{
-						// Error results are logged and returned as a device error with the reply text.
+						// Error results are logged and returned with the reply text: a meter error as a
+						// device error, a NAK or a wrong BCC as a transmission error.
 						IntepreterResultMekExecute(all);
 						if (all != RecivesResult.Ok)
-							return Error.DeviceError(Encoding.ASCII.GetString(resultBuffer.ToArray()));
+							return all == RecivesResult.MeterError
+								? Error.DeviceError(Encoding.ASCII.GetString(resultBuffer.ToArray()))
+								: Error.ConnectionError(Encoding.ASCII.GetString(resultBuffer.ToArray()));
 						break;
 					}
 				}
