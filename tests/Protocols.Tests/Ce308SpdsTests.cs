@@ -58,6 +58,55 @@ namespace Protocols.Tests
 		}
 
 		[Fact]
+		public async Task Nak_AndBadBcc_AreTransmissionErrors()
+		{
+			var nak = new ScriptedChannel(Par("\u0015"), Frame("SNUMB(123)"));
+			var res = await Mek(nak).ReadCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, CancellationToken.None);
+			Assert.True(res.IsFailure);
+			Assert.Equal((ErrorType.ConnectionError, 1, 1), (res.Error.ErrorType, nak.Sent.Count, nak.Replies.Count));
+
+			var bad = Frame("SNUMB(123)");
+			bad[^1] ^= 1;
+			var err = await Mek(new ScriptedChannel(bad)).WriteBroadCast("DATE_(24.01.01)", CancellationToken.None);
+			Assert.True(err.IsFailure && err.Error.ErrorType == ErrorType.ConnectionError);
+		}
+
+		[Fact]
+		public async Task EchoedRequest_IsSkipped_WhenIdentHasOne()
+		{
+			var echo = Par("/?12345678!\u0001R1\u0002GRPNM(SNUMB())\u0003" + Bcc("R1\u0002GRPNM(SNUMB())\u0003"));
+			var ch = new ScriptedChannel(echo.Concat(Frame("SNUMB(123)")).ToArray());
+			var res = await Mek(ch).ReadGroupCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, CancellationToken.None);
+			Assert.Equal(new[] { "123" }, res.Value["SNUMB"]);
+		}
+
+		/// <summary>
+		/// Answers every request with the same frame.
+		/// </summary>
+		class RepeatingChannel : ScriptedChannel
+		{
+			readonly byte[] _reply;
+			public RepeatingChannel(byte[] reply) => _reply = reply;
+			public override Task<CSharpFunctionalExtensions.Result<Memory<byte>, Error>> ReceiveAsync(CancellationToken token) =>
+				Task.FromResult(CSharpFunctionalExtensions.Result.Success<Memory<byte>, Error>(_reply.ToArray()));
+		}
+
+		[Fact]
+		public async Task Reads_EndWithDeviceError_WhenAKeyIsNeverAnswered()
+		{
+			static MekProtocol Quick(byte[] reply) =>
+				new MekProtocol(new RepeatingChannel(reply), null) { Settings = new ProtocolSettings { Timeout = TimeSpan.FromMilliseconds(200) }, Ident = "1" };
+			using var guard = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+
+			var one = await Quick(Frame("OTHER(1)")).ReadCommandArray(new List<GroupValuesReqwest> { new("SNUMB()") }, guard.Token);
+			Assert.True(one.IsFailure && one.Error.IsDeviceError);
+			var group = await Quick(Frame("VOLTA(ERR22)")).ReadGroupCommandArray(new List<GroupValuesReqwest> { new("VOLTA()", 2) }, guard.Token);
+			Assert.True(group.IsFailure && group.Error.IsDeviceError);
+			var named = await Quick(Frame("GRAPE(ERR22)")).ReadOneNamedGroupCommandArray(new List<GroupValuesReqwest> { new("GRAPE(1)"), new("GRAPE(2)") }, guard.Token);
+			Assert.True(named.IsFailure && named.Error.IsDeviceError);
+		}
+
+		[Fact]
 		public void FlashStorage_LaysOutBlocks_AndFindsLongestUniformRun()
 		{
 			// BlockSize 4 of 2-byte frames, 2 blocks per sector, 8 sectors; sectors 1-3 and 5-6 are uniform.
