@@ -9,7 +9,7 @@ namespace Device_MCP
         {
             uint dlen = len;
             uint i = 0;
-            byte dinsert = 0;
+            uint dinsert = 0;
             byte is_byte = 0;
 
             for (i = 0; i < len; i++)
@@ -54,7 +54,7 @@ namespace Device_MCP
         {
             ushort dlen = len;
             ushort i = 0;
-            byte dinsert = 0;
+            ushort dinsert = 0;
             byte is_byte = 0;
 
             for (i = 0; i < len; i++)

@@ -155,7 +155,7 @@ namespace Device_MCP
                             }
                             if (MAX_block_num == 0)
                             {
-                                MAX_block_num = image_data_len / MCP_peace_len;
+                                MAX_block_num = (image_data_len + MCP_peace_len - 1) / MCP_peace_len;
                             }
                             last_block_num = mcp_buf[index + 20];
                             last_block_num |= (uint)(mcp_buf[index + 21] << 8);
@@ -392,7 +392,11 @@ namespace Device_MCP
                             image_data_len |= (uint)(image_buf[27] << 8);
                             image_data_len |= (uint)(image_buf[28] << 16);
                             image_data_len |= (uint)(image_buf[29] << 24);
-                            MAX_block_num = image_data_len / MCP_peace_len;
+                            MAX_block_num = (image_data_len + MCP_peace_len - 1) / MCP_peace_len;
+                        }
+                        else
+                        {
+                            error = 1;
                         }
                     }
                     else
@@ -411,7 +415,7 @@ namespace Device_MCP
                         if ((data_addr + MCP_peace_len) > image_data_len)
                         {
                             _len = image_data_len - data_addr;
-                            System.Array.Copy(image_buf, (uint)(IMAGE_SHIFT + data_addr), mcp_buf, _j, MCP_peace_len);
+                            System.Array.Copy(image_buf, (uint)(IMAGE_SHIFT + data_addr), mcp_buf, _j, _len);
                             _j = _j + _len;
                         }
                         else
@@ -480,7 +484,12 @@ namespace Device_MCP
                 image_data_len |= (uint)(image_buf[27] << 8);
                 image_data_len |= (uint)(image_buf[28] << 16);
                 image_data_len |= (uint)(image_buf[29] << 24);
-                MAX_block_num = image_data_len / MCP_peace_len;
+                MAX_block_num = (image_data_len + MCP_peace_len - 1) / MCP_peace_len;
+            }
+            else
+            {
+                image_full_len = 0;
+                throw new ArgumentOutOfRangeException(nameof(len), len, "Образ не помещается в буфер 1 МБ");
             }
         }
 
@@ -512,7 +521,7 @@ namespace Device_MCP
 
             System.Array.Copy(mcp_buf, 0, staf_buf, index, com_Tx_len);
             index = (ushort)(index + com_Tx_len);
-            crc = CRC_class.CRC_Crc16(ref staf_buf, 1, (ushort)(com_Tx_len));
+            crc = CRC_class.CRC_Crc16(ref staf_buf, 1, (ushort)(index - 1));
             staf_buf[index++] = (byte)(crc >> 8);
             staf_buf[index++] = (byte)(crc >> 0);
 

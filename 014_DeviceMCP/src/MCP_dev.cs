@@ -200,13 +200,17 @@ namespace Device_MCP
         {
             try
             {
-                // The MAC must be given as a decimal uint. If it does not parse, set_MAC is
-                // skipped and the MAC set earlier stays active. A missing key or a settings object
-                // of another type throws and is reported as a device error.
+                // The MAC must be given as a decimal uint. If it does not parse, the connection
+                // fails as a device error. A missing key or a settings object of another type
+                // throws and is reported as a device error too.
                 var mac = ((Dictionary<string, object>)deviceInfo.Settings)[MCP_MAC_PROP_NAME].ToString();
                 if (uint.TryParse(mac, out active_mac_in_int))
                 {
                     MCP.set_MAC(active_mac_in_int);
+                }
+                else
+                {
+                    return Error.DeviceError($"Неверный MAC-адрес: {mac}");
                 }
 
                 var result = await Channel.ConnectAsync(deviceInfo, token);
@@ -396,9 +400,9 @@ namespace Device_MCP
                 }
             }
             // The missed-block map holds one bit per block, so its size in bytes is MAX_block_num
-            // / 8. It is requested in 128-byte parts.
+            // / 8, rounded up. It is requested in 128-byte parts.
             uint ln_need = MCP.MAX_block_num;
-            ln_need = ln_need / 8;
+            ln_need = (ln_need + 7) / 8;
             uint pos_need = 0;
             var missBlocks = new List<int>();
             string strErr = "Ошибка запроса пропущенных блоков";
@@ -417,8 +421,8 @@ namespace Device_MCP
                 if (MCP.answer_check(ref answer, (uint)answer.Length) != 0xFFFF)
                 {
                     // The map is decoded only after the request for the last part, the one with
-                    // 128 bytes or fewer left. For example, 1500 blocks give 187 bytes: part 0,
-                    // then 59 bytes left, so part 128 is requested and then decoded.
+                    // 128 bytes or fewer left. For example, 1500 blocks give 188 bytes: part 0,
+                    // then 60 bytes left, so part 128 is requested and then decoded.
                     if (ln_need <= 128)
                     {
                         ln_need = 0;
@@ -429,7 +433,7 @@ namespace Device_MCP
                         MCP.get_map(ref buffer);
                         uint i = 0;
                         // Bits are read from the low bit up, and a 0 bit marks a missed block.
-                        // Decoding stops once the index passes MAX_block_num, because the fixed
+                        // Decoding stops once the index reaches MAX_block_num, because the fixed
                         // 512-byte buffer covers at most 4096 blocks.
                         for (int j = 0; j < 512; j++)
                         {
@@ -444,13 +448,13 @@ namespace Device_MCP
                                 i++;
                                 balance = (byte)(balance >> 1);
 
-                                if (i > MCP.MAX_block_num)
+                                if (i >= MCP.MAX_block_num)
                                 {
                                     break;
                                 }
                             }
 
-                            if (i > MCP.MAX_block_num)
+                            if (i >= MCP.MAX_block_num)
                             {
                                 break;
                             }
@@ -551,8 +555,8 @@ namespace Device_MCP
             {
                 // The timeout and the caller's token are joined into one source, so either one
                 // stops both the send and the receive.
-                var cts = new CancellationTokenSource(Settings.Timeout);
-                token.Register(() => cts.Cancel());
+                using var cts = new CancellationTokenSource(Settings.Timeout);
+                using var registration = token.Register(() => cts.Cancel());
 
                 var sendResult = await Channel.SendAsync(buffer, cts.Token);
                 if (sendResult.IsFailure)
