@@ -152,9 +152,7 @@ namespace CeUpgrader
 				var clearResult = await RequestClear(token);
 				if (clearResult.IsFailure)
 				{
-					// RequestClear already called ParseError, so a failed clear is counted twice
-					// in RequestsErrors.
-					ParseError(clearResult.Error);
+					// RequestClear already called ParseError.
 					return clearResult.Error;
 				}
 			}
@@ -302,7 +300,7 @@ namespace CeUpgrader
 			if (deferredTime == TimeSpan.Zero)
 			{
 				_logger.Info(Name + " Ожидание применения ВПО: " + applyWaitTime);
-				await Task.Delay(applyWaitTime);
+				await Task.Delay(applyWaitTime, token);
 			}
 
 			DeviceState.CurrentAction.State = ActionStateEnum.Done;
@@ -341,10 +339,11 @@ namespace CeUpgrader
 			//Версия не  совпала - сброс устройства что бы обновлять еще раз
 			var error = await ResetDeviceUpdateInfo(token);
 			// NotApply is set only if the clear worked; otherwise the error state from ParseError
-			// stays.
+			// stays. Either way the update failed.
 			if (error.IsSuccess)
 			{
 				DeviceState.ErrorsState = ErrorsStateEnum.NotApply;
+				return Error.DeviceError(Name + " версия устройства не совпадает с версией контейнера");
 			}
 
 			return error;

@@ -29,10 +29,10 @@ namespace CeUpgrader
             var utcNow = DateTime.UtcNow;
             if (utcNow.Date > LastDate.Date)
             {
-                // LastDate is set to the next UTC midnight before the awaits, so a tick that fires
-                // while saving sees the day as done. Example: at 2:00 UTC, LastDate becomes next
-                // midnight, and later ticks that day skip.
-                LastDate = new DateTime(utcNow.Year, utcNow.Month, utcNow.Day, 0, 0, 0, DateTimeKind.Utc).AddDays(1);
+                // LastDate is set to this UTC midnight before the awaits, so a tick that fires
+                // while saving sees the day as done. Example: at 2:00 UTC, LastDate becomes that
+                // day's midnight, later ticks that day skip, and the first tick of the next day saves.
+                LastDate = new DateTime(utcNow.Year, utcNow.Month, utcNow.Day, 0, 0, 0, DateTimeKind.Utc);
                 var stats = await GrabStatistics(CancellationToken.None);
                 await _statisticsProvider.SaveStatistics(stats, CancellationToken.None);
             }

@@ -275,7 +275,7 @@ namespace CeUpgrader.SaveLoadProviders
         /// </summary>
         public Result<ConnectionSettings> PutConnectionSettings(int id, string libName, Dictionary<string, object> settingsDictionary)
         {
-            var dbContext = GetDBContext();
+            using var dbContext = GetDBContext();
             var storeModelResult = GetSettingsById(id, dbContext, QueryTrackingBehavior.TrackAll);
 
             if (storeModelResult.IsFailure)
@@ -309,7 +309,7 @@ namespace CeUpgrader.SaveLoadProviders
         }
         public Result RemoveSettings(int id)
         {
-            var dbContext = GetDBContext();
+            using var dbContext = GetDBContext();
             var storeModelResult = GetSettingsById(id, dbContext, QueryTrackingBehavior.TrackAll);
 
             if (storeModelResult.IsFailure)

@@ -14,7 +14,7 @@ namespace CeUpgrader.SaveLoadProviders
     {
         private readonly LoggerFactory _loggerFactory;
         private readonly Type[] _ctorArgs = new[] { typeof(ILogger) };
-        private readonly System.Reflection.BindingFlags _internalCtorFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+        private readonly System.Reflection.BindingFlags _ctorFlags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
         /// <summary>
         /// A plain dictionary without locking; concurrent first calls for one type can race on Add.
         /// </summary>
@@ -31,9 +31,9 @@ namespace CeUpgrader.SaveLoadProviders
             if (_providers.TryGetValue(providerType.Name, out DBProvider value))
                 return (T)value;
 
-            // Looks only for a non-public instance constructor taking an ILogger; a type with only
-            // a public one gets null here and Invoke throws.
-            var firstCtor = providerType.GetConstructor(_internalCtorFlags, null, _ctorArgs, null);
+            // Looks for a public or non-public instance constructor taking an ILogger; a type
+            // without one gets null here and Invoke throws.
+            var firstCtor = providerType.GetConstructor(_ctorFlags, null, _ctorArgs, null);
 
             var provider = (T)firstCtor.Invoke(new object[] { logger });
             _providers.Add(providerType.Name, provider);

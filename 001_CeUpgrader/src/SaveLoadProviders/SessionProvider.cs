@@ -137,9 +137,8 @@ namespace CeUpgrader.SaveLoadProviders
 
         public async Task<Result<SessionStoreModel>> GetSessionModelAsync(Guid sessionGuid, CancellationToken token)
         {
-            // The context created here is handed to the shared lookup and is not disposed in this
-            // method.
-            return await GetSessionModelAsync(sessionGuid, false, GetDBContext(), token);
+            using var dbContext = GetDBContext();
+            return await GetSessionModelAsync(sessionGuid, false, dbContext, token);
         }
 
         /// <summary>

@@ -140,7 +140,15 @@ namespace CeUpgrader.SaveLoadProviders
             var libSettingsType = libSettingsTypeResult.Value;
 
             // Десериалиизовать к этому типу
-            var settings = (ProtocolSettings)JsonConvert.DeserializeObject(jsonSettings, libSettingsType, new JsonSerializerSettings());
+            ProtocolSettings settings;
+            try
+            {
+                settings = (ProtocolSettings)JsonConvert.DeserializeObject(jsonSettings, libSettingsType, new JsonSerializerSettings());
+            }
+            catch (JsonException ex)
+            {
+                return Result.Failure<ProtocolSettings>($"Ошибка чтения настроек протокола: {ex.Message}");
+            }
 
             return settings;
         }

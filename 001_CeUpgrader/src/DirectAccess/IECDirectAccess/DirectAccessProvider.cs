@@ -104,8 +104,8 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 
 			// Every request is bounded by the channel timeout and by the caller's token, whichever
 			// fires first.
-			var cancelTimeout = new CancellationTokenSource(_channelTimeout);
-			token.Register(() => cancelTimeout.Cancel());
+			using var cancelTimeout = new CancellationTokenSource(_channelTimeout);
+			using var registration = token.Register(() => cancelTimeout.Cancel());
 			// The meter expects 7-bit data with even parity, so the parity bit is added on send
 			// and stripped on receive.
 			var msgWithParity = ToParity7bit(msg.Span);
