@@ -103,6 +103,10 @@ namespace CeUpgrChannel838
             {
                 var stream = _client.GetStream();
                 var bytes = DataToG3(buffer.ToArray());
+                // A reply left from an earlier request is dropped, so the reply to this one is
+                // kept even if it arrives before ReceiveAsync starts waiting.
+                _resultBuffer = Memory<byte>.Empty;
+                resetEvent.Reset();
                 await stream.WriteAsync(bytes, token);
                 _logger.RawMessages($"{_currentDeviceAddress} >> {BitConverter.ToString(bytes)}");
                 // Reports the payload length, not the framed length that was written.
@@ -121,19 +125,21 @@ namespace CeUpgrChannel838
         {
             try
             {
-                // Clearing the event here means a reply that arrived before this call is
-                // discarded; callers must call this before the reply comes in.
-                resetEvent.Reset();
                 // Blocks the calling thread until DataReceived signals a parsed reply, a socket
                 // failure or cancellation.
                 resetEvent.Wait(token);
 
+                // The reply is taken out, so the event set again without a new reply (a socket
+                // failure or a closed connection) leaves the buffer empty.
                 var result = _resultBuffer;
+                _resultBuffer = Memory<byte>.Empty;
+                resetEvent.Reset();
 
                 token.ThrowIfCancellationRequested();
 
-                // After a socket failure the event is set with the previous buffer still in place,
-                // so the last reply can be returned again.
+                if (result.IsEmpty)
+                    return Error.ConnectionError($"{_currentDeviceAddress} Соединение разорвано");
+
                 return G3ToData(result);
 
             }
@@ -150,18 +156,30 @@ namespace CeUpgrChannel838
         Memory<byte> _resultBuffer = Memory<byte>.Empty;
 
         /// <summary>
-        /// Read loop callback: keeps only the first accepted reply per ReceiveAsync wait and always
-        /// rearms the next read.
+        /// Read loop callback: keeps only the first accepted reply per ReceiveAsync wait and rearms
+        /// the next read while the connection is open.
         /// </summary>
         private void DataReceived(IAsyncResult asyncResult)
         {
             try
             {
                 if (!IsConnected)
+                {
+                    resetEvent.Set();
                     return;
+                }
 
                 var stream = _client.GetStream();
                 var bytesRead = stream.EndRead(asyncResult);
+
+                // Zero bytes: the coordinator closed the connection, so it is closed here too and
+                // the waiting receiver released, with no further read.
+                if (bytesRead == 0)
+                {
+                    _client.Close();
+                    resetEvent.Set();
+                    return;
+                }
 
                 // While the event is set, incoming data is logged nowhere and dropped, so a second
                 // reply cannot overwrite the first.
@@ -180,7 +198,7 @@ namespace CeUpgrChannel838
                 }
 
 
-                // Must run on every path that returns normally, or the connection stops receiving.
+                // Must run on every other path that returns normally, or the connection stops receiving.
                 stream.BeginRead(_receiveBuffer, 0, BUFFER_SIZE, DataReceived, null);
 
             }

@@ -82,8 +82,8 @@ namespace CeUpgrChannel838
                 return data;
 
             var _data = Helpers.Util_slip_to_data(data.Span);
-            // Drops a 12-byte header and the 2-byte CRC; for M1 and NCP, whose header is 10 bytes,
-            // the first 2 payload bytes are also dropped.
+            // Drops the 12-byte reply header (type, three bytes, 8-byte address, for every type, as
+            // CheckAnswer reads it) and the 2-byte CRC; only requests have a 10-byte M1 or NCP header.
             var dataWithoutHeader = _data[12..^2];
 
             return dataWithoutHeader.ToArray();

@@ -95,6 +95,9 @@ namespace CeUpgrChannelTcpIpDirect
         {
             try
             {
+                // Cleared before the request goes out, so its reply is kept even if it arrives
+                // before ReceiveAsync starts waiting.
+                resetEvent.Reset();
                 await _client.GetStream().WriteAsync(buffer, token);
                 _logger.RawMessages($"{_currentDeviceAddress} >> {BitConverter.ToString(buffer.ToArray())}");
                 return buffer.Length;
@@ -110,15 +113,14 @@ namespace CeUpgrChannelTcpIpDirect
         {
             try
             {
-                // Reset before waiting: a packet that arrived before this call is overwritten by
-                // the next one and not returned.
-                resetEvent.Reset();
-
                 // Blocks the calling thread; only the token ends the wait, so with no packet and
                 // no cancellation this never returns.
                 resetEvent.Wait(token); // ждем пакет или срабатывания таймаута
 
-                return _resultBuffer;
+                // Reset once the packet is taken, so the next one is kept for the next call.
+                var result = _resultBuffer;
+                resetEvent.Reset();
+                return result;
             }
             catch (Exception ex)
             {
@@ -137,12 +139,18 @@ namespace CeUpgrChannelTcpIpDirect
 
                 var stream = _client.GetStream();
                 var n = stream.EndRead(asyncResult);
-                // While the event is set, further packets are logged nowhere and dropped until the
-                // next ReceiveAsync resets it.
+                // A zero-byte read means the peer closed: the client is closed too, so
+                // IsConnected reports it, and reading stops.
+                if (n == 0)
+                {
+                    _client.Close();
+                    return;
+                }
+                // While the event is set, further packets are logged nowhere and dropped until
+                // ReceiveAsync takes the one held or the next SendAsync resets it.
                 if (!resetEvent.IsSet && n > 0)
                 {
-                    // Copies the bytes because the next BeginRead reuses _receiveBuffer. A
-                    // zero-byte read means the peer closed, yet reading still restarts.
+                    // Copies the bytes because the next BeginRead reuses _receiveBuffer.
                     var message = _receiveBuffer[..n];
 
                     _logger.RawMessages($"{_currentDeviceAddress} << {BitConverter.ToString(message)}");

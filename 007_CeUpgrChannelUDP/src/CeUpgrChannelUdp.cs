@@ -79,7 +79,9 @@ namespace CeUpgrChannelUDP
 			try
 			{
 				var bytes = buffer.ToArray();
-				
+				// Cleared before the request goes out, so its reply is kept even if it arrives
+				// before ReceiveAsync starts waiting.
+				_resetEvent.Reset();
 				var actualSent = await _udpClient.SendAsync(bytes, buffer.Length, device_IPv6, _remotePort);
 
 				_logger.RawMessages(">>" + BitConverter.ToString(bytes));
@@ -98,9 +100,6 @@ namespace CeUpgrChannelUDP
 		{
 			try
 			{
-				// Clears the signal first, so only a reply that arrives after this call can
-				// release the wait.
-				_resetEvent.Reset();
 				// A fresh linked source per call lets the caller's token end the wait; the
 				// callback also passes this token to DisconnectAsync.
 				_receiveCTS = CancellationTokenSource.CreateLinkedTokenSource(new[] { token });
@@ -114,7 +113,10 @@ namespace CeUpgrChannelUDP
 				// Blocks the calling thread until a matching reply arrives or the token is
 				// cancelled.
 				_resetEvent.Wait(_receiveCTS.Token);
-				return _resultBuffer;
+				// Reset once the reply is taken, so the next one is kept for the next call.
+				var result = _resultBuffer;
+				_resetEvent.Reset();
+				return result;
 			}
 			catch (OperationCanceledException e)
 			{
@@ -158,12 +160,15 @@ namespace CeUpgrChannelUDP
 			catch (SocketException e)
 			{
 				_logger.Debug($"Socket Error: {e.SocketErrorCode}");
-				DisconnectAsync(_receiveCTS.Token).Wait(); // no error re-throwing here. Synchronous waiting. That's the best we can do here.
+				// Only this loop's own socket; after a reconnect the old socket's last receive ends here too.
+				if (ar.AsyncState == _udpClient)
+					DisconnectAsync(_receiveCTS.Token).Wait(); // no error re-throwing here. Synchronous waiting. That's the best we can do here.
 			}
 			catch (Exception e)
 			{
 				_logger.Debug("Unexpect error: " + e.Message);
-				DisconnectAsync(_receiveCTS.Token).Wait(); // no error re-throwing here. Synchronous waiting. That's the best we can do here.
+				if (ar.AsyncState == _udpClient)
+					DisconnectAsync(_receiveCTS.Token).Wait(); // no error re-throwing here. Synchronous waiting. That's the best we can do here.
 			}
 		}
 

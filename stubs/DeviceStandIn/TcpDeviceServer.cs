@@ -1,8 +1,8 @@
 // Stand-in transport for a metering device reached over TCP (the TcpIpDirect channel, 006): listens
 // on 127.0.0.1, cuts the byte stream into requests with the device's FrameLength and writes each
-// reply in one write after ReplyDelay (the channel only takes what arrives after it starts
-// waiting). Other transports wrap the same StandInDevice: call FrameLength on a byte stream
-// (serial), or Handle directly where requests arrive whole (datagrams, coordinator payloads).
+// reply in one write after ReplyDelay. Other transports wrap the same StandInDevice: call
+// FrameLength on a byte stream (serial), or Handle directly where requests arrive whole
+// (datagrams, coordinator payloads).
 using System;
 using System.Collections.Generic;
 using System.IO;

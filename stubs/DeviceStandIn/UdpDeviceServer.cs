@@ -1,8 +1,8 @@
 // Stand-in transport for a metering device reached over UDP on IPv6 (the "UDPv6" channel, 007):
 // bound to the device's own address (fd00:: + hex of its IEC address) and the channel's port, it
-// takes each datagram as one request and sends the reply to the sender after ReplyDelay (the
-// channel only takes what arrives after it starts waiting). Run it only inside a network
-// namespace made for the purpose, never where fd00::/64 leads off the machine.
+// takes each datagram as one request and sends the reply to the sender after ReplyDelay. Run
+// it only inside a network namespace made for the purpose, never where fd00::/64 leads off the
+// machine.
 using System;
 using System.IO;
 using System.Net;

@@ -1,10 +1,16 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CeUpgrader;
+using CeUpgraderCommon;
 using DeviceStandIn;
 using Xunit;
+using static Channels.Tests.TcpIpDirectTests;
 using static Flashing.Tests.FlashHelpers;
 
 namespace Channels.Tests
@@ -13,7 +19,7 @@ namespace Channels.Tests
 	/// The "G3 CE838" channel (003) carries a whole session to Updated in each WorkWith mode a
 	/// device plug-in uses with it, through a G3 coordinator stand-in on 127.0.0.1. One class: the
 	/// tests share the program core, its current directory and database (and all their channels
-	/// share one hash, 127.0.0.1).
+	/// share one hash, 127.0.0.1). Then the channel alone, as the program loads it.
 	/// </summary>
 	public class G3Tests
 	{
@@ -61,6 +67,80 @@ namespace Channels.Tests
 			await FlashBehindG3(device, "NCP", "CE838 M2", M2Image(data), 64, "5.2.0.2",
 				new Dictionary<string, object> { ["IECAddress"] = "123456789", ["isUART"] = false });
 			Assert.Equal(data, device.Image);
+		}
+
+		// The channel alone, in Coordinator mode, with the coordinator answering version requests.
+
+		private static IConnectionLib G3Channel(int port)
+			=> Channel("G3 CE838", new Dictionary<string, object> { ["Port"] = port });
+
+		[Fact]
+		public async Task RepliesComingBeforeTheReceiveAreKept()
+		{
+			using var coordinator = new TcpDeviceServer(new G3Coordinator(new CoordinatorDevice()), 0) { ReplyDelay = TimeSpan.Zero };
+			coordinator.Start();
+			var channel = G3Channel(coordinator.Port);
+			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
+			for (int i = 0; i < 2; i++)
+			{
+				var reply = await ExchangeWithEarlyReply(channel, VersionRequest, TimeSpan.FromMilliseconds(100));
+				Assert.True(reply.IsSuccess, reply.IsFailure ? reply.Error.Message : null);
+				Assert.Equal(0x41, reply.Value.Span[1]);
+			}
+		}
+
+		[Fact]
+		public async Task AResetConnectionFailsTheReceiveInsteadOfRepeatingTheLastReply()
+		{
+			using var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			var coordinator = new G3Coordinator(new CoordinatorDevice());
+			var channel = G3Channel(((IPEndPoint)listener.LocalEndpoint).Port);
+			var connect = channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default);
+			using var peer = await listener.AcceptSocketAsync();
+			Assert.True((await connect).Value);
+			Assert.True((await channel.SendAsync(VersionRequest, default)).IsSuccess);
+			var request = new byte[VersionRequest.Length];
+			Assert.Equal(request.Length, await peer.ReceiveAsync(request));
+			await peer.SendAsync(coordinator.Handle(request));
+			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+			Assert.True((await Task.Run(() => channel.ReceiveAsync(timeout.Token))).IsSuccess);
+
+			using var nextTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+			var next = Task.Run(() => channel.ReceiveAsync(nextTimeout.Token));
+			await Task.Delay(100);
+			peer.LingerState = new LingerOption(true, 0);
+			peer.Close();
+			Assert.True((await next).IsFailure);
+		}
+
+		[Fact]
+		public async Task TheCoordinatorClosingTheConnectionEndsTheReceive()
+		{
+			using var coordinator = new TcpDeviceServer(new G3Coordinator(new CoordinatorDevice()), 0);
+			coordinator.Start();
+			var channel = G3Channel(coordinator.Port);
+			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
+			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+			var receive = Task.Run(() => channel.ReceiveAsync(timeout.Token));
+			coordinator.Stop();
+			Assert.True((await receive).IsFailure);
+			Assert.False(timeout.IsCancellationRequested);
+			Assert.False(channel.IsConnected);
+		}
+
+		[Fact]
+		public async Task DisconnectingEndsTheReceive()
+		{
+			using var coordinator = new TcpDeviceServer(new G3Coordinator(new CoordinatorDevice()), 0);
+			coordinator.Start();
+			var channel = G3Channel(coordinator.Port);
+			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
+			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+			var receive = Task.Run(() => channel.ReceiveAsync(timeout.Token));
+			Assert.True((await channel.DisconnectAsync(default)).Value);
+			Assert.True((await receive).IsFailure);
+			Assert.False(timeout.IsCancellationRequested);
 		}
 	}
 }
