@@ -73,8 +73,8 @@ namespace CeUpgrDevice838
             {
                 // Settings.Timeout bounds the whole exchange, send and receive together. The
                 // caller's token is linked in, so cancelling either one stops the wait.
-                var cts = new CancellationTokenSource(Settings.Timeout);
-                token.Register(() => { cts.Cancel(); });
+                using var cts = new CancellationTokenSource(Settings.Timeout);
+                using var registration = token.Register(() => { cts.Cancel(); });
                 var waitRes = await SendAsync(buffer, cts.Token);
                 if (waitRes.IsFailure)
                 {

@@ -74,10 +74,9 @@ namespace ceUpgrDeviceM1
             // block numbers used by the send and missed-block requests count from here.
             _hexList.Add(_vectorsToSend);
 
-            // Integer division drops any trailing bytes that do not fill a whole 256-byte record,
-            // so only full records become blocks. Example: 5,500 bytes yields 21 blocks and the
-            // last 124 bytes are not sent.
-            for (int i = 0; i < _hexFileToSend.Length / oneRecordSize; i++)
+            // Trailing bytes that do not fill a whole 256-byte record make one more, shorter record.
+            // Example: 5,500 bytes yields 22 records, the last holding 124 bytes.
+            for (int i = 0; i < (_hexFileToSend.Length + oneRecordSize - 1) / oneRecordSize; i++)
             {
                 byte[] sendBlock = new byte[265];
                 command = Encoding.UTF8.GetBytes(cmdSendBlockHeader);
@@ -133,8 +132,8 @@ namespace ceUpgrDeviceM1
         {
             try
             {
-                var cts = new CancellationTokenSource(Settings.Timeout);
-                token.Register(() => cts.Cancel());
+                using var cts = new CancellationTokenSource(Settings.Timeout);
+                using var registration = token.Register(() => cts.Cancel());
                 var sendDone = await Channel.SendAsync(buffer, cts.Token);
                 if (sendDone.IsFailure)
                     return sendDone.Error;

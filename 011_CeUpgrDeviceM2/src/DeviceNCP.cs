@@ -163,10 +163,10 @@ namespace CeUpgrDeviceM2
             {
                 // Settings.Timeout bounds the whole exchange, including every extra read in the
                 // reassembly loop below, not each read separately.
-                var cts = new CancellationTokenSource(Settings.Timeout);
+                using var cts = new CancellationTokenSource(Settings.Timeout);
                 // Links the caller's token to the local source so either a timeout or an outer
                 // cancellation stops the send and all reads.
-                token.Register(() => cts.Cancel());
+                using var registration = token.Register(() => cts.Cancel());
                 var sendResult = await Channel.SendAsync(buffer, cts.Token); // sending request
                 if (sendResult.IsFailure)
                 {

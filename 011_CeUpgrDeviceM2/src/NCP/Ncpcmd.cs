@@ -244,9 +244,9 @@ namespace CeUpgrDeviceM2.NCP
         }
 
         /// <summary>
-        /// Payload layout: block number (4 bytes), byte address = blockNum × PartMaxSize (4 bytes),
-        /// then the block data. With PartMaxSize 128, block 3 has address 384. If the block cannot
-        /// be cut from the image, dataBytes stays null.
+        /// Payload layout: block number (4 bytes), the address of the block's data (its region's
+        /// address plus its offset there, 4 bytes), then the block data. If the block cannot be cut
+        /// from the image, dataBytes stays null.
         /// </summary>
         public NCPFuData(uint blockNum, HexFile hexFile, ILogger logger)
         {
@@ -257,7 +257,6 @@ namespace CeUpgrDeviceM2.NCP
             _blockData = getDataFromHexFile();
             if (_blockData == null) return;
             _blockSize = (UInt32)hexFile.PartMaxSize;
-            _blockAddress = _blockNum * _blockSize;
             var packet = new List<byte>();
             packet.AddRange(BitConverter.GetBytes(blockNum));
             packet.AddRange(BitConverter.GetBytes(_blockAddress));
@@ -280,11 +279,11 @@ namespace CeUpgrDeviceM2.NCP
                 UInt32 currentStartAddressInFile = _hexFile.StartAddress;
                 UInt32 sliceOffsetInFile = 8;
                 byte regionOffsetInFile = 8;
-                while ((_hexFile.PartMaxSize * blockNumWithRemainder) > currentBlockSizeInFile)
+                while ((_hexFile.PartMaxSize * blockNumWithRemainder) >= currentBlockSizeInFile)
                 {
                     _logger.Debug("MIRACLE");
                     currentBlockNumInFile += currentBlockSizeInFile;
-                    blockNumWithRemainder = blockNumWithRemainder - currentBlockSizeInFile / _hexFile.PartMaxSize - 1;
+                    blockNumWithRemainder = blockNumWithRemainder - (currentBlockSizeInFile + _hexFile.PartMaxSize - 1) / _hexFile.PartMaxSize;
                     try
                     {
                         currentBlockSizeInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(currentBlockNumInFile + regionOffsetInFile + 4), 4));
@@ -321,6 +320,7 @@ namespace CeUpgrDeviceM2.NCP
                 var data = new byte[partSize];
                 for (int i = 0; i < partSize; i++)
                     data[i] = _hexFile.HexBytes.Span[i + (int)sliceOffsetInFile];
+                _blockAddress = startAddress;
                 return data;
             }
             catch (Exception)
