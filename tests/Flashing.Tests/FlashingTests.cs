@@ -19,8 +19,9 @@ namespace Flashing.Tests
 	/// Flasher / SessionFlasher / Device over the TcpIpDirect channel; one block is dropped by the
 	/// device so the missed-block round runs. Then plug-in faults, talking to the stand-in
 	/// in-process. One class: the tests share the current directory, the Sessions database and
-	/// 014's static state.
+	/// 014's static state (with McpFindsTests, in one collection).
 	/// </summary>
+	[Collection("Device_MCP")]
 	public class FlashingTests
 	{
 		[Fact]

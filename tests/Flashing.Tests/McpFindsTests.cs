@@ -10,10 +10,10 @@ namespace Flashing.Tests
 {
 	/// <summary>
 	/// Faults of the "Device_MCP" plug-in (014), loaded by the program and talking to the MCP
-	/// stand-in in-process. In FlashingTests' collection (xunit's name for it): 014's state is
-	/// static, so these never run beside its MCP cases.
+	/// stand-in in-process. In FlashingTests' collection: 014's state is static, so these never
+	/// run beside its MCP cases.
 	/// </summary>
-	[Collection("Test collection for Flashing.Tests.FlashingTests")]
+	[Collection("Device_MCP")]
 	public class McpFindsTests
 	{
 		private static async Task<IDeviceLib> Initialized(byte[] data, int blockSize)
