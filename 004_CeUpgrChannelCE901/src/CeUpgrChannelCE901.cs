@@ -18,6 +18,10 @@ namespace CeUpgrChannelCE901
         private readonly byte[] _receiveBuffer = new byte[BUFFER_SIZE];
         private readonly ManualResetEventSlim _resetEvent = new(false);
         private AsyncState _pendingRead;
+        /// <summary>
+        /// The last packet sent, sent again after a re-pair.
+        /// </summary>
+        private Memory<byte> _lastRequest;
         internal DeviceInfo _currentDevice = new();
         internal string connectedDevice = string.Empty;
         /// <summary>
@@ -127,6 +131,12 @@ namespace CeUpgrChannelCE901
 
                 string pass = deviceInfo.Settings[BLE_PASS_PARAM_NAME].ToString();
                 Result<bool, Error> connectResult = await _connectToCE901.ConnectToDevice(adress, pass, token);
+                // Pairing that ends with no RSSI signal leaves the meter unlinked.
+                if (connectResult.IsSuccess && !connectResult.Value)
+                {
+                    return Error.ConnectionError("ПУ не подключено");
+                }
+
                 if (connectResult.IsSuccess)
                 {
                     // The device is recorded only after pairing succeeds, so a failed attempt is
@@ -157,6 +167,7 @@ namespace CeUpgrChannelCE901
                 }
 
                 await _serialPort.BaseStream.WriteAsync(buffer, token);
+                _lastRequest = buffer;
                 _logger.RawMessages($"{_serialPort.PortName} >> {BitConverter.ToString(buffer.ToArray())}");
                 // A fixed pause after each write gives the module time before the next call.
                 await Task.Delay(100);
@@ -185,6 +196,8 @@ namespace CeUpgrChannelCE901
                 // otherwise ConnectToMeter would match the same address and skip re-pairing.
                 if (_regexNoPair.IsMatch(responseString))
                 {
+                    // Pairing sends through this channel too, so the request is kept before it.
+                    Memory<byte> request = _lastRequest;
                     await WaitBLE();
                     DeviceInfo device = _currentDevice;
                     _currentDevice = new();
@@ -192,6 +205,12 @@ namespace CeUpgrChannelCE901
                     if (connectResult.IsFailure)
                     {
                         return connectResult.Error;
+                    }
+
+                    Result<int, Error> sendResult = await SendAsync(request, token);
+                    if (sendResult.IsFailure)
+                    {
+                        return sendResult.Error;
                     }
                 }
                 else

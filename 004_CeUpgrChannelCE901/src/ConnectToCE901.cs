@@ -207,9 +207,8 @@ namespace CeUpgrChannelCE901
 			string resultController = result.Value;
 
 			var match = _regex_RSSI_.Match(resultController);
-			// Any RSSI value other than the single digit "0" counts as a link. The match includes
-			// "RSSI_(", so its length is always more than 1 here.
-			return match.Value.Length > 1;
+			// Any RSSI value other than the single digit "0" counts as a link.
+			return match.Groups[1].Value != "0";
 		}
 
 		private async Task<Result<string, Error>> IECCommandWrite(string command, string arg, CancellationToken token)
@@ -420,8 +419,8 @@ namespace CeUpgrChannelCE901
 			{
 				// This gives a 30 s limit for the whole send and receive, and it also cancels when
 				// the caller's token fires.
-				var cts = new CancellationTokenSource(_timeout);
-				token.Register(() => { cts.Cancel(); });
+				using var cts = new CancellationTokenSource(_timeout);
+				using var registration = token.Register(() => { cts.Cancel(); });
 
 				var resSend = await _connection.SendAsync(ToParity7bit(buffer), cts.Token);
 				if(resSend.IsFailure)

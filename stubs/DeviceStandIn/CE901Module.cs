@@ -5,7 +5,7 @@
 // P1 (password) → ACK, then R1 IDPAS() / RSSI_(), W1 IDPAS(..) / CONPS(..) / APPLY() (the written
 // pairing id and password take effect at APPLY). Outside program mode the bytes pass raw to the
 // meter when the module is linked (its IDPAS is the meter's address, 9 digits), else each request
-// is answered "No pairing".
+// is answered "No partner" (the channel looks for "No par").
 using System;
 using System.Linq;
 using System.Text;
@@ -54,7 +54,7 @@ namespace DeviceStandIn
 				return null;
 			}
 			if (!_programMode)
-				return Linked ? Meter.Handle(request) : Encoding.ASCII.GetBytes("No pairing\r\n");
+				return Linked ? Meter.Handle(request) : Encoding.ASCII.GetBytes("No partner\r\n");
 			if (text.StartsWith("/?", StringComparison.Ordinal))
 			{
 				_step = 1;

@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using CeUpgrader;
+using CeUpgraderCommon;
 using DeviceStandIn;
 using Xunit;
 using static Flashing.Tests.FlashHelpers;
@@ -44,19 +48,82 @@ namespace SerialChannels.Tests
 			Assert.Equal("", module.Conps);
 		}
 
+		/// <summary>Pairing ends with RSSI "0": the module holds the address, but no meter answers to it.</summary>
+		[Fact]
+		public async Task Ce901ConnectFailsWhileRssiStaysZero()
+		{
+			var module = new CE901Module(new CoordinatorDevice { Address = 1 });
+			await OverPty(module, async port =>
+			{
+				var channel = Ce901Channel(port);
+				Assert.True((await channel.ConnectAsync(Ce901Device(), default)).IsFailure);
+				Assert.Equal(Address, module.Idpas);
+				await channel.DisconnectAsync(default);
+			});
+		}
+
+		/// <summary>A request answered "No partner" (pairing lost): the channel pairs again and sends the request once more.</summary>
+		[Fact]
+		public async Task Ce901RepairsThenResendsTheRequest()
+		{
+			var module = new CE901Module(new CoordinatorDevice { Address = ulong.Parse(Address) }) { Idpas = Address };
+			await OverPty(module, async port =>
+			{
+				var channel = Ce901Channel(port);
+				Assert.True((await channel.ConnectAsync(Ce901Device(), default)).IsSuccess);
+				module.Idpas = "000000000";
+				using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+				// version request 41 80, CRC-16 0x050B low byte first
+				Assert.True((await channel.SendAsync(new byte[] { 0xC0, 0x41, 0x80, 0x0B, 0x05, 0xC0 }, cts.Token)).IsSuccess);
+				var reply = await channel.ReceiveAsync(cts.Token);
+				Assert.True(reply.IsSuccess, reply.IsFailure ? reply.Error.Message : null);
+				Assert.Equal(new byte[] { 0xC0, 0x41, 0x00 }, reply.Value[..3].ToArray());
+				Assert.Equal(Address, module.Idpas);
+				await channel.DisconnectAsync(default);
+			});
+		}
+
+		/// <summary>The port closed under a pending receive: the receive ends.</summary>
+		[Fact]
+		public async Task Ce901ReceiveEndsWhenThePortCloses()
+		{
+			var module = new CE901Module(new CoordinatorDevice { Address = ulong.Parse(Address) }) { Idpas = Address };
+			await OverPty(module, async port =>
+			{
+				var channel = Ce901Channel(port);
+				Assert.True((await channel.ConnectAsync(Ce901Device(), default)).IsSuccess);
+				var receive = channel.ReceiveAsync(default);
+				await Task.Delay(100);
+				await channel.DisconnectAsync(default);
+				Assert.Same(receive, await Task.WhenAny(receive, Task.Delay(5000)));
+			});
+		}
+
+		/// <summary>The CE901 channel as the program loads it, on the given port; the pauses before a re-pair and between RSSI polls cut to nothing.</summary>
+		private static IConnectionLib Ce901Channel(string port)
+		{
+			var main = Flashing.Tests.FlashHelpers.Program.Value;
+			var channel = main.DynamicLibStorage.ConnectionFactory.CreateConnection("CE901", main.LoggerFactory.CreateLogger("CE901")).Value;
+			channel.Settings.GetType().GetProperty("PortName").SetValue(channel.Settings, port);
+			Field(channel, "_timeToSleepBeforeReconnect").SetValue(channel, TimeSpan.Zero);
+			var pairing = Field(channel, "_connectToCE901").GetValue(channel);
+			Field(pairing, "_rssiPause").SetValue(pairing, TimeSpan.Zero);
+			return channel;
+		}
+
+		private static FieldInfo Field(object target, string name) => target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+
+		private static DeviceInfo Ce901Device() => new DeviceInfo
+		{
+			Name = "CE838 Coordinator", Settings = new Dictionary<string, object> { ["IECAddress"] = Address, ["blePass"] = "4321" }
+		};
+
 		/// <summary>socat joins two pseudo-terminals: the device (behind the module, if any) answers on one, the channel opens the other.</summary>
-		private static async Task FlashCoordinator(string channel, CoordinatorDevice device, CE901Module module,
+		private static Task FlashCoordinator(string channel, CoordinatorDevice device, CE901Module module,
 			Dictionary<string, object> deviceSettings)
 		{
-			var folder = Directory.CreateTempSubdirectory("pty").FullName;
-			string near = Path.Combine(folder, "near"), far = Path.Combine(folder, "far");
-			using var socat = Process.Start("socat", new[] { $"pty,raw,echo=0,link={near}", $"pty,raw,echo=0,link={far}" });
-			try
+			return OverPty((StandInDevice)module ?? device, async near =>
 			{
-				for (int i = 0; i < 50 && !(File.Exists(near) && File.Exists(far)); i++)
-					await Task.Delay(100);
-				using var host = new SerialDeviceHost((StandInDevice)module ?? device, far);
-				host.Start();
 				var firmware = Bytes(100);
 				device.VersionAfterUpdate = "2.3.4.5";
 				var flashed = await FlashThrough(channel, new Dictionary<string, object> { ["PortName"] = near },
@@ -65,6 +132,22 @@ namespace SerialChannels.Tests
 				// in one go: a reply lost after the apply's unanswered request would take a second try
 				Assert.Equal(1, flashed.TriesToUpdate);
 				Assert.Equal(firmware, device.Image);
+			});
+		}
+
+		/// <summary>The stand-in served on one end of a socat pseudo-terminal pair, run given the other end.</summary>
+		private static async Task OverPty(StandInDevice device, Func<string, Task> run)
+		{
+			var folder = Directory.CreateTempSubdirectory("pty").FullName;
+			string near = Path.Combine(folder, "near"), far = Path.Combine(folder, "far");
+			using var socat = Process.Start("socat", new[] { $"pty,raw,echo=0,link={near}", $"pty,raw,echo=0,link={far}" });
+			try
+			{
+				for (int i = 0; i < 50 && !(File.Exists(near) && File.Exists(far)); i++)
+					await Task.Delay(100);
+				using var host = new SerialDeviceHost(device, far);
+				host.Start();
+				await run(near);
 			}
 			finally
 			{
