@@ -48,7 +48,7 @@ namespace SerialChannels.Tests
 			Assert.Equal("", module.Conps);
 		}
 
-		/// <summary>Pairing ends with RSSI "0": the module holds the address, but no meter answers to it.</summary>
+		/// <summary>Pairing writes the address, but the meter behind the module has another, so RSSI stays "0": no link, the connect fails.</summary>
 		[Fact]
 		public async Task Ce901ConnectFailsWhileRssiStaysZero()
 		{
@@ -118,7 +118,7 @@ namespace SerialChannels.Tests
 			Name = "CE838 Coordinator", Settings = new Dictionary<string, object> { ["IECAddress"] = Address, ["blePass"] = "4321" }
 		};
 
-		/// <summary>socat joins two pseudo-terminals: the device (behind the module, if any) answers on one, the channel opens the other.</summary>
+		/// <summary>A session flashed over the channel to the coordinator stand-in (behind the module, if any).</summary>
 		private static Task FlashCoordinator(string channel, CoordinatorDevice device, CE901Module module,
 			Dictionary<string, object> deviceSettings)
 		{
@@ -135,7 +135,7 @@ namespace SerialChannels.Tests
 			});
 		}
 
-		/// <summary>The stand-in served on one end of a socat pseudo-terminal pair, run given the other end.</summary>
+		/// <summary>socat joins two pseudo-terminals: the stand-in answers on one, `run` is given the other for the channel.</summary>
 		private static async Task OverPty(StandInDevice device, Func<string, Task> run)
 		{
 			var folder = Directory.CreateTempSubdirectory("pty").FullName;
