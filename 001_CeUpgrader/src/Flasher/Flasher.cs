@@ -29,9 +29,9 @@ namespace CeUpgrader.Flasher
         private readonly Dictionary<Guid, CancellationTokenSource> _activeSessions = new Dictionary<Guid, CancellationTokenSource>();
         private readonly object _activeSessionsLock = new object();
         /// <summary>
-        /// Reads the keys without the lock, so it can change while a caller enumerates it.
+        /// A copy of the keys taken under the lock, so it does not change while a caller enumerates it.
         /// </summary>
-        public IEnumerable<Guid> ActiveSessions => _activeSessions.Keys;
+        public IEnumerable<Guid> ActiveSessions { get { lock (_activeSessionsLock) return _activeSessions.Keys.ToImmutableArray(); } }
         public bool IsActiveSession(Guid sessionGuid)
         {
             lock (_activeSessionsLock)
@@ -40,19 +40,21 @@ namespace CeUpgrader.Flasher
             }
         }
 
-        private void ActiveSession(Guid sessionGuid, CancellationTokenSource cts)
+        private bool ActiveSession(Guid sessionGuid, CancellationTokenSource cts)
         {
             lock (_activeSessionsLock)
             {
-                // TryAdd keeps the first source if the session is already present.
-                _activeSessions.TryAdd(sessionGuid, cts);
+                // TryAdd keeps the first source and gives false if the session is already present.
+                return _activeSessions.TryAdd(sessionGuid, cts);
             }
         }
 
-        private CancellationTokenSource? DropActiveSession(Guid sessionGuid)
+        private CancellationTokenSource? DropActiveSession(Guid sessionGuid, CancellationTokenSource? own = null)
         {
             lock (_activeSessionsLock)
             {
+                // Given its own source, an ended run leaves the entry of a run started after it alone.
+                if (own != null && _activeSessions.GetValueOrDefault(sessionGuid) != own) return null;
                 // Removing also hands back the source, so only one caller gets to cancel it.
                 _activeSessions.Remove(sessionGuid, out CancellationTokenSource? cts);
                 return cts;
@@ -101,12 +103,15 @@ namespace CeUpgrader.Flasher
             
             var cts = new CancellationTokenSource();
             // Registered before the task is started, so a very fast task cannot end first and
-            // leave the entry behind.
-            ActiveSession(sessionGuid, cts);
+            // leave the entry behind; of two starts at once, only the one registered first runs.
+            if (!ActiveSession(sessionGuid, cts))
+            {
+                return Result.Failure<Session>("Сессия уже активна");
+            }
             #pragma warning disable 4014
             // Runs without being awaited; on completion, including failure or cancel, the session
-            // is removed from the active set.
-            StartFlash(session, cts.Token).ContinueWith(t => DropActiveSession(sessionGuid));
+            // is removed from the active set unless a new run has taken its place.
+            StartFlash(session, cts.Token).ContinueWith(t => DropActiveSession(sessionGuid, cts));
             #pragma warning restore 4014
             
             return Result.Success(session);

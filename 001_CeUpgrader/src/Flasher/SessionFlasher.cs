@@ -120,7 +120,8 @@ namespace CeUpgrader.Flasher
             {
                 _timer.Stop();
                 _timer.Dispose();
-                _taskCompletionSource.SetCanceled();
+                // Try: the session may already have completed, or complete at the same moment.
+                _taskCompletionSource.TrySetCanceled();
             }
         }
 
@@ -159,22 +160,23 @@ namespace CeUpgrader.Flasher
 
         /// <summary>
         /// Publishes the hashes the pass is waiting on, then blocks until one of them is freed or
-        /// the token is cancelled. _localHashes is cleared again so that later frees are ignored.
+        /// the token is cancelled; it does not block if one was freed before they were published.
+        /// _localHashes is cleared again so that later frees are ignored.
         /// </summary>
         private async Task WaitForFreeChannels(IEnumerable<string> hashes, CancellationToken token)
         {
             _localHashes = hashes;
-            await _hashSemaphore.WaitAsync(token);
+            if (hashes.All(_libProvider.IsBusy)) await _hashSemaphore.WaitAsync(token);
             _localHashes = Enumerable.Empty<string>();
         }
 
         /// <summary>
         /// Raised by the provider when a channel is released. It wakes the waiting pass only for a
-        /// hash this session uses.
+        /// hash this session uses, and releases only an empty semaphore, whose maximum is one.
         /// </summary>
         private void _libProvider_FreeHashEvent(object sender, string e)
         {
-            if (_localHashes.Contains(e))
+            if (_localHashes.Contains(e) && _hashSemaphore.CurrentCount == 0)
             {
                 _logger.Debug($"Channel [{e}] now is free");
                 _hashSemaphore.Release();
@@ -205,12 +207,13 @@ namespace CeUpgrader.Flasher
                 // если ни одна из групп не нуждается в обновлении - выходим из сессии
                 while (listForUpdate.Values.Any(l => CheckDeviceListForUpdate(l)))
                 {
-                    // Lazy query, so IsBusy is evaluated again on every Any and on the foreach.
-                    var availableSettings = listForUpdate.Where(val => !_libProvider.IsBusy(val.Key));
+                    // Lazy query, so IsBusy is evaluated again on every Any and on the foreach. Only
+                    // groups still needing an update count, so finished free ones do not spin the loop.
+                    var availableSettings = listForUpdate.Where(val => CheckDeviceListForUpdate(val.Value) && !_libProvider.IsBusy(val.Key));
                     if (!availableSettings.Any())
                     {
                         _logger.Debug("No available channels");
-                        await WaitForFreeChannels(listForUpdate.Keys, token);
+                        await WaitForFreeChannels(listForUpdate.Where(val => CheckDeviceListForUpdate(val.Value)).Select(val => val.Key).ToList(), token);
                         // Re-checks the loop condition after a channel is freed.
                         continue;
                     }
@@ -238,16 +241,18 @@ namespace CeUpgrader.Flasher
 
                         taskList.Add(Task.Run(async () =>
                         {
+                            // Set once the slot is taken, so a wait ended by cancellation releases none.
+                            bool slotTaken = false;
                             try
                             {
                                 // Waits inside the task, so tasks are created for every free
                                 // channel but only ThreadCount of them run at once.
                                 await _semaphore.WaitAsync(token);
+                                slotTaken = true;
                                 var devicesByHash = hash_devList.Value;
 
-                                // The whole hash group is passed to PrepareSession for every
-                                // settings id. Each device is skipped by DeviceNeedUpdate once it
-                                // is finished.
+                                // Each settings id's connection gets only the devices of that
+                                // settings id.
                                 var devGroupedBySettingId = devicesByHash.GroupBy(dev => dev.ConnectionSettingId);
                                 foreach (var devGroup in devGroupedBySettingId)
                                 {
@@ -262,7 +267,7 @@ namespace CeUpgrader.Flasher
 
                                     var connection = connResult.Value;
 
-                                    var updateListResult = await PrepareSession(connection, devicesByHash, connectionLogger, token);
+                                    var updateListResult = await PrepareSession(connection, devGroup.ToList(), connectionLogger, token);
                                     if (updateListResult.IsFailure)
                                     {
                                         // A failure to prepare ends this channel group for this
@@ -303,11 +308,11 @@ namespace CeUpgrader.Flasher
                             }
                             finally
                             {
-                                // Always releases the channel and the concurrency slot, even on
-                                // cancellation or an exception, so other groups and sessions can
+                                // Always releases the channel, and the concurrency slot if taken, even
+                                // on cancellation or an exception, so other groups and sessions can
                                 // proceed.
                                 _libProvider.FreeHash(hash_devList.Key);
-                                _ = _semaphore.Release();
+                                if (slotTaken) _ = _semaphore.Release();
                             }
                         }));
                     }
@@ -335,13 +340,14 @@ namespace CeUpgrader.Flasher
                 _libProvider.FreeHashEvent -= _libProvider_FreeHashEvent;
                 taskList.ForEach(t =>
                 {
-                    t.Dispose();
+                    // A task still running when the pass is cancelled cannot be disposed.
+                    if (t.IsCompleted) t.Dispose();
                 });
             }
             // Reached only when the pass was not cancelled. A fatal exception also completes the
             // session task with true.
             _timer.Stop();
-            _taskCompletionSource.SetResult(true);
+            _taskCompletionSource.TrySetResult(true);
             _logger.Info($"########### Сессия завершила работу ###########");
         }
 
@@ -547,6 +553,8 @@ namespace CeUpgrader.Flasher
             // Resumes from the saved LastBlock, so a restarted pass does not resend delivered
             // blocks.
             int blockToSend = device.DeviceState.LastBlock;
+            // Checks count the blocks sent from here, not from block zero.
+            int firstBlock = blockToSend;
             int sendBlockErrors = 0;
             var uploadStateResult = await device.GetUploadStateReq(token);
             if (uploadStateResult.IsFailure)
@@ -554,7 +562,8 @@ namespace CeUpgrader.Flasher
                 return false;
             }
 
-            // The device's upload counter before sending. CheckReceiveQuality compares against it.
+            // The device's upload counter before sending, then at the last check. CheckReceiveQuality
+            // compares against it.
             var wasUpload = uploadStateResult.Value;
 
             int total = _session.TotalBlocks;
@@ -589,15 +598,16 @@ namespace CeUpgrader.Flasher
 
                 await SaveFlashState(device, token);
 
-                // Every BlocksBeforeCheck blocks, the counter must have grown enough or the device
-                // is dropped.
-                if (blockToSend % _sessionOptions.BlocksBeforeCheck == 0)
+                // Every BlocksBeforeCheck blocks, the counter must have grown enough since the last
+                // check or the device is dropped.
+                if ((blockToSend - firstBlock) % _sessionOptions.BlocksBeforeCheck == 0)
                 {
                     var qualityResult = await CheckReceiveQuality(wasUpload, device, token);
-                    if (qualityResult.IsFailure || !qualityResult.Value)
+                    if (qualityResult.IsFailure || !qualityResult.Value.Good)
                     {
                         return false;
                     }
+                    wasUpload = qualityResult.Value.Upload;
                 }
             }
             device.DeviceState.MainBlocksSendDateTime = DateTime.Now;
@@ -610,7 +620,7 @@ namespace CeUpgrader.Flasher
         /// <summary>
         /// Проверка качества приема основных блоков
         /// </summary>
-        private async Task<Result<bool, CeUpgr.Error>> CheckReceiveQuality(uint wasUpload, Device device, CancellationToken token)
+        private async Task<Result<(bool Good, uint Upload), CeUpgr.Error>> CheckReceiveQuality(uint wasUpload, Device device, CancellationToken token)
         {
             _logger.Info($"{device.Name} Проверка качества приема");
             token.ThrowIfCancellationRequested();
@@ -631,10 +641,10 @@ namespace CeUpgrader.Flasher
             if (nowUpload - wasUpload <= checkQuality)
             {
                 _logger.Info($"{device.Name} Плохое качество приема. Доп. проверка. Пропускаем работу с устройством.");
-                return false;
+                return (false, nowUpload);
             }
             _logger.Info($"{device.Name} Качество приема - ОК");
-            return true;
+            return (true, nowUpload);
         }
 
         /// <summary>
