@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CeUpgrader;
@@ -49,12 +48,8 @@ namespace Channels.Tests
 		{
 			// one 256-byte record and the vectors: the plug-in pauses 4 s a block
 			var vectors = Bytes(112);
-			var hex = new StringBuilder(HexLine(0x4000, Bytes(16)));
-			for (int i = 0; i < vectors.Length; i += 16)
-				hex.Append(HexLine(0xFF90 + i, vectors[i..(i + 16)]));
-			hex.Append(":00000001FF\r\n");
 			var device = new M1Device { Version = "1.2.3.0", VersionAfterUpdate = "1.3.0.0", Address = 123456789 };
-			await FlashBehindG3(device, "M1", "CE838 M1", Encoding.ASCII.GetBytes(hex.ToString()), 256, "1.3.0.0",
+			await FlashBehindG3(device, "M1", "CE838 M1", M1Hex(Bytes(16), vectors), 256, "1.3.0.0",
 				new Dictionary<string, object> { ["IECAddress"] = "123456789" });
 			Assert.Equal(vectors, device.Image.Take(112));
 		}
@@ -114,8 +109,11 @@ namespace Channels.Tests
 			Assert.True((await next).IsFailure);
 		}
 
-		[Fact]
-		public async Task TheCoordinatorClosingTheConnectionEndsTheReceive()
+		/// <summary>The coordinator closes the connection, or the channel disconnects, under a waiting receive.</summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public async Task AClosedConnectionEndsTheReceive(bool byCoordinator)
 		{
 			using var coordinator = new TcpDeviceServer(new G3Coordinator(new CoordinatorDevice()), 0);
 			coordinator.Start();
@@ -123,24 +121,13 @@ namespace Channels.Tests
 			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
 			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
 			var receive = Task.Run(() => channel.ReceiveAsync(timeout.Token));
-			coordinator.Stop();
+			if (byCoordinator)
+				coordinator.Stop();
+			else
+				Assert.True((await channel.DisconnectAsync(default)).Value);
 			Assert.True((await receive).IsFailure);
 			Assert.False(timeout.IsCancellationRequested);
 			Assert.False(channel.IsConnected);
-		}
-
-		[Fact]
-		public async Task DisconnectingEndsTheReceive()
-		{
-			using var coordinator = new TcpDeviceServer(new G3Coordinator(new CoordinatorDevice()), 0);
-			coordinator.Start();
-			var channel = G3Channel(coordinator.Port);
-			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
-			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-			var receive = Task.Run(() => channel.ReceiveAsync(timeout.Token));
-			Assert.True((await channel.DisconnectAsync(default)).Value);
-			Assert.True((await receive).IsFailure);
-			Assert.False(timeout.IsCancellationRequested);
 		}
 	}
 }

@@ -85,6 +85,17 @@ namespace Flashing.Tests
 			return ":" + Convert.ToHexString(record.ToArray()) + "\r\n";
 		}
 
+		/// <summary>Intel HEX text with the data at 0x4000 and the vectors at 0xFF90, as M1 takes it.</summary>
+		public static byte[] M1Hex(byte[] data, byte[] vectors)
+		{
+			var hex = new StringBuilder();
+			for (int i = 0; i < data.Length; i += 16)
+				hex.Append(HexLine(0x4000 + i, data[i..(i + 16)]));
+			for (int i = 0; i < vectors.Length; i += 16)
+				hex.Append(HexLine(0xFF90 + i, vectors[i..(i + 16)]));
+			return Encoding.ASCII.GetBytes(hex.Append(":00000001FF\r\n").ToString());
+		}
+
 		/// <summary>
 		/// Flashes a stand-in device over the TcpIpDirect channel; one block is dropped by the
 		/// device, and the device must end Updated.

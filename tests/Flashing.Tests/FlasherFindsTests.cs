@@ -106,16 +106,10 @@ namespace Flashing.Tests
 			// run has started; the new run must stay active and stoppable.
 			var data = Bytes(512);
 			var vectors = Bytes(112);
-			var hex = new StringBuilder();
-			for (int i = 0; i < data.Length; i += 16)
-				hex.Append(HexLine(0x4000 + i, data[i..(i + 16)]));
-			for (int i = 0; i < vectors.Length; i += 16)
-				hex.Append(HexLine(0xFF90 + i, vectors[i..(i + 16)]));
-			hex.Append(":00000001FF\r\n");
 			using var server = Serve(new M1Device { Version = "1.2.3.0", VersionAfterUpdate = "1.3.0.0", Address = 123456789 });
 			var state = new DeviceState { Name = "m1", Settings = new Dictionary<string, object> { ["IECAddress"] = "123456789" } };
 			var session = await NewSession("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port }, "CE838 M1",
-				Encoding.ASCII.GetBytes(hex.ToString()), 256, "1.3.0.0", $"m1-{Guid.NewGuid():N}.json", null, state);
+				M1Hex(data, vectors), 256, "1.3.0.0", $"m1-{Guid.NewGuid():N}.json", null, state);
 			var flasher = Main.Flasher;
 			Assert.True((await flasher.StartFlash(session.Guid, default)).IsSuccess);
 			await Until(async () => (await Stored(state)).CurrentAction is { Action: ActionsEnum.AskVersion, State: ActionStateEnum.Done });

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 using CeUpgrader;
 using CeUpgrader.Models;
@@ -38,14 +37,8 @@ namespace Flashing.Tests
 		{
 			var data = Bytes(512);
 			var vectors = Bytes(112);
-			var hex = new StringBuilder();
-			for (int i = 0; i < data.Length; i += 16)
-				hex.Append(HexLine(0x4000 + i, data[i..(i + 16)]));
-			for (int i = 0; i < vectors.Length; i += 16)
-				hex.Append(HexLine(0xFF90 + i, vectors[i..(i + 16)]));
-			hex.Append(":00000001FF\r\n");
 			var device = new M1Device { Version = "1.2.3.0", VersionAfterUpdate = "1.3.0.0", Address = 123456789 };
-			await Flash(device, "CE838 M1", Encoding.ASCII.GetBytes(hex.ToString()), 256, "1.3.0.0",
+			await Flash(device, "CE838 M1", M1Hex(data, vectors), 256, "1.3.0.0",
 				new Dictionary<string, object> { ["IECAddress"] = "123456789" });
 			Assert.Equal(vectors.Concat(data), device.Image);
 		}
