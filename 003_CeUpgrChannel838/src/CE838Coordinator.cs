@@ -183,7 +183,7 @@ namespace CeUpgrChannel838
 
                 // While the event is set, incoming data is logged nowhere and dropped, so a second
                 // reply cannot overwrite the first.
-                if (!resetEvent.IsSet && bytesRead > 0)
+                if (!resetEvent.IsSet)
                 {
                     // One read is treated as one message; a frame split across reads or two frames
                     // in one read are not reassembled.

@@ -148,7 +148,7 @@ namespace CeUpgrChannelTcpIpDirect
                 }
                 // While the event is set, further packets are logged nowhere and dropped until
                 // ReceiveAsync takes the one held or the next SendAsync resets it.
-                if (!resetEvent.IsSet && n > 0)
+                if (!resetEvent.IsSet)
                 {
                     // Copies the bytes because the next BeginRead reuses _receiveBuffer.
                     var message = _receiveBuffer[..n];

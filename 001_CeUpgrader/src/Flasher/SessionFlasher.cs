@@ -207,13 +207,14 @@ namespace CeUpgrader.Flasher
                 // если ни одна из групп не нуждается в обновлении - выходим из сессии
                 while (listForUpdate.Values.Any(l => CheckDeviceListForUpdate(l)))
                 {
-                    // Lazy query, so IsBusy is evaluated again on every Any and on the foreach. Only
+                    // Lazy queries, so IsBusy is evaluated again on every Any and on the foreach. Only
                     // groups still needing an update count, so finished free ones do not spin the loop.
-                    var availableSettings = listForUpdate.Where(val => CheckDeviceListForUpdate(val.Value) && !_libProvider.IsBusy(val.Key));
+                    var needUpdate = listForUpdate.Where(val => CheckDeviceListForUpdate(val.Value));
+                    var availableSettings = needUpdate.Where(val => !_libProvider.IsBusy(val.Key));
                     if (!availableSettings.Any())
                     {
                         _logger.Debug("No available channels");
-                        await WaitForFreeChannels(listForUpdate.Where(val => CheckDeviceListForUpdate(val.Value)).Select(val => val.Key).ToList(), token);
+                        await WaitForFreeChannels(needUpdate.Select(val => val.Key).ToList(), token);
                         // Re-checks the loop condition after a channel is freed.
                         continue;
                     }
