@@ -76,12 +76,7 @@ namespace Channels.Tests
 			coordinator.Start();
 			var channel = G3Channel(coordinator.Port);
 			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
-			for (int i = 0; i < 2; i++)
-			{
-				var reply = await ExchangeWithEarlyReply(channel, VersionRequest, TimeSpan.FromMilliseconds(100));
-				Assert.True(reply.IsSuccess, reply.IsFailure ? reply.Error.Message : null);
-				Assert.Equal(0x41, reply.Value.Span[1]);
-			}
+			await EarlyVersionRepliesAreKept(channel);
 		}
 
 		[Fact]
@@ -115,8 +110,7 @@ namespace Channels.Tests
 		[InlineData(false)]
 		public async Task AClosedConnectionEndsTheReceive(bool byCoordinator)
 		{
-			using var coordinator = new TcpDeviceServer(new G3Coordinator(new CoordinatorDevice()), 0);
-			coordinator.Start();
+			using var coordinator = Serve(new G3Coordinator(new CoordinatorDevice()));
 			var channel = G3Channel(coordinator.Port);
 			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "g3" }, default)).Value);
 			using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));

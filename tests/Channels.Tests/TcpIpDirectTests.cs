@@ -39,6 +39,17 @@ namespace Channels.Tests
 			return await Task.Run(() => channel.ReceiveAsync(timeout.Token));
 		}
 
+		/// <summary>Two version requests, each reply let in (100 ms) before the receive: both come back.</summary>
+		internal static async Task EarlyVersionRepliesAreKept(IConnectionLib channel)
+		{
+			for (int i = 0; i < 2; i++)
+			{
+				var reply = await ExchangeWithEarlyReply(channel, VersionRequest, TimeSpan.FromMilliseconds(100));
+				Assert.True(reply.IsSuccess, reply.IsFailure ? reply.Error.Message : null);
+				Assert.Equal(0x41, reply.Value.Span[1]);
+			}
+		}
+
 		[Fact]
 		public async Task RepliesComingBeforeTheReceiveAreKept()
 		{
@@ -46,20 +57,14 @@ namespace Channels.Tests
 			server.Start();
 			var channel = Channel("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port });
 			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "tcp" }, default)).Value);
-			for (int i = 0; i < 2; i++)
-			{
-				var reply = await ExchangeWithEarlyReply(channel, VersionRequest, TimeSpan.FromMilliseconds(100));
-				Assert.True(reply.IsSuccess, reply.IsFailure ? reply.Error.Message : null);
-				Assert.Equal(0x41, reply.Value.Span[1]);
-			}
+			await EarlyVersionRepliesAreKept(channel);
 			await channel.DisconnectAsync(default);
 		}
 
 		[Fact]
 		public async Task ThePeerClosingTheConnectionDisconnects()
 		{
-			using var server = new TcpDeviceServer(new CoordinatorDevice(), 0);
-			server.Start();
+			using var server = FlashHelpers.Serve(new CoordinatorDevice());
 			var channel = Channel("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port });
 			Assert.True((await channel.ConnectAsync(new DeviceInfo { Name = "tcp" }, default)).Value);
 			server.Stop();

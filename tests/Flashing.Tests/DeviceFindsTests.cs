@@ -31,8 +31,7 @@ namespace Flashing.Tests
 
 		private static async Task<DeviceState> FlashM2(M2Device device, byte[] image, string container)
 		{
-			using var server = new TcpDeviceServer(device, 0);
-			server.Start();
+			using var server = Serve(device);
 			return await FlashThrough("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port }, "CE838 M2",
 				image, 64, "5.2.0.2", new Dictionary<string, object> { ["isUART"] = false }, container: container);
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -41,6 +42,25 @@ namespace Flashing.Tests
 			var bytes = new byte[count];
 			Random.NextBytes(bytes);
 			return bytes;
+		}
+
+		/// <summary>A started stand-in server on a free port of 127.0.0.1.</summary>
+		public static TcpDeviceServer Serve(StandInDevice device)
+		{
+			var server = new TcpDeviceServer(device, 0);
+			server.Start();
+			return server;
+		}
+
+		/// <summary>The device as stored now.</summary>
+		public static async Task<DeviceState> Stored(DeviceState state)
+			=> (await Program.Value.DevicesProvider.GetDeviceAsync(state.Guid, default)).Value;
+
+		/// <summary>Polls every 50 ms until `done` or the seconds pass.</summary>
+		public static async Task Until(Func<Task<bool>> done, int seconds = 60)
+		{
+			for (var watch = Stopwatch.StartNew(); !await done() && watch.Elapsed < TimeSpan.FromSeconds(seconds);)
+				await Task.Delay(50);
 		}
 
 		/// <summary>Header (CRC-32, size, Id 5 Ver 2 Var 0 Hard 2 Fmt 1, integrity), one region, trailer.</summary>
@@ -104,8 +124,7 @@ namespace Flashing.Tests
 			Dictionary<string, object> deviceSettings)
 		{
 			device.DropBlocks.Add(1);
-			using var server = new TcpDeviceServer(device, 0);
-			server.Start();
+			using var server = Serve(device);
 			var flashed = await FlashThrough("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port },
 				libName, firmware, blockSize, version, deviceSettings, device.IecDirectAccess);
 			Assert.Equal(ErrorsStateEnum.Updated, flashed.ErrorsState);

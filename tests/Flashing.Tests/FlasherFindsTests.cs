@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -26,28 +25,12 @@ namespace Flashing.Tests
 	{
 		private static Main Main => FlashHelpers.Program.Value;
 
-		private static TcpDeviceServer Serve(StandInDevice device)
-		{
-			var server = new TcpDeviceServer(device, 0);
-			server.Start();
-			return server;
-		}
-
 		private static DeviceState M2State() => new DeviceState { Name = "m2", Settings = new Dictionary<string, object> { ["isUART"] = false } };
 
 		/// <summary>A session taking M2 stand-ins on `server` to 5.2.0.2 in 64-byte blocks.</summary>
 		private static Task<Session> M2Session(TcpDeviceServer server, byte[] data, Action<Session> configure, params DeviceState[] states)
 			=> NewSession("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port }, "CE838 M2",
 				M2Image(data), 64, "5.2.0.2", $"m2-{Guid.NewGuid():N}.json", configure, states);
-
-		private static async Task<DeviceState> Stored(DeviceState state)
-			=> (await Main.DevicesProvider.GetDeviceAsync(state.Guid, default)).Value;
-
-		private static async Task Until(Func<Task<bool>> done, int seconds = 60)
-		{
-			for (var watch = Stopwatch.StartNew(); !await done() && watch.Elapsed < TimeSpan.FromSeconds(seconds);)
-				await Task.Delay(50);
-		}
 
 		/// <summary>Stops the session if it still runs, then waits until its devices' channels are free.</summary>
 		private static async Task StopAndWait(Guid session, params DeviceState[] states)

@@ -22,13 +22,6 @@ namespace Flashing.Tests
 	/// </summary>
 	public class VariantTests
 	{
-		private static TcpDeviceServer Serve(StandInDevice device)
-		{
-			var server = new TcpDeviceServer(device, 0);
-			server.Start();
-			return server;
-		}
-
 		private static byte[] Data(int count) => System.Security.Cryptography.RandomNumberGenerator.GetBytes(count);
 
 		/// <summary>A session taking the M2 stand-ins on `server` (1.0.0.0 unless set) to 5.2.0.2 in 64-byte blocks.</summary>
@@ -43,15 +36,6 @@ namespace Flashing.Tests
 			var session = await NewSession("TcpIpDirect", new Dictionary<string, object> { ["Port"] = server.Port }, "CE838 M2",
 				M2Image(data), 64, "5.2.0.2", $"m2-{Guid.NewGuid():N}.json", configure, states);
 			return (session.Guid, states);
-		}
-
-		private static async Task<DeviceState> Stored(DeviceState state)
-			=> (await FlashHelpers.Program.Value.DevicesProvider.GetDeviceAsync(state.Guid, default)).Value;
-
-		private static async Task Until(Func<Task<bool>> done)
-		{
-			for (var watch = Stopwatch.StartNew(); !await done() && watch.Elapsed < TimeSpan.FromSeconds(60);)
-				await Task.Delay(50);
 		}
 
 		private static async Task<DeviceState> FlashM2(M2Device device, byte[] data, Action<Session> configure = null)
