@@ -226,46 +226,34 @@ namespace Device_MCP
 
         public static uint req_PING()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_WHOIS_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_WHOIS_CODE);
         }
 
         public static uint req_INIT()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_INIT_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_INIT_CODE);
         }
 
         public static uint req_STATUS()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_STATUS_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_STATUS_CODE);
         }
 
         public static uint req_READ_BLOCKS(uint num)
         {
-            uint _com_len = 0;
             readed_block_bytes = num;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_INTEGR_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_INTEGR_CODE);
         }
 
         public static uint req_APPLY()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_APPLAY_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_APPLAY_CODE);
         }
 
         public static uint req_SEND_Block(uint num)
         {
-            uint _com_len = 0;
             data_block_num = num;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_DATA_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_DATA_CODE);
         }
 
         public static void copy_mcp_buf(ref byte[] buf, uint len)
@@ -337,7 +325,6 @@ namespace Device_MCP
 
         private static uint _create_MCP_packet(byte cmd)
         {
-            uint _afull_cnt = 0;
             uint _j = 0;
             uint _len = 0;
             byte error = 0;

@@ -133,8 +133,7 @@ namespace Device_MCP
                 MCP.store_image(container.FirmwareBytesMemory.ToArray(), (uint)container.FirmwareBytesMemory.Length);
                 // MAX_block_num is computed by the library from the stored image and becomes the
                 // block count for the upload.
-                int userBlockNum = (int)MCP.MAX_block_num;
-                return userBlockNum;
+                return (int)MCP.MAX_block_num;
             }
             catch (Exception ex)
             {
@@ -213,8 +212,7 @@ namespace Device_MCP
                     return Error.DeviceError($"Неверный MAC-адрес: {mac}");
                 }
 
-                var result = await Channel.ConnectAsync(deviceInfo, token);
-                return result;
+                return await Channel.ConnectAsync(deviceInfo, token);
             }
             catch (Exception ex)
             {
@@ -248,9 +246,7 @@ namespace Device_MCP
 
                     // The four version parts come from the last parsed answer held in static MCP
                     // fields.
-                    DeviceVersion vr = new DeviceVersion(MCP.device_SCSD_V0.ToString(), MCP.device_SCSD_V1.ToString(), MCP.device_SCSD_V2.ToString(), MCP.device_SCSD_V3.ToString());
-
-                    return vr;
+                    return new DeviceVersion(MCP.device_SCSD_V0.ToString(), MCP.device_SCSD_V1.ToString(), MCP.device_SCSD_V2.ToString(), MCP.device_SCSD_V3.ToString());
                 }
                 else
                 {
@@ -499,8 +495,7 @@ namespace Device_MCP
             if (MCP.answer_check(ref answer, (uint)answer.Length) != 0xFFFF)
             {
                 _logger.Info($"Получили сообщение со статистикой загрузки");
-                var lastNum = MCP.last_block_num;
-                return lastNum;
+                return MCP.last_block_num;
             }
             var strErr = $"Неудачный парсинг статуса";
             _logger.Error(strErr);
