@@ -98,7 +98,7 @@ namespace Device_MCP
             }
             _crc16 = mcp_buf[index++];
             _crc16 |= (ushort)(mcp_buf[index++] << 8);
-            ret = (uint)(mcp_buf[index++]);
+            ret = mcp_buf[index++];
             ret |= (uint)(mcp_buf[index++] << 8);
             ret |= (uint)(mcp_buf[index++] << 16);
             ret |= (uint)(mcp_buf[index++] << 24);
@@ -393,7 +393,7 @@ namespace Device_MCP
                     break;
 
                 case (byte)MCP_CODES.MCP_FU_DATA_CODE:
-                    data_addr = (uint)(data_block_num * MCP_peace_len);
+                    data_addr = data_block_num * MCP_peace_len;
                     mcp_buf[_j++] = (byte)(data_block_num);
                     mcp_buf[_j++] = (byte)(data_block_num >> 8);
 
@@ -402,12 +402,12 @@ namespace Device_MCP
                         if ((data_addr + MCP_peace_len) > image_data_len)
                         {
                             _len = image_data_len - data_addr;
-                            System.Array.Copy(image_buf, (uint)(IMAGE_SHIFT + data_addr), mcp_buf, _j, _len);
+                            System.Array.Copy(image_buf, IMAGE_SHIFT + data_addr, mcp_buf, _j, _len);
                             _j = _j + _len;
                         }
                         else
                         {
-                            System.Array.Copy(image_buf, (uint)(IMAGE_SHIFT + data_addr), mcp_buf, _j, MCP_peace_len);
+                            System.Array.Copy(image_buf, IMAGE_SHIFT + data_addr, mcp_buf, _j, MCP_peace_len);
                             _j = _j + MCP_peace_len;
                         }
                     }
@@ -419,7 +419,7 @@ namespace Device_MCP
 
                 case (byte)MCP_CODES.MCP_FU_INTEGR_CODE:
                     mcp_buf[_j++] = 0x80;
-                    mcp_buf[_j++] = (byte)(0x00);
+                    mcp_buf[_j++] = 0x00;
                     mcp_buf[_j++] = (byte)(readed_block_bytes);
                     mcp_buf[_j++] = (byte)(readed_block_bytes >> 8);
                     break;

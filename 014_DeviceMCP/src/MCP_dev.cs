@@ -157,7 +157,7 @@ namespace Device_MCP
                 {
                     ushort len = 0;
                     len = (ushort)(buf_recived[8] & 0xFF);
-                    len |= (ushort)(((ushort)buf_recived[9]) << 8);
+                    len |= (ushort)(buf_recived[9] << 8);
                     len += 6;
                     if (buf_recived.Length >= len)
                     {
@@ -442,7 +442,7 @@ namespace Device_MCP
                                 }
 
                                 i++;
-                                balance = (byte)(balance >> 1);
+                                balance = balance >> 1;
 
                                 if (i >= MCP.MAX_block_num)
                                 {
