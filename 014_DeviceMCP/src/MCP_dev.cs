@@ -607,7 +607,7 @@ namespace Device_MCP
                     }
 
                     var receiveBytes = receiveResult.Value;
-                    receiveBytes.CopyTo(_receiveBuffer.Slice(offset, receiveBytes.Length + offset - offset));
+                    receiveBytes.CopyTo(_receiveBuffer.Slice(offset, receiveBytes.Length));
                     offset += receiveBytes.Length;
 
                 } while (!CheckAnswer(_receiveBuffer.Slice(0, offset).Span));
