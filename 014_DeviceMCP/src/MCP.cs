@@ -28,7 +28,7 @@ namespace Device_MCP
         private static byte last_cmd = 0;
         private static byte[] mcp_buf = new byte[1024];
         private static byte[] staf_buf = new byte[1024];
-        private static byte[] image_buf = new byte[1048576];
+        private static byte[] image_buf = new byte[IMAGE_MAX_LEN];
         private static byte[] blocks_bits = new byte[512];
         private static uint MCP_MAC = 0;
         private static uint MCP_peace_len = 0U;
@@ -333,7 +333,7 @@ namespace Device_MCP
             mcp_buf[_j++] = MCP_HEADER;
             mcp_buf[_j++] = MCP_VER;
 
-            mcp_buf[_j++] = 0x11;
+            mcp_buf[_j++] = (byte)MCP_CODES.MCP_OTK_PING_CODE;
             mcp_buf[_j++] = (byte)(image_SCSD_V2 >> 0);
             mcp_buf[_j++] = (byte)(image_SCSD_V2 >> 8);
             mcp_buf[_j++] = (byte)(image_SCSD_V2 >> 16);
@@ -491,7 +491,7 @@ namespace Device_MCP
             ushort crc;
 
             System.Array.Clear(staf_buf, 0, staf_buf.Length);
-            staf_buf[index++] = 0xC0;
+            staf_buf[index++] = C0_BYTE;
             staf_buf[index++] = 0x01;
             staf_buf[index++] = 0x00;
             staf_buf[index++] = 0x00;
@@ -514,8 +514,8 @@ namespace Device_MCP
 
             crc = ByteStaff_class.BYTE_STAFF_set(ref staf_buf, 1, ref mcp_buf, 1, index);
             com_Tx_len = crc;
-            mcp_buf[0] = 0xC0;
-            mcp_buf[com_Tx_len] = 0xC0;
+            mcp_buf[0] = C0_BYTE;
+            mcp_buf[com_Tx_len] = C0_BYTE;
             com_Tx_len++;
         }
 
