@@ -45,8 +45,8 @@ namespace Device_MCP
             ref byte[] data,
             uint recieved_len)
         {
-            uint ret = 0;
-            ushort _crc16 = 0;
+            uint value = 0;
+            ushort result = 0;
             ushort ch_crc16 = 0;
             ushort index = 0;
             byte flag_err = 0;
@@ -77,10 +77,10 @@ namespace Device_MCP
             {
                 flag_err = 1;
             }
-            ret = CRC_class.CRC_Crc16(ref mcp_buf, 1, (ushort)(recieved_len - 3));
+            value = CRC_class.CRC_Crc16(ref mcp_buf, 1, (ushort)(recieved_len - 3));
             ch_crc16 = mcp_buf[recieved_len - 2];
             ch_crc16 = (ushort)(ch_crc16 | (mcp_buf[recieved_len - 1] << 8));
-            if (ret != ch_crc16)
+            if (value != ch_crc16)
             {
                 flag_err = 1;
             }
@@ -88,21 +88,21 @@ namespace Device_MCP
             {
                 flag_err = 1;
             }
-            ret = mcp_buf[index++];
-            ret |= (uint)(mcp_buf[index++] << 8);
-            ret |= (uint)(mcp_buf[index++] << 16);
-            ret |= (uint)(mcp_buf[index++] << 24);
-            if (ret != 0xFFFFFFFF)
+            value = mcp_buf[index++];
+            value |= (uint)(mcp_buf[index++] << 8);
+            value |= (uint)(mcp_buf[index++] << 16);
+            value |= (uint)(mcp_buf[index++] << 24);
+            if (value != 0xFFFFFFFF)
             {
                 flag_err = 1;
             }
-            _crc16 = mcp_buf[index++];
-            _crc16 |= (ushort)(mcp_buf[index++] << 8);
-            ret = mcp_buf[index++];
-            ret |= (uint)(mcp_buf[index++] << 8);
-            ret |= (uint)(mcp_buf[index++] << 16);
-            ret |= (uint)(mcp_buf[index++] << 24);
-            if ((MCP_MAC != ret) && (MCP_MAC != 0))
+            result = mcp_buf[index++];
+            result |= (ushort)(mcp_buf[index++] << 8);
+            value = mcp_buf[index++];
+            value |= (uint)(mcp_buf[index++] << 8);
+            value |= (uint)(mcp_buf[index++] << 16);
+            value |= (uint)(mcp_buf[index++] << 24);
+            if ((MCP_MAC != value) && (MCP_MAC != 0))
             {
                 flag_err = 1;
             }
@@ -114,44 +114,44 @@ namespace Device_MCP
                 {
                     case MCP_CODES.MCP_FU_STATUS_CODE:
                         {
-                            _crc16 = 24;
-                            ret = mcp_buf[index + 5];
-                            ret |= (uint)(mcp_buf[index + 6] << 8);
-                            ret |= (uint)(mcp_buf[index + 7] << 16);
-                            ret |= (uint)(mcp_buf[index + 8] << 24);
-                            if (image_data_len != ret)
+                            result = 24;
+                            value = mcp_buf[index + 5];
+                            value |= (uint)(mcp_buf[index + 6] << 8);
+                            value |= (uint)(mcp_buf[index + 7] << 16);
+                            value |= (uint)(mcp_buf[index + 8] << 24);
+                            if (image_data_len != value)
                             {
                                 flag_err_end = 1;
                             }
                             if (image_data_len == 0)
                             {
-                                image_data_len = ret;
+                                image_data_len = value;
                             }
-                            ret = mcp_buf[index + 13];
-                            if (image_SCSD_V0 != ret)
+                            value = mcp_buf[index + 13];
+                            if (image_SCSD_V0 != value)
                             {
                                 flag_err_end = 1;
                             }
-                            ret = mcp_buf[index + 14];
-                            if (image_SCSD_V1 != ret)
+                            value = mcp_buf[index + 14];
+                            if (image_SCSD_V1 != value)
                             {
                                 flag_err_end = 1;
                             }
-                            ret = mcp_buf[index + 15];
-                            ret |= (uint)(mcp_buf[index + 16] << 8);
+                            value = mcp_buf[index + 15];
+                            value |= (uint)(mcp_buf[index + 16] << 8);
                             if (image_SCSD_V2 == 0)
                             {
-                                image_SCSD_V2 = ret;
+                                image_SCSD_V2 = value;
                             }
-                            ret = mcp_buf[index + 18];
-                            ret |= (uint)(mcp_buf[index + 19] << 8);
-                            if (MCP_peace_len != ret)
+                            value = mcp_buf[index + 18];
+                            value |= (uint)(mcp_buf[index + 19] << 8);
+                            if (MCP_peace_len != value)
                             {
                                 flag_err_end = 1;
                             }
                             if (MCP_peace_len == 0)
                             {
-                                MCP_peace_len = ret;
+                                MCP_peace_len = value;
                             }
                             if (MAX_block_num == 0)
                             {
@@ -173,15 +173,15 @@ namespace Device_MCP
                         break;
 
                     case MCP_CODES.MCP_FU_INTEGR_CODE:
-                        ret = mcp_buf[index + 3];
-                        ret |= (uint)(mcp_buf[index + 4] << 8);
-                        if (ret + 128U > (uint)blocks_bits.Length)
+                        value = mcp_buf[index + 3];
+                        value |= (uint)(mcp_buf[index + 4] << 8);
+                        if (value + 128U > (uint)blocks_bits.Length)
                         {
                             flag_err = 1;
                             break;
                         }
-                        Array.Copy(mcp_buf, index + 7, blocks_bits, ret, 128);
-                        _crc16 = 1;
+                        Array.Copy(mcp_buf, index + 7, blocks_bits, value, 128);
+                        result = 1;
                         break;
 
                     case MCP_CODES.MCP_WHOIS_CODE:
@@ -194,24 +194,24 @@ namespace Device_MCP
                             device_SCSD_V2 |= (uint)(mcp_buf[index + 8] << 24);
                             device_SCSD_V3 = mcp_buf[index + 9];
                         }
-                        _crc16 = 1;
+                        result = 1;
                         break;
 
                     case MCP_CODES.MCP_ERROR_CODE:
                         last_err_code = mcp_buf[index + 1];
-                        _crc16 = 2;
+                        result = 2;
                         break;
 
                     default:
-                        _crc16 = 0;
+                        result = 0;
                         break;
                 }
             }
             if (flag_err != 0)
             {
-                _crc16 = 0xFFFF;
+                result = 0xFFFF;
             }
-            return _crc16;
+            return result;
         }
 
         public static void set_MAC(uint val)
