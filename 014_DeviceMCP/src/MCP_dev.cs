@@ -433,16 +433,16 @@ namespace Device_MCP
                         // 512-byte buffer covers at most 4096 blocks.
                         for (int j = 0; j < 512; j++)
                         {
-                            uint balance = buffer[j];
+                            uint mapByte = buffer[j];
                             for (byte k = 0; k < 8; k++)
                             {
-                                if ((balance & 1) == 0)
+                                if ((mapByte & 1) == 0)
                                 {
                                     missBlocks.Add((int)i);
                                 }
 
                                 i++;
-                                balance = balance >> 1;
+                                mapByte = mapByte >> 1;
 
                                 if (i >= MCP.MAX_block_num)
                                 {
