@@ -28,7 +28,7 @@ namespace Device_MCP
         private static byte last_cmd = 0;
         private static byte[] mcp_buf = new byte[1024];
         private static byte[] staf_buf = new byte[1024];
-        private static byte[] image_buf = new byte[1048576];
+        private static byte[] image_buf = new byte[IMAGE_MAX_LEN];
         private static byte[] blocks_bits = new byte[512];
         private static uint MCP_MAC = 0;
         private static uint MCP_peace_len = 0U;
@@ -45,8 +45,8 @@ namespace Device_MCP
             ref byte[] data,
             uint recieved_len)
         {
-            uint ret = 0;
-            ushort _crc16 = 0;
+            uint value = 0;
+            ushort result = 0;
             ushort ch_crc16 = 0;
             ushort index = 0;
             byte flag_err = 0;
@@ -77,10 +77,10 @@ namespace Device_MCP
             {
                 flag_err = 1;
             }
-            ret = CRC_class.CRC_Crc16(ref mcp_buf, 1, (ushort)(recieved_len - 3));
+            value = CRC_class.CRC_Crc16(ref mcp_buf, 1, (ushort)(recieved_len - 3));
             ch_crc16 = mcp_buf[recieved_len - 2];
             ch_crc16 = (ushort)(ch_crc16 | (mcp_buf[recieved_len - 1] << 8));
-            if (ret != ch_crc16)
+            if (value != ch_crc16)
             {
                 flag_err = 1;
             }
@@ -88,21 +88,21 @@ namespace Device_MCP
             {
                 flag_err = 1;
             }
-            ret = mcp_buf[index++];
-            ret |= (uint)(mcp_buf[index++] << 8);
-            ret |= (uint)(mcp_buf[index++] << 16);
-            ret |= (uint)(mcp_buf[index++] << 24);
-            if (ret != 0xFFFFFFFF)
+            value = mcp_buf[index++];
+            value |= (uint)(mcp_buf[index++] << 8);
+            value |= (uint)(mcp_buf[index++] << 16);
+            value |= (uint)(mcp_buf[index++] << 24);
+            if (value != 0xFFFFFFFF)
             {
                 flag_err = 1;
             }
-            _crc16 = mcp_buf[index++];
-            _crc16 |= (ushort)(mcp_buf[index++] << 8);
-            ret = (uint)(mcp_buf[index++]);
-            ret |= (uint)(mcp_buf[index++] << 8);
-            ret |= (uint)(mcp_buf[index++] << 16);
-            ret |= (uint)(mcp_buf[index++] << 24);
-            if ((MCP_MAC != ret) && (MCP_MAC != 0))
+            result = mcp_buf[index++];
+            result |= (ushort)(mcp_buf[index++] << 8);
+            value = mcp_buf[index++];
+            value |= (uint)(mcp_buf[index++] << 8);
+            value |= (uint)(mcp_buf[index++] << 16);
+            value |= (uint)(mcp_buf[index++] << 24);
+            if ((MCP_MAC != value) && (MCP_MAC != 0))
             {
                 flag_err = 1;
             }
@@ -114,44 +114,44 @@ namespace Device_MCP
                 {
                     case MCP_CODES.MCP_FU_STATUS_CODE:
                         {
-                            _crc16 = 24;
-                            ret = mcp_buf[index + 5];
-                            ret |= (uint)(mcp_buf[index + 6] << 8);
-                            ret |= (uint)(mcp_buf[index + 7] << 16);
-                            ret |= (uint)(mcp_buf[index + 8] << 24);
-                            if (image_data_len != ret)
+                            result = 24;
+                            value = mcp_buf[index + 5];
+                            value |= (uint)(mcp_buf[index + 6] << 8);
+                            value |= (uint)(mcp_buf[index + 7] << 16);
+                            value |= (uint)(mcp_buf[index + 8] << 24);
+                            if (image_data_len != value)
                             {
                                 flag_err_end = 1;
                             }
                             if (image_data_len == 0)
                             {
-                                image_data_len = ret;
+                                image_data_len = value;
                             }
-                            ret = mcp_buf[index + 13];
-                            if (image_SCSD_V0 != ret)
+                            value = mcp_buf[index + 13];
+                            if (image_SCSD_V0 != value)
                             {
                                 flag_err_end = 1;
                             }
-                            ret = mcp_buf[index + 14];
-                            if (image_SCSD_V1 != ret)
+                            value = mcp_buf[index + 14];
+                            if (image_SCSD_V1 != value)
                             {
                                 flag_err_end = 1;
                             }
-                            ret = mcp_buf[index + 15];
-                            ret |= (uint)(mcp_buf[index + 16] << 8);
+                            value = mcp_buf[index + 15];
+                            value |= (uint)(mcp_buf[index + 16] << 8);
                             if (image_SCSD_V2 == 0)
                             {
-                                image_SCSD_V2 = ret;
+                                image_SCSD_V2 = value;
                             }
-                            ret = mcp_buf[index + 18];
-                            ret |= (uint)(mcp_buf[index + 19] << 8);
-                            if (MCP_peace_len != ret)
+                            value = mcp_buf[index + 18];
+                            value |= (uint)(mcp_buf[index + 19] << 8);
+                            if (MCP_peace_len != value)
                             {
                                 flag_err_end = 1;
                             }
                             if (MCP_peace_len == 0)
                             {
-                                MCP_peace_len = ret;
+                                MCP_peace_len = value;
                             }
                             if (MAX_block_num == 0)
                             {
@@ -173,15 +173,15 @@ namespace Device_MCP
                         break;
 
                     case MCP_CODES.MCP_FU_INTEGR_CODE:
-                        ret = mcp_buf[index + 3];
-                        ret |= (uint)(mcp_buf[index + 4] << 8);
-                        if (ret + 128U > (uint)blocks_bits.Length)
+                        value = mcp_buf[index + 3];
+                        value |= (uint)(mcp_buf[index + 4] << 8);
+                        if (value + 128U > (uint)blocks_bits.Length)
                         {
                             flag_err = 1;
                             break;
                         }
-                        Array.Copy(mcp_buf, index + 7, blocks_bits, ret, 128);
-                        _crc16 = 1;
+                        Array.Copy(mcp_buf, index + 7, blocks_bits, value, 128);
+                        result = 1;
                         break;
 
                     case MCP_CODES.MCP_WHOIS_CODE:
@@ -194,24 +194,24 @@ namespace Device_MCP
                             device_SCSD_V2 |= (uint)(mcp_buf[index + 8] << 24);
                             device_SCSD_V3 = mcp_buf[index + 9];
                         }
-                        _crc16 = 1;
+                        result = 1;
                         break;
 
                     case MCP_CODES.MCP_ERROR_CODE:
                         last_err_code = mcp_buf[index + 1];
-                        _crc16 = 2;
+                        result = 2;
                         break;
 
                     default:
-                        _crc16 = 0;
+                        result = 0;
                         break;
                 }
             }
             if (flag_err != 0)
             {
-                _crc16 = 0xFFFF;
+                result = 0xFFFF;
             }
-            return _crc16;
+            return result;
         }
 
         public static void set_MAC(uint val)
@@ -226,46 +226,34 @@ namespace Device_MCP
 
         public static uint req_PING()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_WHOIS_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_WHOIS_CODE);
         }
 
         public static uint req_INIT()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_INIT_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_INIT_CODE);
         }
 
         public static uint req_STATUS()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_STATUS_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_STATUS_CODE);
         }
 
         public static uint req_READ_BLOCKS(uint num)
         {
-            uint _com_len = 0;
             readed_block_bytes = num;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_INTEGR_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_INTEGR_CODE);
         }
 
         public static uint req_APPLY()
         {
-            uint _com_len = 0;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_APPLAY_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_APPLAY_CODE);
         }
 
         public static uint req_SEND_Block(uint num)
         {
-            uint _com_len = 0;
             data_block_num = num;
-            _com_len = _create_MCP_packet((byte)MCP_CODES.MCP_FU_DATA_CODE);
-            return _com_len;
+            return _create_MCP_packet((byte)MCP_CODES.MCP_FU_DATA_CODE);
         }
 
         public static void copy_mcp_buf(ref byte[] buf, uint len)
@@ -337,7 +325,6 @@ namespace Device_MCP
 
         private static uint _create_MCP_packet(byte cmd)
         {
-            uint _afull_cnt = 0;
             uint _j = 0;
             uint _len = 0;
             byte error = 0;
@@ -346,7 +333,7 @@ namespace Device_MCP
             mcp_buf[_j++] = MCP_HEADER;
             mcp_buf[_j++] = MCP_VER;
 
-            mcp_buf[_j++] = 0x11;
+            mcp_buf[_j++] = (byte)MCP_CODES.MCP_OTK_PING_CODE;
             mcp_buf[_j++] = (byte)(image_SCSD_V2 >> 0);
             mcp_buf[_j++] = (byte)(image_SCSD_V2 >> 8);
             mcp_buf[_j++] = (byte)(image_SCSD_V2 >> 16);
@@ -406,7 +393,7 @@ namespace Device_MCP
                     break;
 
                 case (byte)MCP_CODES.MCP_FU_DATA_CODE:
-                    data_addr = (uint)(data_block_num * MCP_peace_len);
+                    data_addr = data_block_num * MCP_peace_len;
                     mcp_buf[_j++] = (byte)(data_block_num);
                     mcp_buf[_j++] = (byte)(data_block_num >> 8);
 
@@ -415,12 +402,12 @@ namespace Device_MCP
                         if ((data_addr + MCP_peace_len) > image_data_len)
                         {
                             _len = image_data_len - data_addr;
-                            System.Array.Copy(image_buf, (uint)(IMAGE_SHIFT + data_addr), mcp_buf, _j, _len);
+                            System.Array.Copy(image_buf, IMAGE_SHIFT + data_addr, mcp_buf, _j, _len);
                             _j = _j + _len;
                         }
                         else
                         {
-                            System.Array.Copy(image_buf, (uint)(IMAGE_SHIFT + data_addr), mcp_buf, _j, MCP_peace_len);
+                            System.Array.Copy(image_buf, IMAGE_SHIFT + data_addr, mcp_buf, _j, MCP_peace_len);
                             _j = _j + MCP_peace_len;
                         }
                     }
@@ -432,7 +419,7 @@ namespace Device_MCP
 
                 case (byte)MCP_CODES.MCP_FU_INTEGR_CODE:
                     mcp_buf[_j++] = 0x80;
-                    mcp_buf[_j++] = (byte)(0x00);
+                    mcp_buf[_j++] = 0x00;
                     mcp_buf[_j++] = (byte)(readed_block_bytes);
                     mcp_buf[_j++] = (byte)(readed_block_bytes >> 8);
                     break;
@@ -504,7 +491,7 @@ namespace Device_MCP
             ushort crc;
 
             System.Array.Clear(staf_buf, 0, staf_buf.Length);
-            staf_buf[index++] = 0xC0;
+            staf_buf[index++] = C0_BYTE;
             staf_buf[index++] = 0x01;
             staf_buf[index++] = 0x00;
             staf_buf[index++] = 0x00;
@@ -527,8 +514,8 @@ namespace Device_MCP
 
             crc = ByteStaff_class.BYTE_STAFF_set(ref staf_buf, 1, ref mcp_buf, 1, index);
             com_Tx_len = crc;
-            mcp_buf[0] = 0xC0;
-            mcp_buf[com_Tx_len] = 0xC0;
+            mcp_buf[0] = C0_BYTE;
+            mcp_buf[com_Tx_len] = C0_BYTE;
             com_Tx_len++;
         }
 

@@ -133,8 +133,7 @@ namespace Device_MCP
                 MCP.store_image(container.FirmwareBytesMemory.ToArray(), (uint)container.FirmwareBytesMemory.Length);
                 // MAX_block_num is computed by the library from the stored image and becomes the
                 // block count for the upload.
-                int userBlockNum = (int)MCP.MAX_block_num;
-                return userBlockNum;
+                return (int)MCP.MAX_block_num;
             }
             catch (Exception ex)
             {
@@ -158,7 +157,7 @@ namespace Device_MCP
                 {
                     ushort len = 0;
                     len = (ushort)(buf_recived[8] & 0xFF);
-                    len |= (ushort)(((ushort)buf_recived[9]) << 8);
+                    len |= (ushort)(buf_recived[9] << 8);
                     len += 6;
                     if (buf_recived.Length >= len)
                     {
@@ -213,8 +212,7 @@ namespace Device_MCP
                     return Error.DeviceError($"Неверный MAC-адрес: {mac}");
                 }
 
-                var result = await Channel.ConnectAsync(deviceInfo, token);
-                return result;
+                return await Channel.ConnectAsync(deviceInfo, token);
             }
             catch (Exception ex)
             {
@@ -248,9 +246,7 @@ namespace Device_MCP
 
                     // The four version parts come from the last parsed answer held in static MCP
                     // fields.
-                    DeviceVersion vr = new DeviceVersion(MCP.device_SCSD_V0.ToString(), MCP.device_SCSD_V1.ToString(), MCP.device_SCSD_V2.ToString(), MCP.device_SCSD_V3.ToString());
-
-                    return vr;
+                    return new DeviceVersion(MCP.device_SCSD_V0.ToString(), MCP.device_SCSD_V1.ToString(), MCP.device_SCSD_V2.ToString(), MCP.device_SCSD_V3.ToString());
                 }
                 else
                 {
@@ -437,16 +433,16 @@ namespace Device_MCP
                         // 512-byte buffer covers at most 4096 blocks.
                         for (int j = 0; j < 512; j++)
                         {
-                            uint balance = buffer[j];
+                            uint mapByte = buffer[j];
                             for (byte k = 0; k < 8; k++)
                             {
-                                if ((balance & 1) == 0)
+                                if ((mapByte & 1) == 0)
                                 {
                                     missBlocks.Add((int)i);
                                 }
 
                                 i++;
-                                balance = (byte)(balance >> 1);
+                                mapByte = mapByte >> 1;
 
                                 if (i >= MCP.MAX_block_num)
                                 {
@@ -499,8 +495,7 @@ namespace Device_MCP
             if (MCP.answer_check(ref answer, (uint)answer.Length) != 0xFFFF)
             {
                 _logger.Info($"Получили сообщение со статистикой загрузки");
-                var lastNum = MCP.last_block_num;
-                return lastNum;
+                return MCP.last_block_num;
             }
             var strErr = $"Неудачный парсинг статуса";
             _logger.Error(strErr);
@@ -612,7 +607,7 @@ namespace Device_MCP
                     }
 
                     var receiveBytes = receiveResult.Value;
-                    receiveBytes.CopyTo(_receiveBuffer.Slice(offset, receiveBytes.Length + offset - offset));
+                    receiveBytes.CopyTo(_receiveBuffer.Slice(offset, receiveBytes.Length));
                     offset += receiveBytes.Length;
 
                 } while (!CheckAnswer(_receiveBuffer.Slice(0, offset).Span));
