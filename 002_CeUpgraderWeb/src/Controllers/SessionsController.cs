@@ -167,9 +167,7 @@ namespace CeUpgraderWeb.Controllers
                     return NotFound(putResult.Error);
                 }
 
-                // The action result is built from an explicit cast of the value the provider
-                // returns.
-                return (SessionSettingsDTO)putResult.Value;
+                return putResult.Value;
             }
             catch (Exception e)
             {

@@ -106,9 +106,6 @@ namespace CeUpgraderWeb.Workers
         }
         public IEnumerable<string> GetAvaliableDevLibs() => UpgraderMain.DynamicLibStorage.DeviceFactory.GetLoadedLibsNames();
         public IEnumerable<string> GetAvaliableConLibs() => UpgraderMain.DynamicLibStorage.ConnectionFactory.GetLoadedLibsNames();
-        /// <summary>
-        /// The cast throws if the storage returns any dictionary type other than Dictionary.
-        /// </summary>
-        public IDictionary<string, IDictionary<string, object>> GetRequiredSettings() => (Dictionary<string, IDictionary<string, object>>)UpgraderMain.DynamicLibStorage.GetRequiredSettings();
+        public IDictionary<string, IDictionary<string, object>> GetRequiredSettings() => UpgraderMain.DynamicLibStorage.GetRequiredSettings();
     }
 }
