@@ -112,7 +112,7 @@ namespace CeUpgraderWeb.Controllers
             // One UTC instant is used for both bounds, so the token is valid from issue time for
             // exactly LIFETIME.
             var now = DateTime.UtcNow;
-            var jwt = new JwtSecurityToken(
+            return new JwtSecurityToken(
                     issuer: AuthOptions.ISSUER,
                     audience: AuthOptions.AUDIENCE,
                     notBefore: now,
@@ -120,7 +120,6 @@ namespace CeUpgraderWeb.Controllers
                     expires: now.Add(AuthOptions.LIFETIME),
                     signingCredentials: new SigningCredentials(AuthOptions.SymmetricSecurityKey(),
                         SecurityAlgorithms.HmacSha256));
-            return jwt;
         }
 
         /// <summary>
@@ -143,11 +142,9 @@ namespace CeUpgraderWeb.Controllers
 
             // The name and role claim types are set explicitly so that Identity.Name resolves from
             // the claim added above.
-            var claimsIdentity = new ClaimsIdentity(claims, "Token",
+            return new ClaimsIdentity(claims, "Token",
                 ClaimsIdentity.DefaultNameClaimType,
                 ClaimsIdentity.DefaultRoleClaimType);
-
-            return claimsIdentity;
         }
     }
 }

@@ -71,8 +71,7 @@ namespace CeUpgraderWeb.Controllers
                     _logger.Error($"Ошибка запроса настроек [{id}]: {result.Error}");
                     return BadRequest(result.Error);
                 }
-                var settings = result.Value;
-                return Ok(settings);
+                return Ok(result.Value);
             }
             catch (Exception e)
             {
@@ -131,8 +130,7 @@ namespace CeUpgraderWeb.Controllers
                     return BadRequest(result.Error);
                 }
 
-                var settings = result.Value;
-                return Ok(settings);
+                return Ok(result.Value);
 
             }
             catch (Exception e)

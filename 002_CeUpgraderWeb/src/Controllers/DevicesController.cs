@@ -106,7 +106,6 @@ namespace CeUpgraderWeb.Controllers
                     _logger.Error($"Ошибка изменения устройства {deviceDTO.Name} [{deviceDTO.Guid}]: {result.Error}");
                     return BadRequest(result.Error);
                 }
-                var device = result.Value;
 
                 _logger.Info($"Изменение устройства {deviceDTO.Name} [{deviceDTO.Guid}] успешно");
                 return Ok(result.Value);

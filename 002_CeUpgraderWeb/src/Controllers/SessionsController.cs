@@ -77,8 +77,7 @@ namespace CeUpgraderWeb.Controllers
                 }
                 // The response is built from the object that was just stored, so the client gets
                 // the same Guid that later routes use.
-                var dto = new SessionStoreModel(session);
-                return Ok(dto);
+                return Ok(new SessionStoreModel(session));
             }
             catch (Exception e)
             {

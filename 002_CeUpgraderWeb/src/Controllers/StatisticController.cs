@@ -47,8 +47,7 @@ namespace CeUpgraderWeb.Controllers
                     return BadRequest(result.Error);
                 }
 
-                var data = result.Value;
-                return Ok(data);
+                return Ok(result.Value);
             }
             catch (Exception e)
             {

@@ -18,8 +18,7 @@ namespace CeUpgraderWeb.Converters
             }
 
             var split = data.Split(".", StringSplitOptions.RemoveEmptyEntries);
-            var result = new DeviceVersion(split[0], split[1], split[2], split[3]);
-            return result;
+            return new DeviceVersion(split[0], split[1], split[2], split[3]);
         }
 
         public override void WriteJson(JsonWriter writer, DeviceVersion value, JsonSerializer serializer)

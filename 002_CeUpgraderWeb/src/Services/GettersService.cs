@@ -28,8 +28,7 @@ namespace CeUpgraderWeb.Services
                 var devices = Enumerable.Empty<CeUpgrader.Device>();
                 foreach (var dev in devices)
                 {
-                    var protoDevice = GetProtoDevice(dev);
-                    await responseStream.WriteAsync(protoDevice);
+                    await responseStream.WriteAsync(GetProtoDevice(dev));
                 }
             }
             catch (Exception e)
@@ -45,8 +44,7 @@ namespace CeUpgraderWeb.Services
         /// </summary>
         private Device GetProtoDevice(CeUpgrader.Device dev)
         {
-            var protoDevice = new Device();
-            return protoDevice;
+            return new Device();
         }
     }
 }

@@ -76,8 +76,7 @@ namespace CeUpgraderWeb.Workers
                     return Result.Failure<SessionStoreModel>(startResult.Error);
 
                 Session session = startResult.Value;
-                var sessionStore = new SessionStoreModel(session);
-                return sessionStore;
+                return new SessionStoreModel(session);
             }
             catch (Exception e)
             {
