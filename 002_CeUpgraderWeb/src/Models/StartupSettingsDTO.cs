@@ -73,17 +73,17 @@ namespace CeUpgraderWeb.Models
         /// <summary>
         /// Количество устройств на сессию для разделения
         /// </summary>
-        [Range(0, 2147483647)]
+        [Range(0, int.MaxValue)]
         public int SplitCount { get; set; } = 5;
         /// <summary>
         /// Время ожидания примененя прошивки
         /// </summary>
-        [Range(0, 2147483647)]
+        [Range(0, int.MaxValue)]
         public int ApplyWaitTime { get; set; } = 60;
         /// <summary>
         /// Кол-во попыток разделения сессий
         /// </summary>
-        [Range(0, 2147483647)]
+        [Range(0, int.MaxValue)]
         public int SplitTryCount { get; set; } = 1;
         /// <summary>
         /// Время задержки для применения прошивки
