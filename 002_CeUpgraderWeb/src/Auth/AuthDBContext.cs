@@ -12,7 +12,7 @@ namespace CeUpgraderWeb.Auth
     {
         public DbSet<User> Users => this.Set<User>();
 
-        private readonly string DBPAth = "/mnt/optfs/data/DataBase.sqlite3";
+        private readonly string DBPath = "/mnt/optfs/data/DataBase.sqlite3";
         public AuthDBContext()
         {
         }
@@ -25,7 +25,7 @@ namespace CeUpgraderWeb.Auth
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             var connBuilder = new SqliteConnectionStringBuilder()
-                {DataSource = DBPAth};
+                {DataSource = DBPath};
             // A new connection is created each time options are configured. It is handed to EF
             // Core already built, not passed as a connection string.
             var conn = new SqliteConnection(connBuilder.ToString());

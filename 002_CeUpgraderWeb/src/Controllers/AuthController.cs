@@ -125,11 +125,11 @@ namespace CeUpgraderWeb.Controllers
         /// <summary>
         /// Получить claims по запросу
         /// </summary>
-        /// <param name="userForFound">Пользователь запроса</param>
+        /// <param name="requestUser">Пользователь запроса</param>
         /// <returns>claims</returns>
-        private ClaimsIdentity GetIdentity(User userForFound)
+        private ClaimsIdentity GetIdentity(User requestUser)
         {
-            var user = UserLoader.Loader.GetUser(userForFound.Name, userForFound.Password);
+            var user = UserLoader.Loader.GetUser(requestUser.Name, requestUser.Password);
             if (user == null)
                 return null;
 

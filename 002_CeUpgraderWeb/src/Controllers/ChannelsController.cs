@@ -89,16 +89,16 @@ namespace CeUpgraderWeb.Controllers
             try
             {
                 _logger.Info($"Создание настроек по умолчанию для {createDTO.LibName}");
-                var defaultSettingsRequest = _connectionLibProvider.CreateDefaultConnectionSettings(createDTO.LibName);
+                var defaultSettingsResult = _connectionLibProvider.CreateDefaultConnectionSettings(createDTO.LibName);
 
-                if (defaultSettingsRequest.IsFailure)
+                if (defaultSettingsResult.IsFailure)
                 {
-                    _logger.Error($"Ошибка создания настроек канала связи {createDTO.LibName} по умолчанию: {defaultSettingsRequest.Error}");
-                    return BadRequest(defaultSettingsRequest.Error);
+                    _logger.Error($"Ошибка создания настроек канала связи {createDTO.LibName} по умолчанию: {defaultSettingsResult.Error}");
+                    return BadRequest(defaultSettingsResult.Error);
                 }
                 _logger.Info($"Настройки по умолчанию для {createDTO.LibName} созданы");
 
-                var defSettings = defaultSettingsRequest.Value;
+                var defSettings = defaultSettingsResult.Value;
                 // The client's settings name overwrites whatever name the defaults were created
                 // with.
                 defSettings.Name = createDTO.SettingsName;

@@ -92,12 +92,12 @@ namespace CeUpgraderWeb.Controllers
         {
             try
             {
-                var res = await _sessionProvider.GetSessionModelsAsync(token);
+                var models = await _sessionProvider.GetSessionModelsAsync(token);
                 // IsActive is not stored. It is filled in on every read from the flasher's live
                 // state, so the value is only current at the time of the request.
-                foreach (var mod in res)
-                    mod.IsActive = _updater.Flasher.IsActiveSession(mod.Guid);
-                return Ok(res);
+                foreach (var model in models)
+                    model.IsActive = _updater.Flasher.IsActiveSession(model.Guid);
+                return Ok(models);
             }
             catch (Exception e)
             {
@@ -111,17 +111,17 @@ namespace CeUpgraderWeb.Controllers
         {
             try
             {
-                var res = await _sessionProvider.GetSessionModelAsync(sessionGuid, token);
-                if (res.IsFailure)
+                var result = await _sessionProvider.GetSessionModelAsync(sessionGuid, token);
+                if (result.IsFailure)
                 {
-                    _logger.Error($"Ошибка запроса сессии [{sessionGuid}]: {res.Error}");
-                    return BadRequest(res.Error);
+                    _logger.Error($"Ошибка запроса сессии [{sessionGuid}]: {result.Error}");
+                    return BadRequest(result.Error);
                 }
-                var val = res.Value;
+                var model = result.Value;
                 // As in GetSessions, IsActive is set from the running flasher at the time of the
                 // request.
-                val.IsActive = _updater.Flasher.IsActiveSession(val.Guid);
-                return Ok(val);
+                model.IsActive = _updater.Flasher.IsActiveSession(model.Guid);
+                return Ok(model);
             }
             catch (Exception e)
             {
