@@ -112,7 +112,7 @@ namespace CeUpgraderWeb.Controllers
             // One UTC instant is used for both bounds, so the token is valid from issue time for
             // exactly LIFETIME.
             var now = DateTime.UtcNow;
-            var jwt = new JwtSecurityToken(
+            return new JwtSecurityToken(
                     issuer: AuthOptions.ISSUER,
                     audience: AuthOptions.AUDIENCE,
                     notBefore: now,
@@ -120,17 +120,16 @@ namespace CeUpgraderWeb.Controllers
                     expires: now.Add(AuthOptions.LIFETIME),
                     signingCredentials: new SigningCredentials(AuthOptions.SymmetricSecurityKey(),
                         SecurityAlgorithms.HmacSha256));
-            return jwt;
         }
 
         /// <summary>
         /// Получить claims по запросу
         /// </summary>
-        /// <param name="userForFound">Пользователь запроса</param>
+        /// <param name="requestUser">Пользователь запроса</param>
         /// <returns>claims</returns>
-        private ClaimsIdentity GetIdentity(User userForFound)
+        private ClaimsIdentity GetIdentity(User requestUser)
         {
-            var user = UserLoader.Loader.GetUser(userForFound.Name, userForFound.Password);
+            var user = UserLoader.Loader.GetUser(requestUser.Name, requestUser.Password);
             if (user == null)
                 return null;
 
@@ -143,11 +142,9 @@ namespace CeUpgraderWeb.Controllers
 
             // The name and role claim types are set explicitly so that Identity.Name resolves from
             // the claim added above.
-            var claimsIdentity = new ClaimsIdentity(claims, "Token",
+            return new ClaimsIdentity(claims, "Token",
                 ClaimsIdentity.DefaultNameClaimType,
                 ClaimsIdentity.DefaultRoleClaimType);
-
-            return claimsIdentity;
         }
     }
 }

@@ -71,8 +71,7 @@ namespace CeUpgraderWeb.Controllers
                     _logger.Error($"Ошибка запроса настроек [{id}]: {result.Error}");
                     return BadRequest(result.Error);
                 }
-                var settings = result.Value;
-                return Ok(settings);
+                return Ok(result.Value);
             }
             catch (Exception e)
             {
@@ -90,16 +89,16 @@ namespace CeUpgraderWeb.Controllers
             try
             {
                 _logger.Info($"Создание настроек по умолчанию для {createDTO.LibName}");
-                var defaultSettingsRequest = _connectionLibProvider.CreateDefaultConnectionSettings(createDTO.LibName);
+                var defaultSettingsResult = _connectionLibProvider.CreateDefaultConnectionSettings(createDTO.LibName);
 
-                if (defaultSettingsRequest.IsFailure)
+                if (defaultSettingsResult.IsFailure)
                 {
-                    _logger.Error($"Ошибка создания настроек канала связи {createDTO.LibName} по умолчанию: {defaultSettingsRequest.Error}");
-                    return BadRequest(defaultSettingsRequest.Error);
+                    _logger.Error($"Ошибка создания настроек канала связи {createDTO.LibName} по умолчанию: {defaultSettingsResult.Error}");
+                    return BadRequest(defaultSettingsResult.Error);
                 }
                 _logger.Info($"Настройки по умолчанию для {createDTO.LibName} созданы");
 
-                var defSettings = defaultSettingsRequest.Value;
+                var defSettings = defaultSettingsResult.Value;
                 // The client's settings name overwrites whatever name the defaults were created
                 // with.
                 defSettings.Name = createDTO.SettingsName;
@@ -131,8 +130,7 @@ namespace CeUpgraderWeb.Controllers
                     return BadRequest(result.Error);
                 }
 
-                var settings = result.Value;
-                return Ok(settings);
+                return Ok(result.Value);
 
             }
             catch (Exception e)
