@@ -42,13 +42,13 @@ namespace ceUpgrDeviceCe308Spds
 			uint crci = prevCrc ^ 0xffffffff;
 			while (i < len)
 			{
-				crci = (uint)(crci ^ pBlock[i++]);
+				crci = crci ^ pBlock[i++];
 				for (ushort j = 0; j < 8; j++)
 				{
-					crci = (uint)((crci & 0x01) > 0 ? (crci >> 1) ^ 0xedb88320 : crci >> 1);
+					crci = (crci & 0x01) > 0 ? (crci >> 1) ^ 0xedb88320 : crci >> 1;
 				}
 			}
-			return (uint)(crci ^ 0xffffffff);
+			return crci ^ 0xffffffff;
 		}
 	}
 }

@@ -231,7 +231,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 						// rather than as the link error.
 						return cts.Token.IsCancellationRequested
 							? Error.Timeout()
-							: (Result<string, Error>)res.Error;
+							: res.Error;
 					}
 					var span = res.Value;
 					PariTyHelpers.RemoveParity(span.Span);
