@@ -96,19 +96,19 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			switch (res)
 			{
 				case RecivesResult.ConvertError:
-					LoggerExtensions.Error<string>(_logger, "Ошибка: неправильнай формат данных от счетчика");
+					_logger.Error("Ошибка: неправильнай формат данных от счетчика");
 					break;
 				case RecivesResult.InvalidBcc:
-					LoggerExtensions.Error<string>(_logger, "Ошибка: ошибка передачи данных от счетчика - не соотвествует BCC");
+					_logger.Error("Ошибка: ошибка передачи данных от счетчика - не соотвествует BCC");
 					break;
 				case RecivesResult.MeterError:
-					LoggerExtensions.Error<string>(_logger, "Ошибка: ошибка от счетчика");
+					_logger.Error("Ошибка: ошибка от счетчика");
 					break;
 				case RecivesResult.Nak:
-					LoggerExtensions.Error<string>(_logger, "Ошибка: ошибка передачи данных от счетчика - получен NAK");
+					_logger.Error("Ошибка: ошибка передачи данных от счетчика - получен NAK");
 					break;
 				case RecivesResult.TimeOut:
-					LoggerExtensions.Error<string>(_logger, "Ошибка: нет ответа от устройства");
+					_logger.Error("Ошибка: нет ответа от устройства");
 					break;
 				case RecivesResult.Waite:
 					break;
