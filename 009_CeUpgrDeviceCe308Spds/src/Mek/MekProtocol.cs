@@ -46,7 +46,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			byte cs = 0x00;
 			for (int i = 0; i < array.Length; i++)
 			{
-				if (array[i] == 0x01)
+				if (array[i] == SOH)
 				{
 					isSum = true;
 				}
@@ -140,7 +140,7 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			posSOH = bytes.IndexOf(SOH);
 			// The sequence SOH 'B' '0' ETX 0x75 is treated as a meter error report, whatever else
 			// is in the buffer.
-			if (posSOH >= 0 && bytes.Count >= posSOH + 5 && bytes[posSOH + 1] == 0x42 && bytes[posSOH + 2] == 0x30 && bytes[posSOH + 3] == 0x03 && bytes[posSOH + 4] == 0x75)
+			if (posSOH >= 0 && bytes.Count >= posSOH + 5 && bytes[posSOH + 1] == 0x42 && bytes[posSOH + 2] == 0x30 && bytes[posSOH + 3] == ETX && bytes[posSOH + 4] == 0x75)
 			{
 				return RecivesResult.MeterError;
 			}
