@@ -62,15 +62,15 @@ namespace ceUpgrDeviceCe308Spds.Mek
 		/// Expects a frame that starts with STX and ends with its BCC byte; the sum runs from just
 		/// after STX up to and including ETX.
 		/// </summary>
-		private static bool CheckBCC(List<byte> array)
+		private static bool CheckBCC(List<byte> frame)
 		{
 			byte cs = 0x00;
-			for (int i = 1; i < array.Count - 1; i++)
+			for (int i = 1; i < frame.Count - 1; i++)
 			{
-				cs += array[i];
+				cs += frame[i];
 			}
 			cs &= 0x7F;
-			return array[array.Count - 1] == cs;
+			return frame[frame.Count - 1] == cs;
 		}
 
 		/// <summary>
@@ -233,17 +233,17 @@ namespace ceUpgrDeviceCe308Spds.Mek
 							? Error.Timeout()
 							: res.Error;
 					}
-					var span = res.Value;
-					PariTyHelpers.RemoveParity(span.Span);
-					resultBuffer.AddRange(span.ToArray());
-					var all = IsAllResive(resultBuffer, cmd);
-					if (all != RecivesResult.Waite)
+					var received = res.Value;
+					PariTyHelpers.RemoveParity(received.Span);
+					resultBuffer.AddRange(received.ToArray());
+					var receiveState = IsAllResive(resultBuffer, cmd);
+					if (receiveState != RecivesResult.Waite)
 					{
 						// Error results are logged and returned with the reply text: a meter error as a
 						// device error, a NAK or a wrong BCC as a transmission error.
-						IntepreterResultMekExecute(all);
-						if (all != RecivesResult.Ok)
-							return all == RecivesResult.MeterError
+						IntepreterResultMekExecute(receiveState);
+						if (receiveState != RecivesResult.Ok)
+							return receiveState == RecivesResult.MeterError
 								? Error.DeviceError(Encoding.ASCII.GetString(resultBuffer.ToArray()))
 								: Error.ConnectionError(Encoding.ASCII.GetString(resultBuffer.ToArray()));
 						break;
@@ -261,27 +261,27 @@ namespace ceUpgrDeviceCe308Spds.Mek
 		public async System.Threading.Tasks.Task<Result<string, Error>> WriteBroadCast(string sendCommand, System.Threading.CancellationToken token)
 		{
 			// An empty Ident addresses all meters as a broadcast, and no reply is read.
-			var array = Encoding.ASCII.GetBytes(($"/?{Ident}!{Convert.ToChar(SOH)}W1({Password}){Convert.ToChar(STX)}{sendCommand}{Convert.ToChar(ETX)}"));
-			var list = new List<byte>();
-			list.Clear();
-			list.AddRange(array);
-			list.Add(CalcBCC(array));
+			var request = Encoding.ASCII.GetBytes(($"/?{Ident}!{Convert.ToChar(SOH)}W1({Password}){Convert.ToChar(STX)}{sendCommand}{Convert.ToChar(ETX)}"));
+			var frame = new List<byte>();
+			frame.Clear();
+			frame.AddRange(request);
+			frame.Add(CalcBCC(request));
 
 			var result = await SendAndReceive(Ident.Length == 0 ? CommandTypes.FAST_WRITE_BROADCAST : CommandTypes.FAST_WRITE,
-				list.ToArray(), token);
+				frame.ToArray(), token);
 			if (result.IsFailure)
 				return result.Error;
 
-			string getString = result.Value;
+			string answer = result.Value;
 			// Matches "(ERR" followed by digits, such as "(ERR41)".
-			string ptt = "(?<=[(]ERR)\\d+";
-			if (Regex.Match(getString, ptt).Success)
-				return Error.DeviceError(getString);
-			if (getString.Contains($"{Convert.ToChar(SOH)}B0{Convert.ToChar(ETX)}\u0075", StringComparison.Ordinal))
-				return Error.DeviceError(getString);
-			if (getString.Contains("ERR", StringComparison.Ordinal))
-				return Error.DeviceError(getString);
-			return getString;
+			string errorPattern = "(?<=[(]ERR)\\d+";
+			if (Regex.Match(answer, errorPattern).Success)
+				return Error.DeviceError(answer);
+			if (answer.Contains($"{Convert.ToChar(SOH)}B0{Convert.ToChar(ETX)}\u0075", StringComparison.Ordinal))
+				return Error.DeviceError(answer);
+			if (answer.Contains("ERR", StringComparison.Ordinal))
+				return Error.DeviceError(answer);
+			return answer;
 		}
 
 		/// <summary>
@@ -291,27 +291,27 @@ namespace ceUpgrDeviceCe308Spds.Mek
 		/// name that comes back after another name in between makes Add throw, and the exception is
 		/// returned as a device error.
 		/// </summary>
-		Result<Dictionary<string, string[]>, Error> ConvertAnswerGrp(string getString)
+		Result<Dictionary<string, string[]>, Error> ConvertAnswerGrp(string answer)
 		{
 			var dict = new Dictionary<string, string[]>();
-			if (getString.Length == 0)
+			if (answer.Length == 0)
 				return dict;
 
-			var ana1 = getString.Split(SpringHelpers.GetSplitChars());
-			if (getString.Length > 0)
-				getString = ana1[0];
-			char[] splitChars1 = { '\r', '\n', '\u000D', '\u000A' };
-			getString = getString.Replace("\r", "", StringComparison.Ordinal).Replace("\n", "", StringComparison.Ordinal).Replace("\u000D", "", StringComparison.Ordinal).Replace("\u000A", "", StringComparison.Ordinal);
+			var parts = answer.Split(SpringHelpers.GetSplitChars());
+			if (answer.Length > 0)
+				answer = parts[0];
+			char[] lineBreakChars = { '\r', '\n', '\u000D', '\u000A' };
+			answer = answer.Replace("\r", "", StringComparison.Ordinal).Replace("\n", "", StringComparison.Ordinal).Replace("\u000D", "", StringComparison.Ordinal).Replace("\u000A", "", StringComparison.Ordinal);
 			// Splitting after each ")" gives one value per line, so "A(1)(2)" becomes "A(1)" and
 			// "(2)".
-			getString = getString.Replace(")", ")\n", StringComparison.Ordinal);
-			string[] lines = getString.Split(splitChars1, StringSplitOptions.RemoveEmptyEntries);
+			answer = answer.Replace(")", ")\n", StringComparison.Ordinal);
+			string[] lines = answer.Split(lineBreakChars, StringSplitOptions.RemoveEmptyEntries);
 
 			char[] delimiterChars = { '(', ')' };
 
 			string prev = "";
 			string param = "";
-			var valss = new List<string>();
+			var values = new List<string>();
 
 			try
 			{
@@ -334,17 +334,17 @@ namespace ceUpgrDeviceCe308Spds.Mek
 						if (param.Length != 0)
 							if (param != name)
 							{
-								dict.Add(param, valss.ToArray());
-								valss.Clear();
+								dict.Add(param, values.ToArray());
+								values.Clear();
 							}
 						param = name;
-						valss.Add(value);
+						values.Add(value);
 					}
 				}
 				if (param.Length != 0)
 				{
-					dict.Add(param, valss.ToArray());
-					valss.Clear();
+					dict.Add(param, values.ToArray());
+					values.Clear();
 				}
 				return dict;
 			}
@@ -356,13 +356,13 @@ namespace ceUpgrDeviceCe308Spds.Mek
 
 		async Task<Result<Dictionary<string, string[]>, Error>> ReadGroup(string sendStr, System.Threading.CancellationToken token)
 		{
-			var array = Encoding.ASCII.GetBytes($"/?{Ident}!{Convert.ToChar(SOH)}R1{Convert.ToChar(STX)}GRPNM({sendStr}){Convert.ToChar(ETX)}");
+			var request = Encoding.ASCII.GetBytes($"/?{Ident}!{Convert.ToChar(SOH)}R1{Convert.ToChar(STX)}GRPNM({sendStr}){Convert.ToChar(ETX)}");
 
-			var list = new List<byte>(array.Length + 1);
-			list.Clear();
-			list.AddRange(array);
-			list.Add(CalcBCC(array));
-			var result = await SendAndReceive(CommandTypes.FAST_READ, list.ToArray(), token);
+			var frame = new List<byte>(request.Length + 1);
+			frame.Clear();
+			frame.AddRange(request);
+			frame.Add(CalcBCC(request));
+			var result = await SendAndReceive(CommandTypes.FAST_READ, frame.ToArray(), token);
 			if (result.IsFailure)
 				return result.Error;
 			return ConvertAnswerGrp(result.Value);
@@ -401,10 +401,10 @@ namespace ceUpgrDeviceCe308Spds.Mek
 
 				if (str.Length > 0)
 				{
-					var tempRes = await ReadGroup(str, token);
-					if (tempRes.IsFailure)
-						return tempRes.Error;
-					var res = tempRes.Value;
+					var readResult = await ReadGroup(str, token);
+					if (readResult.IsFailure)
+						return readResult.Error;
+					var res = readResult.Value;
 					var accepted = dict.Count;
 
 					for (int i = 0; i < readCommands.Count; i++)
@@ -414,15 +414,15 @@ namespace ceUpgrDeviceCe308Spds.Mek
 						{
 							if (res.ContainsKey(key))
 							{
-								string[] getString = res[key];
+								string[] values = res[key];
 								// A multi-value answer whose last value is ERR22 and that is no
 								// longer than requested is not stored, and the key is asked for
 								// again.
 								if (readCommands[i].CountValuesInResponse == 1 ||
-										(getString.Length > readCommands[i].CountValuesInResponse) ||
-										!getString[getString.Length - 1].Contains("ERR22", StringComparison.Ordinal))
+										(values.Length > readCommands[i].CountValuesInResponse) ||
+										!values[values.Length - 1].Contains("ERR22", StringComparison.Ordinal))
 								{
-									dict.Add(key, getString);
+									dict.Add(key, values);
 								}
 							}
 						}
@@ -466,20 +466,20 @@ namespace ceUpgrDeviceCe308Spds.Mek
 				}
 				if (str.Length == 0)
 					return dict;
-				var tempRes = await ReadGroup(str, token);
-				if (tempRes.IsFailure)
-					return tempRes.Error;
+				var readResult = await ReadGroup(str, token);
+				if (readResult.IsFailure)
+					return readResult.Error;
 
-				var res = tempRes.Value;
+				var res = readResult.Value;
 				var left = readCommands.Count;
-				string[] getString;
-				if (res.TryGetValue(param, out getString))
+				string[] values;
+				if (res.TryGetValue(param, out values))
 				{
-					for (int j = 0; j < getString.Length; j++)
+					for (int j = 0; j < values.Length; j++)
 					{
-						if (!getString[j].Contains("ERR22", StringComparison.Ordinal))
+						if (!values[j].Contains("ERR22", StringComparison.Ordinal))
 						{
-							readList.Add(getString[j]);
+							readList.Add(values[j]);
 							if (readCommands.Count > 0)
 								readCommands.RemoveAt(0);
 						}
@@ -507,29 +507,29 @@ namespace ceUpgrDeviceCe308Spds.Mek
 			for (int i = 0; i < readCommands.Count; i++)
 			{
 				var sendStr = $"/?{Ident}!{Convert.ToChar(SOH)}R1{Convert.ToChar(STX)}{readCommands[i].Param}{Convert.ToChar(ETX)}";
-				var array = Encoding.ASCII.GetBytes(sendStr);
-				var list = new List<byte>();
-				list.Clear();
-				list.AddRange(array);
-				list.Add(CalcBCC(array));
+				var request = Encoding.ASCII.GetBytes(sendStr);
+				var frame = new List<byte>();
+				frame.Clear();
+				frame.AddRange(request);
+				frame.Add(CalcBCC(request));
 
-				var res1 = await SendAndReceive(CommandTypes.FAST_READ, list.ToArray(), token);
-				if (res1.IsFailure)
-					return res1.Error;
+				var sendResult = await SendAndReceive(CommandTypes.FAST_READ, frame.ToArray(), token);
+				if (sendResult.IsFailure)
+					return sendResult.Error;
 
-				var res2 = ConvertAnswerGrp(res1.Value);
-				if (res2.IsFailure)
-					return res2.Error;
-				var res = res2.Value;
+				var parseResult = ConvertAnswerGrp(sendResult.Value);
+				if (parseResult.IsFailure)
+					return parseResult.Error;
+				var res = parseResult.Value;
 				var key = readCommands[i].Param.Substring(0, 5);
 				if (res.ContainsKey(key))
 				{
 					deadline = DateTime.Now + Settings.Timeout;
-					var getString = res[key];
+					var values = res[key];
 					if (readCommands[i].CountValuesInResponse == 1 ||
-						(getString.Length > readCommands[i].CountValuesInResponse))
+						(values.Length > readCommands[i].CountValuesInResponse))
 					{
-						dict.Add(key, getString);
+						dict.Add(key, values);
 					}
 				}
 				else if (DateTime.Now < deadline)
@@ -565,12 +565,12 @@ namespace ceUpgrDeviceCe308Spds.Mek
 
 		public static byte[] AddParity(byte[] buff)
 		{
-			byte[] nb = new byte[buff.Length];
+			byte[] withParity = new byte[buff.Length];
 			for (int i = 0; i < buff.Length; i++)
 			{
-				nb[i] = AddParityToByte(buff[i]);
+				withParity[i] = AddParityToByte(buff[i]);
 			}
-			return nb;
+			return withParity;
 		}
 		/// <summary>
 		/// Добавляет бит чётности в старший бит каждого байта.
@@ -644,19 +644,19 @@ namespace ceUpgrDeviceCe308Spds.Mek
 
 	class SpringHelpers
 	{
-		private static char[] _splitCharsXX = null;
+		private static char[] _splitChars = null;
 		/// <summary>
 		/// Builds the list once and caches it: all control characters from 0x00 to 0x1F except CR
 		/// and LF.
 		/// </summary>
 		public static char[] GetSplitChars()
 		{
-			if (_splitCharsXX == null)
+			if (_splitChars == null)
 			{
-				_splitCharsXX = CreateSplitCharArray().ToArray();
+				_splitChars = CreateSplitCharArray().ToArray();
 			}
 
-			return _splitCharsXX;
+			return _splitChars;
 		}
 		private static List<char> CreateSplitCharArray()
 		{
