@@ -39,16 +39,16 @@ namespace ceUpgrDeviceCe308Spds
 		public static uint CalcCRC32(uint prevCrc, ReadOnlySpan<byte> pBlock, uint len)
 		{
 			int i = 0;
-			uint crci = prevCrc ^ 0xffffffff;
+			uint crc = prevCrc ^ 0xffffffff;
 			while (i < len)
 			{
-				crci = crci ^ pBlock[i++];
+				crc = crc ^ pBlock[i++];
 				for (ushort j = 0; j < 8; j++)
 				{
-					crci = (crci & 0x01) > 0 ? (crci >> 1) ^ 0xedb88320 : crci >> 1;
+					crc = (crc & 0x01) > 0 ? (crc >> 1) ^ 0xedb88320 : crc >> 1;
 				}
 			}
-			return crci ^ 0xffffffff;
+			return crc ^ 0xffffffff;
 		}
 	}
 }

@@ -13,35 +13,35 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
 		/// </summary>
 		public static List<Sector> GetDublicateSectors(Sector[] sectors, int blockInSector, params int[] blocknumbers)
 		{
-			List<Sector> Sectors = new List<Sector>();
+			List<Sector> candidates = new List<Sector>();
 
-			var list = sectors.Where(x => x.IsAllEquals).ToList();
+			var uniformSectors = sectors.Where(x => x.IsAllEquals).ToList();
 
-            foreach (var item in list)
+            foreach (var item in uniformSectors)
 			{
 				if (item.IsAllEquals && blocknumbers.Contains(item.Bloks[0].BlockNumber))
 				{
-					Sectors.Add(item);
+					candidates.Add(item);
 				}
 			}
 
-			var A = new EqualsSectors(Sectors, blockInSector).MaxRange;
+			var candidateRange = new EqualsSectors(candidates, blockInSector).MaxRange;
 
-			var B = new EqualsSectors(sectors.Where(x => x.IsAllEquals).ToList(), blockInSector).MaxRange;
+			var longestRange = new EqualsSectors(sectors.Where(x => x.IsAllEquals).ToList(), blockInSector).MaxRange;
 
-			if (A == null || B == null)
+			if (candidateRange == null || longestRange == null)
 			{
 				return new List<Sector>();
 			}
 
 			else
 			{
-				if (A.Count < B.Count)
+				if (candidateRange.Count < longestRange.Count)
 				{
 					return new List<Sector>();
 				}
 
-				return A;
+				return candidateRange;
 			}
         }
 

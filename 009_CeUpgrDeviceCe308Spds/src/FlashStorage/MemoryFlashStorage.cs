@@ -48,22 +48,22 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
 
 			var countFramesInSector = CountBlockInSector;
 
-			var points = bytes.DoubleSplitArray(FrameSize, countFrm);
+			var blockFrames = bytes.DoubleSplitArray(FrameSize, countFrm);
 
-			var Blocks = new Block[points.Length];
+			var blocks = new Block[blockFrames.Length];
 
-			for (int i = 0; i < Blocks.Length; i++)
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				Blocks[i] = new Block(points[i], i);
+				blocks[i] = new Block(blockFrames[i], i);
 			}
 
-			var Sectors2 = Blocks.Split(countFramesInSector).ToList();
+			var sectorBlocks = blocks.Split(countFramesInSector).ToList();
 
-			Sectors = new Sector[Sectors2.Count];
+			Sectors = new Sector[sectorBlocks.Count];
 
 			for (int i = 0; i < Sectors.Length; i++)
 			{
-				Sectors[i] = new Sector(Sectors2[i].ToArray());
+				Sectors[i] = new Sector(sectorBlocks[i].ToArray());
 			}
 		}
 

@@ -16,24 +16,24 @@ namespace CeUpgrDeviceCe308Spds.Utils
 
             int count = 0;
 
-            List<T> sectorl = new List<T>();
+            List<T> chunk = new List<T>();
 
             foreach (var item in array)
             {
-                sectorl.Add(item);
+                chunk.Add(item);
                 count++;
 
                 if (count == size)
                 {
-                    list.Add(sectorl);
+                    list.Add(chunk);
 
-                    sectorl = new List<T>();
+                    chunk = new List<T>();
                     count = 0;
                 }
             }
 
             if(count !=0)
-                list.Add(sectorl);
+                list.Add(chunk);
 
             return list;
         }
@@ -60,40 +60,40 @@ namespace CeUpgrDeviceCe308Spds.Utils
         {
             var frames = array.SplitArray(frameSize);
 
-            List<T[][]> sectors = new List<T[][]>();
+            List<T[][]> groups = new List<T[][]>();
 
-            var blockPerSector = new T[countFrame][];
+            var group = new T[countFrame][];
 
-            int countBLocInSector = 0;
+            int countInGroup = 0;
 
             for (int itemFrame = 0; itemFrame < frames.Length; itemFrame++)
             {
-                if (countBLocInSector == countFrame)
+                if (countInGroup == countFrame)
                 {
-                    countBLocInSector = 0;
+                    countInGroup = 0;
 
-                    sectors.Add(blockPerSector);
+                    groups.Add(group);
 
-                    blockPerSector = new T[countFrame][];
+                    group = new T[countFrame][];
                 }
 
-                blockPerSector[countBLocInSector] = frames[itemFrame];
+                group[countInGroup] = frames[itemFrame];
 
-                countBLocInSector++;
+                countInGroup++;
             }
 
             // The last group may be short; its unused null slots are removed so every frame in it
             // is real.
-            if (countBLocInSector != 0)
+            if (countInGroup != 0)
             {
-                List<T[]> itemsBlock = blockPerSector.ToList();
+                List<T[]> itemsBlock = group.ToList();
 
                 itemsBlock.RemoveAll(item => item == null);
 
-                sectors.Add(itemsBlock.ToArray());
+                groups.Add(itemsBlock.ToArray());
             }
 
-            return sectors.ToArray();
+            return groups.ToArray();
         }
 
         /// <summary>
