@@ -46,8 +46,6 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
             // remainder in BlockSize is dropped.
             var countFrm = BlockSize / FrameSize;
 
-			var countFramesInSector = CountBlockInSector;
-
 			var blockFrames = bytes.DoubleSplitArray(FrameSize, countFrm);
 
 			var blocks = new Block[blockFrames.Length];
@@ -57,7 +55,7 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
 				blocks[i] = new Block(blockFrames[i], i);
 			}
 
-			var sectorBlocks = blocks.Split(countFramesInSector).ToList();
+			var sectorBlocks = blocks.Split(CountBlockInSector).ToList();
 
 			Sectors = new Sector[sectorBlocks.Count];
 
