@@ -55,20 +55,20 @@ namespace CeUpgrSpds2
         public bool TryParse(string settingsString) {
 
             var state = true;
-            string[] vs = settingsString.Split('~');
-            if (vs.Length >= 7)
+            string[] fields = settingsString.Split('~');
+            if (fields.Length >= 7)
             {
                 try
                 {
-                    DeviceID = int.Parse(vs[0]);
-                    ClientAddress = int.Parse(vs[1]);
+                    DeviceID = int.Parse(fields[0]);
+                    ClientAddress = int.Parse(fields[1]);
                     // Only the number 2 selects Gmac.
-                    Authentication = int.Parse(vs[2]) == 2 ? AuthenticationType.Gmac : AuthenticationType.High;
-                    Password = vs[3];
-                    AuthenticationKey = vs[4];
-                    BlockChiperKey = vs[5];
+                    Authentication = int.Parse(fields[2]) == 2 ? AuthenticationType.Gmac : AuthenticationType.High;
+                    Password = fields[3];
+                    AuthenticationKey = fields[4];
+                    BlockChiperKey = fields[5];
                     // This format matches "HDLC" in capitals, unlike the JSON reader.
-                    Interface = vs[6].Contains("HDLC") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapped;
+                    Interface = fields[6].Contains("HDLC") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapped;
                 }
                 catch (System.Exception ex)
                 {

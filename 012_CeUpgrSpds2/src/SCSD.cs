@@ -39,45 +39,45 @@ namespace CeUpgrSpds2
         public Scsd(string str) : this()
         {
             // Both '.' and ',' separate parts; missing or non-numeric parts stay 0.
-            var s1 = str.Split(new char[] { '.', ',' });
-            if (s1.Length > 0)
+            var parts = str.Split(new char[] { '.', ',' });
+            if (parts.Length > 0)
             {
-                if (int.TryParse(s1[0], out int val))
+                if (int.TryParse(parts[0], out int val))
                 {
                     V0 = val;
                 }
             }
-            if (s1.Length > 1)
+            if (parts.Length > 1)
             {
-                if (int.TryParse(s1[1], out int val1))
+                if (int.TryParse(parts[1], out int val1))
                 {
                     V1 = val1;
                 }
             }
-            if (s1.Length > 2)
+            if (parts.Length > 2)
             {
-                if (int.TryParse(s1[2], out int val2))
+                if (int.TryParse(parts[2], out int val2))
                 {
                     V2 = val2;
                 }
             }
-            if (s1.Length > 3)
+            if (parts.Length > 3)
             {
-                if (int.TryParse(s1[3], out int val))
+                if (int.TryParse(parts[3], out int val))
                 {
                     V3 = val;
                 }
             }
-            if (s1.Length > 4)
+            if (parts.Length > 4)
             {
-                if (int.TryParse(s1[4], out int val))
+                if (int.TryParse(parts[4], out int val))
                 {
                     V4 = val;
                 }
             }
-            if (s1.Length > 5)
+            if (parts.Length > 5)
             {
-                if (int.TryParse(s1[5], out int val))
+                if (int.TryParse(parts[5], out int val))
                 {
                     V5 = val;
                 }

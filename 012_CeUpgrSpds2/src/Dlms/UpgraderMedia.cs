@@ -48,7 +48,7 @@ namespace CeUpgrSpds2.Dlms
                 }
                 // The reply is merged into args, so repeated calls accumulate one logical reply
                 // across frames.
-                Magic(responseBuffer.Value.ToArray(), args);
+                AppendReply(responseBuffer.Value.ToArray(), args);
                 return args;
             }
             catch (Exception e)
@@ -60,18 +60,18 @@ namespace CeUpgrSpds2.Dlms
         /// The first call stores the decoded value; later calls append arrays or concatenate
         /// strings, and any other type is left unchanged.
         /// </summary>
-        public static void Magic<T>(byte[] buffer, ReceiveParameters<T> args)
+        public static void AppendReply<T>(byte[] buffer, ReceiveParameters<T> args)
         {
-            var tmp = GXCommon.ByteArrayToObject(buffer, typeof(T), out int index);
+            var decoded = GXCommon.ByteArrayToObject(buffer, typeof(T), out int index);
             if (args.Reply == null)
             {
-                args.Reply = (T)tmp;
+                args.Reply = (T)decoded;
                 return;
             }
             if (args.Reply is Array)
             {
                 var baseArray = args.Reply as Array;
-                var readedArray = tmp switch
+                var readedArray = decoded switch
                 {
                     Array z => z,
                     _ => throw new ArgumentException()
@@ -89,8 +89,8 @@ namespace CeUpgrSpds2.Dlms
 #pragma warning disable 253
             if (args.Reply is string)
             {
-                tmp = (args.Reply as string) + (string)(tmp);
-                args.Reply = (T)(tmp);
+                decoded = (args.Reply as string) + (string)(decoded);
+                args.Reply = (T)(decoded);
                 return;
             }
 #pragma warning restore 253
