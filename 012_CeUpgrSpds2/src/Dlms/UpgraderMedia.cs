@@ -80,10 +80,9 @@ namespace CeUpgrSpds2.Dlms
                 // T must be an array type with a length constructor, e.g. 3 existing plus 2 read
                 // gives a 5-element array.
                 var dst = (Array)Activator.CreateInstance(typeof(T), new object[] { length });
-                Array.Copy(args.Reply as Array, dst, baseArray.Length);
+                Array.Copy(baseArray, dst, baseArray.Length);
                 Array.Copy(readedArray, 0, dst, baseArray.Length, readedArray.Length);
-                object rese = dst;
-                args.Reply = (T)(rese);
+                args.Reply = (T)(object)dst;
                 return;
             }
 #pragma warning disable 253
