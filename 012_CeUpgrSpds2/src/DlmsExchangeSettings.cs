@@ -70,7 +70,7 @@ namespace CeUpgrSpds2
                     // This format matches "HDLC" in capitals, unlike the JSON reader.
                     Interface = fields[6].Contains("HDLC") ? InterfaceTypeSett.Hdlc : InterfaceTypeSett.Wrapped;
                 }
-                catch (System.Exception ex)
+                catch (System.Exception)
                 {
                     state = false;
                 }
