@@ -46,24 +46,22 @@ namespace CeUpgrDeviceCe308Spds.FlashStorage
             // remainder in BlockSize is dropped.
             var countFrm = BlockSize / FrameSize;
 
-			var countFramesInSector = CountBlockInSector;
+			var blockFrames = bytes.DoubleSplitArray(FrameSize, countFrm);
 
-			var points = bytes.DoubleSplitArray(FrameSize, countFrm);
+			var blocks = new Block[blockFrames.Length];
 
-			var Blocks = new Block[points.Length];
-
-			for (int i = 0; i < Blocks.Length; i++)
+			for (int i = 0; i < blocks.Length; i++)
 			{
-				Blocks[i] = new Block(points[i], i);
+				blocks[i] = new Block(blockFrames[i], i);
 			}
 
-			var Sectors2 = Blocks.Split(countFramesInSector).ToList();
+			var sectorBlocks = blocks.Split(CountBlockInSector).ToList();
 
-			Sectors = new Sector[Sectors2.Count];
+			Sectors = new Sector[sectorBlocks.Count];
 
 			for (int i = 0; i < Sectors.Length; i++)
 			{
-				Sectors[i] = new Sector(Sectors2[i].ToArray());
+				Sectors[i] = new Sector(sectorBlocks[i].ToArray());
 			}
 		}
 
