@@ -48,34 +48,34 @@ namespace GarmeZa
             // Reverses the caller's bytes in place, so the buffer stays reversed after the call.
             buff.Reverse();
 
-            var indexL = buff[0];
-            var indexH = buff[1];
+            var group = buff[0];
+            var bits = buff[1];
 
             int id = 0;
             // Counts up to the highest set bit, giving 1 to 8 for one bit. 0x02 with group 1 gives
             // 10.
-            while (indexH > 0)
+            while (bits > 0)
             {
-                indexH >>= 1;
+                bits >>= 1;
                 id++;
             }
 
-            return (ushort)(indexL * GroupSize + id);
+            return (ushort)(group * GroupSize + id);
         }
-        public static ushort GetDataUnitIdFromMsg(ushort buff)
+        public static ushort GetDataUnitIdFromMsg(ushort dataUnitId)
         {
             // Expects the group in the high byte, as GetDataUnitId produces.
-            var indexL = buff >> 8;
-            var indexH = buff & 0xFF;
+            var group = dataUnitId >> 8;
+            var bits = dataUnitId & 0xFF;
 
             int id = 0;
-            while (indexH > 0)
+            while (bits > 0)
             {
-                indexH >>= 1;
+                bits >>= 1;
                 id++;
             }
 
-            return (ushort)(indexL * GroupSize + id);
+            return (ushort)(group * GroupSize + id);
         }
         /// <summary>
         /// Byte addition wraps, so this is the sum modulo 256.

@@ -12,10 +12,10 @@ namespace GarmeZa.CCO
 
         public override void ParseBytes(Span<byte> buffer)
         {
-            // The two-byte numbers are built by CmdUtils.GetReversedString, so they are taken in
+            // The two-byte codes are built by CmdUtils.GetReversedString, so they are taken in
             // reversed byte order.
-            var userNumber = CmdUtils.GetReversedString(buffer.Slice(0, 2));
-            var deviceNumber = CmdUtils.GetReversedString(buffer.Slice(2, 2));
+            var manufacturerCode = CmdUtils.GetReversedString(buffer.Slice(0, 2));
+            var chipCode = CmdUtils.GetReversedString(buffer.Slice(2, 2));
             // The date bytes are read as BCD. Each byte's hex text is parsed as a decimal number,
             // so 0x25 becomes 25, which is why hex digits A to F would make Convert throw.
             var dateBytes = BitConverter.ToString(buffer.Slice(4, 3).ToArray()).Split('-');
@@ -27,7 +27,7 @@ namespace GarmeZa.CCO
             var productionDate = new DateTime(year + 2000, month, day);
             var firmwareVersion = new FirmwareVersion(buffer.Slice(7, 2));
 
-            Version = new VersionCCO(userNumber, deviceNumber, productionDate, firmwareVersion);
+            Version = new VersionCCO(manufacturerCode, chipCode, productionDate, firmwareVersion);
         }
 
         public override string ToString()

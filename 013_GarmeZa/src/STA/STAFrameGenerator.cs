@@ -40,7 +40,7 @@ namespace GarmeZa.STA
          StringBuilder sb = new StringBuilder();
          if (address.Length < STA_ADDRESS_LENGTH)
          {
-            for (int a = STA_ADDRESS_LENGTH - address.Length, i = 0; i < a; i++)
+            for (int padCount = STA_ADDRESS_LENGTH - address.Length, i = 0; i < padCount; i++)
             {
                sb.Append('0');
             }
@@ -63,10 +63,10 @@ namespace GarmeZa.STA
          var addrSpan = address.AsSpan();
          for (int i = 0; i < address.Length; i += 2)
          {
-            var parSpan = addrSpan.Slice(i, 2);
-            var v1 = parSpan[0];
-            var v2 = parSpan[1];
-            var val = Char.GetNumericValue(v1) * HEX_BASE + Char.GetNumericValue(v2);
+            var pair = addrSpan.Slice(i, 2);
+            var highDigit = pair[0];
+            var lowDigit = pair[1];
+            var val = Char.GetNumericValue(highDigit) * HEX_BASE + Char.GetNumericValue(lowDigit);
             data.Add((byte)val);
          }
          data.Reverse();
