@@ -26,9 +26,9 @@ namespace GarmeZa
         {
             if (id == 1) return 1;
 
-            int group = id / 8;
+            int group = id / GroupSize;
             int value = 1;
-            int mod = id % 8;
+            int mod = id % GroupSize;
             if (mod > 0)
             {
                 value <<= mod - 1;

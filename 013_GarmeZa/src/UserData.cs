@@ -38,7 +38,7 @@ namespace GarmeZa
       /// </summary>
       public IEnumerable<byte> GetRequestBytes()
       {
-         var bytes = new List<byte> { 0x43 };
+         var bytes = new List<byte> { CmdUtils.CONTROL_FIELD_SEND };
          bytes.AddRange(GetInfoField());
          bytes.AddRange(GetAddress());
          bytes.Add(Unit.AFN);
@@ -53,9 +53,9 @@ namespace GarmeZa
          var length = (ushort)(3 + bytes.Count + 1);
          bytes.InsertRange(0, BitConverter.GetBytes(length));
 
-         var data = new List<byte> { 0x68 };
+         var data = new List<byte> { CmdUtils.HEAD };
          data.AddRange(bytes);
-         data.Add(0x16);
+         data.Add(CmdUtils.TAIL);
 
          return data;
       }
@@ -63,7 +63,7 @@ namespace GarmeZa
       private IEnumerable<byte> GetInfoField()
       {
          //ModuleIdentification, Reserved, reserved, reserved, reserved, MessageSequenceNumber
-         var buffer = new Byte[6] { (byte)ModuleIdentification, 0, 0, 0, 0, MessageSequenceNumber };
+         var buffer = new Byte[_infoFieldLength] { (byte)ModuleIdentification, 0, 0, 0, 0, MessageSequenceNumber };
 
          return buffer;
       }

@@ -55,7 +55,7 @@ namespace GarmeZa.CCO
             var mm = Convert.ToInt32(dateStr[1]);
             var yy = Convert.ToInt32(dateStr[2]);
             // The date is day, month, year in that order, with the year taken as 2000 onward.
-            var verDate = new DateTime(yy + 2000, mm, dd);
+            var verDate = new DateTime(yy + CmdUtils.YEAR_OFFSET, mm, dd);
 
             var manufacturerCode = buffer.Slice(11, 2).GetReversedString();
             var chipCode = buffer.Slice(13, 2).GetReversedString();

@@ -24,7 +24,7 @@ namespace GarmeZa.CCO
             var year = Convert.ToInt32(dateBytes[2]);
             // The year byte counts from 2000, so 0x24 gives 2024. An invalid day or month makes
             // the DateTime constructor throw.
-            var productionDate = new DateTime(year + 2000, month, day);
+            var productionDate = new DateTime(year + CmdUtils.YEAR_OFFSET, month, day);
             var firmwareVersion = new FirmwareVersion(buffer.Slice(7, 2));
 
             Version = new VersionCCO(manufacturerCode, chipCode, productionDate, firmwareVersion);

@@ -76,9 +76,9 @@ namespace GarmeZa.STA
 
       private IEnumerable<byte> GetHeader()
       {
-         var data = new List<byte> { 0x68 };
+         var data = new List<byte> { CmdUtils.HEAD };
          data.AddRange(GetByteAddress(_staAddress));
-         data.Add(0x68);
+         data.Add(CmdUtils.HEAD);
          return data;
       }
 
@@ -126,7 +126,7 @@ namespace GarmeZa.STA
 
          // The checksum covers everything from the first 0x68 through the body.
          bytes.Add(CmdUtils.CheckSum(bytes));
-         bytes.Add(0x16);
+         bytes.Add(CmdUtils.TAIL);
 
          return bytes.ToArray();
       }
