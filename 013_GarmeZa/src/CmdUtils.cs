@@ -133,8 +133,7 @@ namespace GarmeZa
 
         public static Span<byte> FillZeros(Span<byte> bytes, int length=8)
         {
-            var dataBytes = new byte[length];
-            var newBuff = dataBytes.AsSpan();
+            var newBuff = new byte[length].AsSpan();
 
             bytes.CopyTo(newBuff);
 
@@ -144,13 +143,11 @@ namespace GarmeZa
         public static DeviceVersion ToDeviceVersion(this FirmwareVersion firmwareVersion)
         {
             // The fourth version part is always "0".
-            var version = new DeviceVersion(
+            return new DeviceVersion(
                        firmwareVersion.Major.ToString(),
                        firmwareVersion.Minor.ToString(),
                        firmwareVersion.Patch,
                        "0");
-
-            return version;
         }
     }
 }

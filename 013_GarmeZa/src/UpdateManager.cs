@@ -83,7 +83,7 @@ namespace GarmeZa
 
          var fileId = GetFileId(moduleType);
 
-         var fileTransfer = new FileTransfer_15F1
+         return new FileTransfer_15F1
          {
             CurrentSegmentId = frameId,
             FileID = fileId,
@@ -92,7 +92,6 @@ namespace GarmeZa
             LengthOfSegment = segmentLen,
             FileData = segmentData
          };
-         return fileTransfer;
       }
 
       /// <summary>
@@ -113,8 +112,7 @@ namespace GarmeZa
             start = frameId * SegmentSize;
             segmentData = FileData.Slice(start, FileData.Length - start);
          }
-         var fileTransfer = new STA.FileTransfer(segmentData, TotalSegments, frameId, _logger);
-         return fileTransfer;
+         return new STA.FileTransfer(segmentData, TotalSegments, frameId, _logger);
       }
    }
 }

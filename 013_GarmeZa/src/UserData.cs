@@ -63,9 +63,7 @@ namespace GarmeZa
       private IEnumerable<byte> GetInfoField()
       {
          //ModuleIdentification, Reserved, reserved, reserved, reserved, MessageSequenceNumber
-         var buffer = new Byte[_infoFieldLength] { (byte)ModuleIdentification, 0, 0, 0, 0, MessageSequenceNumber };
-
-         return buffer;
+         return new Byte[_infoFieldLength] { (byte)ModuleIdentification, 0, 0, 0, 0, MessageSequenceNumber };
       }
 
       private IEnumerable<byte> GetAddress()

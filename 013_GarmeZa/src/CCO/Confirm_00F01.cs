@@ -23,9 +23,8 @@ namespace GarmeZa.CCO
 
       public override void ParseBytes(Span<byte> buffer)
       {
-         var span = buffer;
          // Little-endian; a buffer shorter than two bytes throws.
-         ushort val= BitConverter.ToUInt16(span.Slice(span.Length-2, 2));
+         ushort val= BitConverter.ToUInt16(buffer.Slice(buffer.Length-2, 2));
          WaitTime = TimeSpan.FromSeconds(val);
       }
    }

@@ -22,8 +22,7 @@ namespace GarmeZa.CCO
 
       public override void ParseBytes(Span<byte> buffer)
       {
-         var span = buffer;
-         Error = (ErrorStatusWord)span[span.Length - 1];
+         Error = (ErrorStatusWord)buffer[buffer.Length - 1];
       }
    }
 }
