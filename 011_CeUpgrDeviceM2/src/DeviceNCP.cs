@@ -34,7 +34,7 @@ namespace CeUpgrDeviceM2
         private uint numberOfMissedBlocks = 32; //32 пакета максимальное количество запрашиваемых пакетов
 
 
-        public DeviceNCP(IConnectionLib chanel, ILogger _logger) : base(chanel, _logger)
+        public DeviceNCP(IConnectionLib channel, ILogger logger) : base(channel, logger)
         {
             uartModeTimer.Elapsed += UartModeTimer_Elapsed;
         }
