@@ -379,7 +379,7 @@ namespace CeUpgrDeviceM2
                 // by the device match the loaded file; any mismatch starts a fresh initialisation.
                 if (stat.ProdVariant == _hexFile.ProdVar && stat.ProdVersion == _hexFile.ProdVer &&
                     stat.ProdHard == _hexFile.ProdHard && stat.ProdId == _hexFile.ProdId &&
-                    stat.Integr == _hexFile.Integer)
+                    stat.Integr == _hexFile.Integr)
                 {
                     var block = (int)stat.ProdLastBlock;
                     //проверяем по полученным данным (иногда сбой приводит к тому что не увеличивается ProdLastBlock)

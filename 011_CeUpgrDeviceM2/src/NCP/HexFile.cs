@@ -20,7 +20,7 @@ namespace CeUpgrDeviceM2.NCP
             ProdVar = hexData.Span[12];
             ProdHard = hexData.Span[13];
             ProdFmt = hexData.Span[14];
-            Integer = BitConverter.ToUInt32(hexData.Span.Slice(15, 4));
+            Integr = BitConverter.ToUInt32(hexData.Span.Slice(15, 4));
             // The payload excludes the 19-byte header and the 4-byte trailer; a 100-byte image
             // gives 77 payload bytes.
             HexBytes = hexData.Slice(19, hexData.Length - 4 - 19);
@@ -48,7 +48,7 @@ namespace CeUpgrDeviceM2.NCP
 
         public byte ProdFmt { get; }
 
-        public UInt32 Integer { get; }
+        public UInt32 Integr { get; }
 
         public ReadOnlyMemory<byte> HexBytes { get; }
 
