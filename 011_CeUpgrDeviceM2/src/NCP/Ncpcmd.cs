@@ -22,7 +22,7 @@ namespace CeUpgrDeviceM2.NCP
         /// Compares all four fields; this is an overload taking DevicesVersions and does not
         /// override object.Equals or GetHashCode.
         /// </summary>
-        public bool Equals(DevicesVersions obj) => (Id == ((DevicesVersions)obj).Id && Version == ((DevicesVersions)obj).Version && Variant == ((DevicesVersions)obj).Variant && Hard == ((DevicesVersions)obj).Hard);
+        public bool Equals(DevicesVersions other) => (Id == ((DevicesVersions)other).Id && Version == ((DevicesVersions)other).Version && Variant == ((DevicesVersions)other).Variant && Hard == ((DevicesVersions)other).Hard);
         public override string ToString() => (String.Format("Product ID {0} Version {1} Variant {2} Hard {3}", Id, Version, Variant, Hard));
     }
 
@@ -273,7 +273,7 @@ namespace CeUpgrDeviceM2.NCP
         {
             try
             {
-                UInt32 currentBlockNumInFile = 0;
+                UInt32 passedBlocksSizeInFile = 0;
                 UInt32 currentBlockSizeInFile = _hexFile.BlockLength;
                 UInt32 blockNumWithRemainder = _blockNum;
                 UInt32 currentStartAddressInFile = _hexFile.StartAddress;
@@ -282,14 +282,14 @@ namespace CeUpgrDeviceM2.NCP
                 while ((_hexFile.PartMaxSize * blockNumWithRemainder) >= currentBlockSizeInFile)
                 {
                     _logger.Debug("MIRACLE");
-                    currentBlockNumInFile += currentBlockSizeInFile;
+                    passedBlocksSizeInFile += currentBlockSizeInFile;
                     blockNumWithRemainder = blockNumWithRemainder - (currentBlockSizeInFile + _hexFile.PartMaxSize - 1) / _hexFile.PartMaxSize;
                     try
                     {
-                        currentBlockSizeInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(currentBlockNumInFile + regionOffsetInFile + 4), 4));
-                        currentStartAddressInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(currentBlockNumInFile + regionOffsetInFile), 4));
+                        currentBlockSizeInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(passedBlocksSizeInFile + regionOffsetInFile + 4), 4));
+                        currentStartAddressInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(passedBlocksSizeInFile + regionOffsetInFile), 4));
                         regionOffsetInFile += 8;
-                        sliceOffsetInFile = currentBlockNumInFile + regionOffsetInFile;
+                        sliceOffsetInFile = passedBlocksSizeInFile + regionOffsetInFile;
                     }
                     catch
                     {
