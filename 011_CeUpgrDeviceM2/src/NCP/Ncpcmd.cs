@@ -22,7 +22,7 @@ namespace CeUpgrDeviceM2.NCP
         /// Compares all four fields; this is an overload taking DevicesVersions and does not
         /// override object.Equals or GetHashCode.
         /// </summary>
-        public bool Equals(DevicesVersions other) => (Id == ((DevicesVersions)other).Id && Version == ((DevicesVersions)other).Version && Variant == ((DevicesVersions)other).Variant && Hard == ((DevicesVersions)other).Hard);
+        public bool Equals(DevicesVersions other) => (Id == other.Id && Version == other.Version && Variant == other.Variant && Hard == other.Hard);
         public override string ToString() => (String.Format("Product ID {0} Version {1} Variant {2} Hard {3}", Id, Version, Variant, Hard));
     }
 
@@ -160,7 +160,7 @@ namespace CeUpgrDeviceM2.NCP
         {
             ArrayList cont = new ArrayList();
             cont.Add((byte)6);
-            Utils.pack(cont, (UInt32)RAddr);
+            Utils.pack(cont, RAddr);
             cont.Add((byte)0);
             cont.Add((byte)Cmd.cmd);
             if ((byte)Cmd.cmd != 1 && Cmd.Data != null && Cmd.Data.Length > 0)
@@ -256,7 +256,7 @@ namespace CeUpgrDeviceM2.NCP
             _hexFile = hexFile;
             _blockData = getDataFromHexFile();
             if (_blockData == null) return;
-            _blockSize = (UInt32)hexFile.PartMaxSize;
+            _blockSize = hexFile.PartMaxSize;
             var packet = new List<byte>();
             packet.AddRange(BitConverter.GetBytes(blockNum));
             packet.AddRange(BitConverter.GetBytes(_blockAddress));
