@@ -499,13 +499,13 @@ namespace CeUpgrDeviceM2
 
                 cmd.Parse(byteArr);
 
-                if (cmd.Cmd is NCPFuData data)
+                if (cmd.Cmd is NCPFuData)
                 {
                     return block;
                 }
 
                 var error = "Ошибка разбора пакета";
-                if (cmd.Cmd is NCPError err)
+                if (cmd.Cmd is NCPError)
                 {
                     error = "Подтверждение с ошибкой";
                     _logger.Error(error);
@@ -584,8 +584,7 @@ namespace CeUpgrDeviceM2
                 if (deferredTime > TimeSpan.Zero)
                 {
                     //запрашиваем отложенное применение при запросе применения по времени
-                    var deferredApplyResult = await DeferredApply(deferredTime, token);
-                    return deferredApplyResult;
+                    return await DeferredApply(deferredTime, token);
                 }
 
                 var cmd = new ncpCmd()
