@@ -632,8 +632,8 @@ namespace CeUpgrDeviceM2
         {
             //у модуля с несколькими версиями метка подтверждения 205, у остальных 213
             if (isLanritix)
-                return buff[6] == 205;
-            return buff[6] == 213;
+                return (Ncpcmd)buff[6] == Ncpcmd.SetMode;
+            return (Ncpcmd)buff[6] == Ncpcmd.DeffApply;
         }
 
         private async Task<Result<bool, Error>> DeferredApply(TimeSpan deferredTime, CancellationToken token)

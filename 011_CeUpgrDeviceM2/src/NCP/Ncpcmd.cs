@@ -163,7 +163,7 @@ namespace CeUpgrDeviceM2.NCP
             Utils.pack(cont, RAddr);
             cont.Add((byte)0);
             cont.Add((byte)Cmd.cmd);
-            if ((byte)Cmd.cmd != 1 && Cmd.Data != null && Cmd.Data.Length > 0)
+            if (Cmd.cmd != Ncpcmd.Whois && Cmd.Data != null && Cmd.Data.Length > 0)
                 cont.AddRange(Cmd.Data);
             cont.Add((byte)0);
             cont.Add((byte)0);
