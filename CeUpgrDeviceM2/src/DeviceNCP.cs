@@ -34,7 +34,7 @@ namespace CeUpgrDeviceM2
         private uint numberOfMissedBlocks = 32; //32 пакета максимальное количество запрашиваемых пакетов
 
 
-        public DeviceNCP(IConnectionLib chanel, ILogger _logger) : base(chanel, _logger)
+        public DeviceNCP(IConnectionLib channel, ILogger logger) : base(channel, logger)
         {
             uartModeTimer.Elapsed += UartModeTimer_Elapsed;
         }
@@ -379,7 +379,7 @@ namespace CeUpgrDeviceM2
                 // by the device match the loaded file; any mismatch starts a fresh initialisation.
                 if (stat.ProdVariant == _hexFile.ProdVar && stat.ProdVersion == _hexFile.ProdVer &&
                     stat.ProdHard == _hexFile.ProdHard && stat.ProdId == _hexFile.ProdId &&
-                    stat.Integr == _hexFile.Integer)
+                    stat.Integr == _hexFile.Integr)
                 {
                     var block = (int)stat.ProdLastBlock;
                     //проверяем по полученным данным (иногда сбой приводит к тому что не увеличивается ProdLastBlock)
@@ -499,13 +499,13 @@ namespace CeUpgrDeviceM2
 
                 cmd.Parse(byteArr);
 
-                if (cmd.Cmd is NCPFuData data)
+                if (cmd.Cmd is NCPFuData)
                 {
                     return block;
                 }
 
                 var error = "Ошибка разбора пакета";
-                if (cmd.Cmd is NCPError err)
+                if (cmd.Cmd is NCPError)
                 {
                     error = "Подтверждение с ошибкой";
                     _logger.Error(error);
@@ -584,8 +584,7 @@ namespace CeUpgrDeviceM2
                 if (deferredTime > TimeSpan.Zero)
                 {
                     //запрашиваем отложенное применение при запросе применения по времени
-                    var deferredApplyResult = await DeferredApply(deferredTime, token);
-                    return deferredApplyResult;
+                    return await DeferredApply(deferredTime, token);
                 }
 
                 var cmd = new ncpCmd()
@@ -633,8 +632,8 @@ namespace CeUpgrDeviceM2
         {
             //у модуля с несколькими версиями метка подтверждения 205, у остальных 213
             if (isLanritix)
-                return buff[6] == 205;
-            return buff[6] == 213;
+                return (Ncpcmd)buff[6] == Ncpcmd.SetMode;
+            return (Ncpcmd)buff[6] == Ncpcmd.DeffApply;
         }
 
         private async Task<Result<bool, Error>> DeferredApply(TimeSpan deferredTime, CancellationToken token)

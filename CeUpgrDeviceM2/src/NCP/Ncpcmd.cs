@@ -22,7 +22,7 @@ namespace CeUpgrDeviceM2.NCP
         /// Compares all four fields; this is an overload taking DevicesVersions and does not
         /// override object.Equals or GetHashCode.
         /// </summary>
-        public bool Equals(DevicesVersions obj) => (Id == ((DevicesVersions)obj).Id && Version == ((DevicesVersions)obj).Version && Variant == ((DevicesVersions)obj).Variant && Hard == ((DevicesVersions)obj).Hard);
+        public bool Equals(DevicesVersions other) => (Id == other.Id && Version == other.Version && Variant == other.Variant && Hard == other.Hard);
         public override string ToString() => (String.Format("Product ID {0} Version {1} Variant {2} Hard {3}", Id, Version, Variant, Hard));
     }
 
@@ -160,10 +160,10 @@ namespace CeUpgrDeviceM2.NCP
         {
             ArrayList cont = new ArrayList();
             cont.Add((byte)6);
-            Utils.pack(cont, (UInt32)RAddr);
+            Utils.pack(cont, RAddr);
             cont.Add((byte)0);
             cont.Add((byte)Cmd.cmd);
-            if ((byte)Cmd.cmd != 1 && Cmd.Data != null && Cmd.Data.Length > 0)
+            if (Cmd.cmd != Ncpcmd.Whois && Cmd.Data != null && Cmd.Data.Length > 0)
                 cont.AddRange(Cmd.Data);
             cont.Add((byte)0);
             cont.Add((byte)0);
@@ -256,7 +256,7 @@ namespace CeUpgrDeviceM2.NCP
             _hexFile = hexFile;
             _blockData = getDataFromHexFile();
             if (_blockData == null) return;
-            _blockSize = (UInt32)hexFile.PartMaxSize;
+            _blockSize = hexFile.PartMaxSize;
             var packet = new List<byte>();
             packet.AddRange(BitConverter.GetBytes(blockNum));
             packet.AddRange(BitConverter.GetBytes(_blockAddress));
@@ -273,7 +273,7 @@ namespace CeUpgrDeviceM2.NCP
         {
             try
             {
-                UInt32 currentBlockNumInFile = 0;
+                UInt32 passedBlocksSizeInFile = 0;
                 UInt32 currentBlockSizeInFile = _hexFile.BlockLength;
                 UInt32 blockNumWithRemainder = _blockNum;
                 UInt32 currentStartAddressInFile = _hexFile.StartAddress;
@@ -282,14 +282,14 @@ namespace CeUpgrDeviceM2.NCP
                 while ((_hexFile.PartMaxSize * blockNumWithRemainder) >= currentBlockSizeInFile)
                 {
                     _logger.Debug("MIRACLE");
-                    currentBlockNumInFile += currentBlockSizeInFile;
+                    passedBlocksSizeInFile += currentBlockSizeInFile;
                     blockNumWithRemainder = blockNumWithRemainder - (currentBlockSizeInFile + _hexFile.PartMaxSize - 1) / _hexFile.PartMaxSize;
                     try
                     {
-                        currentBlockSizeInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(currentBlockNumInFile + regionOffsetInFile + 4), 4));
-                        currentStartAddressInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(currentBlockNumInFile + regionOffsetInFile), 4));
+                        currentBlockSizeInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(passedBlocksSizeInFile + regionOffsetInFile + 4), 4));
+                        currentStartAddressInFile = BitConverter.ToUInt32(_hexFile.HexBytes.Span.Slice((int)(passedBlocksSizeInFile + regionOffsetInFile), 4));
                         regionOffsetInFile += 8;
-                        sliceOffsetInFile = currentBlockNumInFile + regionOffsetInFile;
+                        sliceOffsetInFile = passedBlocksSizeInFile + regionOffsetInFile;
                     }
                     catch
                     {
