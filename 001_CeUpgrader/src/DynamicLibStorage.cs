@@ -36,23 +36,23 @@ namespace CeUpgrader
             var requiredSettings = new Dictionary<string, IDictionary<string, object>>();
             foreach (var connLibName in ConnectionFactory.GetLoadedLibsNames())
             {
-                var requiredSetting = ConnectionFactory.CreateConnection(connLibName, _loggerFactory.StubLogger);
-                if (requiredSetting.IsFailure)
+                var connectionResult = ConnectionFactory.CreateConnection(connLibName, _loggerFactory.StubLogger);
+                if (connectionResult.IsFailure)
                 {
-                    _logger.Error(requiredSetting.Error);
+                    _logger.Error(connectionResult.Error);
                     continue;
                 }
-                requiredSettings.Add(connLibName, requiredSetting.Value.RequiredSettings());
+                requiredSettings.Add(connLibName, connectionResult.Value.RequiredSettings());
             }
             foreach (var devLibName in DeviceFactory.GetLoadedLibsNames())
             {
-                var requiredSetting = DeviceFactory.CreateDeviceLib(devLibName, Extensions.ConnectionLibStub, _loggerFactory.StubLogger);
-                if (requiredSetting.IsFailure)
+                var deviceLibResult = DeviceFactory.CreateDeviceLib(devLibName, Extensions.ConnectionLibStub, _loggerFactory.StubLogger);
+                if (deviceLibResult.IsFailure)
                 {
-                    _logger.Error(requiredSetting.Error);
+                    _logger.Error(deviceLibResult.Error);
                     continue;
                 }
-                var deviceLib = requiredSetting.Value;
+                var deviceLib = deviceLibResult.Value;
                 requiredSettings.Add(devLibName, deviceLib.RequiredSettings());
             }
             return requiredSettings;

@@ -37,17 +37,17 @@ namespace CeUpgrader.DynamicLoad
 
 			// Directory.GetFiles throws if the folder is missing, and that exception is not caught
 			// here.
-			foreach (var d in Directory.GetFiles(folderPath, "*.dll"))
+			foreach (var dll in Directory.GetFiles(folderPath, "*.dll"))
 			{
 				try
 				{
 					// Reading the assembly name first makes a non-.NET file fail before LoadFrom,
 					// and the catch below only traces it and moves on.
-					var assembly = AssemblyName.GetAssemblyName(d);
+					var assemblyName = AssemblyName.GetAssemblyName(dll);
 
-					var refLib = Assembly.LoadFrom(d);
-					_logger?.Info("Дополнительная библиотека " + assembly.Name + " загружена");
-					_logger?.Info("--Версия "+assembly.Name + ": " + refLib.GetAssemblyVersion());
+					var refLib = Assembly.LoadFrom(dll);
+					_logger?.Info("Дополнительная библиотека " + assemblyName.Name + " загружена");
+					_logger?.Info("--Версия "+assemblyName.Name + ": " + refLib.GetAssemblyVersion());
 				}
 				catch (Exception ex)
 				{

@@ -42,17 +42,17 @@ namespace CeUpgrader.DynamicLoad
 			string frameFolder = DirectoryPaths.FramePath;
 
 			var dlls = Directory.GetFiles(frameFolder + $"{Path.DirectorySeparatorChar}{DirectoryPaths.ConnectionsLibFolder}", "*.dll");
-			Type actionInterfaceType = typeof(IConnectionLib);
+			Type libBaseType = typeof(IConnectionLib);
 			foreach (var dll in dlls)
 			{
 				try
 				{
-					var assembly = AssemblyName.GetAssemblyName(dll);
+					var assemblyName = AssemblyName.GetAssemblyName(dll);
 
 					var refLib = Assembly.LoadFrom(dll);
 					foreach (var type in refLib.GetTypes())
 					{
-						if (type != null && actionInterfaceType.IsAssignableFrom(type))
+						if (type != null && libBaseType.IsAssignableFrom(type))
 						{
 							if (!type.IsAbstract)
 							{
