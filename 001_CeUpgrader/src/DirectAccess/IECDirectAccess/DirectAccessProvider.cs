@@ -22,7 +22,7 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 		/// Кодировка для щнакового потока
 		/// </summary>
 		private readonly Encoding _encoding = Encoding.ASCII;
-		private readonly Regex _06Regex = new Regex("\u0006");
+		private readonly Regex _ackRegex = new Regex("\u0006");
 		private readonly TimeSpan _channelTimeout = TimeSpan.FromSeconds(10);
 		/// <summary>
 		/// Four '!' bytes sent raw, without parity, to end direct access.
@@ -39,20 +39,20 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 		public async Task<Result<bool, Error>> OpenDirectChannel(DirectAccessOptions options, CancellationToken token)
 		{
 			//перед началом закроем DA
-			var res = await CloseDirectAccess(token);
-			if (res.IsFailure)
+			var closeRes = await CloseDirectAccess(token);
+			if (closeRes.IsFailure)
 			{
-				return res.Error;
+				return closeRes.Error;
 			}
 			// The command field is one byte, so timeouts are capped; for example 300 s gives 255
 			// and 30 s gives 0x1E.
 			var timeout = (options.DATimeout.TotalSeconds < 255)
 				? (byte)options.DATimeout.TotalSeconds : (byte)255;
 			var interfaceNum = options.InterfaceNumber;
-			var cmd1Res = await OpenIECSession(options, token);
-			if (cmd1Res.IsFailure)
+			var sessionRes = await OpenIECSession(options, token);
+			if (sessionRes.IsFailure)
 			{
-				return cmd1Res.Error;
+				return sessionRes.Error;
 			}
 			var result = await CMDDI(timeout, interfaceNum, token);
 			if (result.IsFailure)
@@ -80,16 +80,16 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 			// The baud-rate character is taken right after the first 'R'; for "/EMR5..." it is
 			// '5', which is echoed back in the option select.
 			var i = msg.IndexOf('R');
-			var BaudRateType = msg[i + 1];
+			var baudRateChar = msg[i + 1];
 
 			var baudRateRegex = new Regex("^\u0001P0\u0002(.*)\u0003.");
-			var cmd0Res = await SendAndReceive(_encoding.GetBytes($"\u00060{BaudRateType}1\r\n"), baudRateRegex, token);
-			if (cmd0Res.IsFailure)
+			var optionSelectRes = await SendAndReceive(_encoding.GetBytes($"\u00060{baudRateChar}1\r\n"), baudRateRegex, token);
+			if (optionSelectRes.IsFailure)
 			{
-				return cmd0Res.Error;
+				return optionSelectRes.Error;
 			}
 			// Password message carries a BCC; success is an ACK (0x06) reply.
-			var authResult = await SendAndReceive(GetIECBytes("\u0001P1\u0002(" + options.IECPassword + ")\u0003"), _06Regex, token);
+			var authResult = await SendAndReceive(GetIECBytes("\u0001P1\u0002(" + options.IECPassword + ")\u0003"), _ackRegex, token);
 			if (authResult.IsFailure)
 			{
 				return authResult.Error;
@@ -140,11 +140,11 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 					receiveData.Span[i] = (byte)(receiveData.Span[i] & 0x7F);
 				}
 				sb.Append(_encoding.GetString(receiveData.Span));
-				string s = sb.ToString();
+				string reply = sb.ToString();
 				// An "ERR" anywhere in the reply ends the wait at once as a device error.
-				if (s.Contains("ERR"))//если получили строку ERR, значит мы ошибочно открыли DA
+				if (reply.Contains("ERR"))//если получили строку ERR, значит мы ошибочно открыли DA
 				{
-					return Error.DeviceError(s);
+					return Error.DeviceError(reply);
 				}
 			} while (!validateAnswer.IsMatch(sb.ToString()));
 
@@ -157,9 +157,9 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 		private async Task<Result<bool, Error>> CMDDI(byte timeout, byte interfaceNum, CancellationToken token)
 		{
 			// Timeout is written as two hex digits; for example 30 becomes "1E".
-			var TimeOutHex = timeout.ToString("X").PadLeft(2, '0');
+			var timeoutHex = timeout.ToString("X").PadLeft(2, '0');
 
-			var cmdRes = await SendAndReceive(GetIECBytes($"\u0001W1\u0002CMDDI({interfaceNum}{TimeOutHex})\u0003"), _06Regex, token);
+			var cmdRes = await SendAndReceive(GetIECBytes($"\u0001W1\u0002CMDDI({interfaceNum}{timeoutHex})\u0003"), _ackRegex, token);
 			if (cmdRes.IsFailure)
 			{
 				return cmdRes.Error;
@@ -192,21 +192,21 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 		/// <summary>
 		/// Переводе массив в четный паритет
 		/// </summary>
-		/// <param name="array"></param>
+		/// <param name="bytes"></param>
 		/// <returns></returns>
-		private static byte[] ToParity7bit(Span<byte> array)
+		private static byte[] ToParity7bit(Span<byte> bytes)
 		{
 			// Even parity: the top bit is set when the low 7 bits hold an odd count of ones; for
 			// example 'A' (0x41) becomes 0xC1.
-			byte[] result = new byte[array.Length];
-			for (int i = 0; i < array.Length; i++)
+			byte[] result = new byte[bytes.Length];
+			for (int i = 0; i < bytes.Length; i++)
 			{
-				int x = array[i] & 0x7F;
-				x = x ^ (x >> 4);
-				x = x ^ (x >> 2);
-				x = x ^ (x >> 1);
+				int parity = bytes[i] & 0x7F;
+				parity = parity ^ (parity >> 4);
+				parity = parity ^ (parity >> 2);
+				parity = parity ^ (parity >> 1);
 
-				result[i] = (byte)(array[i] | ((x & 0x1) << 7));
+				result[i] = (byte)(bytes[i] | ((parity & 0x1) << 7));
 			}
 
 			return result;
@@ -215,46 +215,46 @@ namespace CeUpgrader.DirectAccess.IECDirectAccess
 		/// <summary>
 		/// Контроллер контрольной суммы для протокола IEC (по ГОСТ Р МЭК 61107-2001)
 		/// </summary>
-		/// <param name="arr"></param>
+		/// <param name="bytes"></param>
 		/// <returns></returns>
-		private static byte CRC8(Span<byte> arr)
+		private static byte CRC8(Span<byte> bytes)
 		{
-			byte CRC = 0;
+			byte crc = 0;
 			bool startCRC = false;
 
-			for (int i = 0; i < arr.Length; i++)
+			for (int i = 0; i < bytes.Length; i++)
 			{
 				// The checksum starts after the first SOH or STX, which is excluded, and covers
 				// every byte after it, including ETX.
 				if (startCRC == false)
 				{
-					if (arr[i] == 0x01 || arr[i] == 0x02)
+					if (bytes[i] == 0x01 || bytes[i] == 0x02)
 					{
 						startCRC = true;
 					}
 				}
 				else
 				{
-					CRC ^= arr[i];
+					crc ^= bytes[i];
 				}
 			}
-			CRC &= 0x7F;
-			return CRC;
+			crc &= 0x7F;
+			return crc;
 		}
 
 		private Memory<byte> GetIECBytes(string cmd)
 		{
 			// ASCII gives one byte per character, so the stack buffer length equals the string
 			// length.
-			Span<byte> ret = stackalloc byte[cmd.Length];
-			Memory<byte> res = new Memory<byte>();
-			var byteLength = _encoding.GetBytes(cmd, ret);
-			res = new byte[byteLength + 1];
-			ret.CopyTo(res.Span);
-			var crc = CRC8(ret);
+			Span<byte> cmdBytes = stackalloc byte[cmd.Length];
+			Memory<byte> message = new Memory<byte>();
+			var byteLength = _encoding.GetBytes(cmd, cmdBytes);
+			message = new byte[byteLength + 1];
+			cmdBytes.CopyTo(message.Span);
+			var crc = CRC8(cmdBytes);
 			// The checksum is appended as the final byte.
-			res.Span[^1] = crc;
-			return res;
+			message.Span[^1] = crc;
+			return message;
 		}
 	}
 }
