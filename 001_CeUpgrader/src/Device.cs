@@ -337,16 +337,16 @@ namespace CeUpgrader
 			
 			_logger.Error(Name +" версия устройства не совпадает с версией контейнера");
 			//Версия не  совпала - сброс устройства что бы обновлять еще раз
-			var error = await ResetDeviceUpdateInfo(token);
+			var resetResult = await ResetDeviceUpdateInfo(token);
 			// NotApply is set only if the clear worked; otherwise the error state from ParseError
 			// stays. Either way the update failed.
-			if (error.IsSuccess)
+			if (resetResult.IsSuccess)
 			{
 				DeviceState.ErrorsState = ErrorsStateEnum.NotApply;
 				return Error.DeviceError(Name + " версия устройства не совпадает с версией контейнера");
 			}
 
-			return error;
+			return resetResult;
 		}
 
 		/// <summary>

@@ -40,7 +40,7 @@ namespace CeUpgrader.Flasher
             }
         }
 
-        private bool ActiveSession(Guid sessionGuid, CancellationTokenSource cts)
+        private bool TryAddActiveSession(Guid sessionGuid, CancellationTokenSource cts)
         {
             lock (_activeSessionsLock)
             {
@@ -104,7 +104,7 @@ namespace CeUpgrader.Flasher
             var cts = new CancellationTokenSource();
             // Registered before the task is started, so a very fast task cannot end first and
             // leave the entry behind; of two starts at once, only the one registered first runs.
-            if (!ActiveSession(sessionGuid, cts))
+            if (!TryAddActiveSession(sessionGuid, cts))
             {
                 return Result.Failure<Session>("Сессия уже активна");
             }

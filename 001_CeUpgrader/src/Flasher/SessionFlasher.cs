@@ -133,7 +133,7 @@ namespace CeUpgrader.Flasher
         private Dictionary<string, List<DeviceState>> CreateListForUpdate(Session session, ConnectionLibProvider libProvider)
         {
             var devGroupedBySettingId = session.Devices.GroupBy(dev => dev.ConnectionSettingId);
-            var hash_devList = new Dictionary<string, List<DeviceState>>();
+            var devicesByHash = new Dictionary<string, List<DeviceState>>();
 
             foreach (var devGroup in devGroupedBySettingId)
             {
@@ -148,11 +148,11 @@ namespace CeUpgrader.Flasher
 
                 // TryAdd keeps the existing list when a second settings id maps to a hash that is
                 // already present.
-                _ = hash_devList.TryAdd(connectionHash, new List<DeviceState>());
-                hash_devList[connectionHash].AddRange(devGroup);
+                _ = devicesByHash.TryAdd(connectionHash, new List<DeviceState>());
+                devicesByHash[connectionHash].AddRange(devGroup);
             }
 
-            return hash_devList;
+            return devicesByHash;
         }
 
         private bool CheckDeviceListForUpdate(IEnumerable<DeviceState> devList)
@@ -218,13 +218,13 @@ namespace CeUpgrader.Flasher
                         // Re-checks the loop condition after a channel is freed.
                         continue;
                     }
-                    foreach (var hash_devList in availableSettings)
+                    foreach (var hashGroup in availableSettings)
                     {
-                        if (!CheckDeviceListForUpdate(hash_devList.Value)) continue;
+                        if (!CheckDeviceListForUpdate(hashGroup.Value)) continue;
                             
                         token.ThrowIfCancellationRequested();
 
-                        var connSetResult = _libProvider.GetSettingsByHash(hash_devList.Key);
+                        var connSetResult = _libProvider.GetSettingsByHash(hashGroup.Key);
                         if (connSetResult.IsFailure)
                         {
                             _logger.Warning(connSetResult.Error);
@@ -250,7 +250,7 @@ namespace CeUpgrader.Flasher
                                 // channel but only ThreadCount of them run at once.
                                 await _semaphore.WaitAsync(token);
                                 slotTaken = true;
-                                var devicesByHash = hash_devList.Value;
+                                var devicesByHash = hashGroup.Value;
 
                                 // Each settings id's connection gets only the devices of that
                                 // settings id.
@@ -312,7 +312,7 @@ namespace CeUpgrader.Flasher
                                 // Always releases the channel, and the concurrency slot if taken, even
                                 // on cancellation or an exception, so other groups and sessions can
                                 // proceed.
-                                _libProvider.FreeHash(hash_devList.Key);
+                                _libProvider.FreeHash(hashGroup.Key);
                                 if (slotTaken) _ = _semaphore.Release();
                             }
                         }));
@@ -638,8 +638,8 @@ namespace CeUpgrader.Flasher
 
             // For example, with BlocksBeforeCheck 50 and ReceptionQualityPercentage 80 the
             // threshold is 40. A gain of 40 or less fails the check.
-            var checkQuality = _sessionOptions.BlocksBeforeCheck * (_sessionOptions.ReceptionQualityPercentage / 100.0);
-            if (nowUpload - wasUpload <= checkQuality)
+            var qualityThreshold = _sessionOptions.BlocksBeforeCheck * (_sessionOptions.ReceptionQualityPercentage / 100.0);
+            if (nowUpload - wasUpload <= qualityThreshold)
             {
                 _logger.Info($"{device.Name} Плохое качество приема. Доп. проверка. Пропускаем работу с устройством.");
                 return (false, nowUpload);
@@ -682,7 +682,7 @@ namespace CeUpgrader.Flasher
                 // The number of consecutive resend failures allowed. It uses integer division, so
                 // for 80 percent and 10 missing it is 2, and the third failure in a row drops the
                 // device. With 4 or fewer missing it is 0, so any failure drops it.
-                var minValue = (100 - _sessionOptions.ReceptionQualityPercentage) * missingBlocks.Count() / 100;
+                var allowedErrors = (100 - _sessionOptions.ReceptionQualityPercentage) * missingBlocks.Count() / 100;
 
                 if (missedBlocksToCompare.Count > 0 && missedBlocksToCompare.SequenceEqual(missingBlocks))
                 {
@@ -703,7 +703,7 @@ namespace CeUpgrader.Flasher
                         if (result.IsFailure)
                         {
                             errorsCount++;
-                            if (errorsCount > minValue)
+                            if (errorsCount > allowedErrors)
                             {
                                 _logger.Error($"{device.Name} Плохое качество приема. Пропуск устройства");
                                 device.DeviceState.CurrentAction.State = ActionStateEnum.Error;

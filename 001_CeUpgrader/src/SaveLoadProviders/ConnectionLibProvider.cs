@@ -94,11 +94,11 @@ namespace CeUpgrader.SaveLoadProviders
 
             var str = builder.ToString();
 
-            var data = MD5.HashData(Encoding.ASCII.GetBytes(str));
+            var hashBytes = MD5.HashData(Encoding.ASCII.GetBytes(str));
 
             // Raw hash bytes are turned into text with ASCII, so bytes above 127 become '?', and
             // distinct hashes can collide into one string.
-            return Encoding.ASCII.GetString(data);
+            return Encoding.ASCII.GetString(hashBytes);
         }
 
         public Result<ConnectionSettings> CreateLibSettings(ConnectionStoreModel storeModel)
@@ -258,12 +258,12 @@ namespace CeUpgrader.SaveLoadProviders
         }
         internal Result<ConnectionLibSettings> DeserializeSettings(ConnectionStoreModel storeModel)
         {
-            var libTypeResult = _dynamicLibStorage.ConnectionFactory.GetLibSettingsType(storeModel.LibName);
+            var settingsTypeResult = _dynamicLibStorage.ConnectionFactory.GetLibSettingsType(storeModel.LibName);
 
-            if (libTypeResult.IsFailure)
-                return Result.Failure<ConnectionLibSettings>(libTypeResult.Error);
+            if (settingsTypeResult.IsFailure)
+                return Result.Failure<ConnectionLibSettings>(settingsTypeResult.Error);
 
-            var type = libTypeResult.Value;
+            var type = settingsTypeResult.Value;
 
             // Uses the settings type registered for the stored library name, so JSON stored for
             // another library can fail or lose fields.

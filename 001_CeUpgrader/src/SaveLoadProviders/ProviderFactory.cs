@@ -33,9 +33,9 @@ namespace CeUpgrader.SaveLoadProviders
 
             // Looks for a public or non-public instance constructor taking an ILogger; a type
             // without one gets null here and Invoke throws.
-            var firstCtor = providerType.GetConstructor(_ctorFlags, null, _ctorArgs, null);
+            var loggerCtor = providerType.GetConstructor(_ctorFlags, null, _ctorArgs, null);
 
-            var provider = (T)firstCtor.Invoke(new object[] { logger });
+            var provider = (T)loggerCtor.Invoke(new object[] { logger });
             _providers.Add(providerType.Name, provider);
             return provider;
         }
