@@ -257,7 +257,7 @@ namespace CeUpgrader.Flasher
                                 var devGroupedBySettingId = devicesByHash.GroupBy(dev => dev.ConnectionSettingId);
                                 foreach (var devGroup in devGroupedBySettingId)
                                 {
-                                    var connectionLogger = (FileLogger)_loggerFactory.CreateLogger((FileLogger)_logger, connectionLibName);
+                                    var connectionLogger = (FileLogger)_loggerFactory.CreateLogger(_logger, connectionLibName);
 
                                     var connResult = _libProvider.GetConnectionLibById(devGroup.Key, connectionLogger);
                                     if (connResult.IsFailure)
@@ -303,7 +303,7 @@ namespace CeUpgrader.Flasher
                                     finally
                                     {
                                         await connection.DisconnectAsync(token);
-                                        _logger.Debug("Конец итерации обновления " + ((CommonBase)connection).Name);
+                                        _logger.Debug("Конец итерации обновления " + connection.Name);
                                     }
                                 }
                             }
@@ -391,7 +391,7 @@ namespace CeUpgrader.Flasher
         /// </summary>
         private async Task<Result<IEnumerable<Device>>> PrepareSession(IConnectionLib connection, List<DeviceState> deviceStates, FileLogger connectionLogger, CancellationToken token)
         {
-            _logger.Debug("Начало итерации обновления " + ((CommonBase)connection).Name);
+            _logger.Debug("Начало итерации обновления " + connection.Name);
             IDeviceLib deviceLib;
             var deviceLibResult = _dynamicLibStorage.DeviceFactory.CreateDeviceLib(_session.DeviceLibName, connection, _loggerFactory.CreateLogger(connectionLogger, _session.DeviceLibName));
             if (deviceLibResult.IsFailure)

@@ -71,8 +71,7 @@ namespace CeUpgrader.SaveLoadProviders.DB
             
             modelBuilder.Entity<SessionStatistic>(s =>
             {
-                // The key is the statistic Id, boxed to object for the key expression.
-                s.HasKey(k => (object)k.Id);
+                s.HasKey(k => k.Id);
 
                 // The relationship has no navigation on either side; only SessionGuid links a
                 // statistic to its session, and deleting the session deletes its statistics.
