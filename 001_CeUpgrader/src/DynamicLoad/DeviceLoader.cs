@@ -40,8 +40,6 @@ namespace CeUpgrader.DynamicLoad
 			_loadedDevices.Clear();
 
 			//найдём все модули, находящиеся в папке DeviceLibs
-			var thisAssembly = Assembly.GetExecutingAssembly();
-
 			string frameFolder = DirectoryPaths.FramePath;
 			var dlls = Directory.GetFiles(frameFolder+$"{Path.DirectorySeparatorChar}{DirectoryPaths.DevicesLibFolder}", "*.dll");
 

@@ -409,9 +409,7 @@ namespace CeUpgrader.Flasher
                 return Result.Failure<IEnumerable<Device>>(error);
             }
             _session.TotalBlocks = contResult.Value;
-            var updList = deviceStates.Select(d => new Device(d, DirectAccessFactory(connection, d), deviceLib, _logger)).ToList();
-
-            return updList;
+            return deviceStates.Select(d => new Device(d, DirectAccessFactory(connection, d), deviceLib, _logger)).ToList();
         }
 
         private async Task SaveFlashState(Device device, CancellationToken token)

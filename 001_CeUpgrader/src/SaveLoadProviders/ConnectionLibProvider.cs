@@ -92,9 +92,7 @@ namespace CeUpgrader.SaveLoadProviders
                 builder.Append(identMember.GetValue(connLibSetts)?.ToString() ?? string.Empty);
             }
 
-            var str = builder.ToString();
-
-            var hashBytes = MD5.HashData(Encoding.ASCII.GetBytes(str));
+            var hashBytes = MD5.HashData(Encoding.ASCII.GetBytes(builder.ToString()));
 
             // Raw hash bytes are turned into text with ASCII, so bytes above 127 become '?', and
             // distinct hashes can collide into one string.

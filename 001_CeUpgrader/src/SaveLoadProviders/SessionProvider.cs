@@ -186,9 +186,7 @@ namespace CeUpgrader.SaveLoadProviders
                 return Result.Failure<Session>(error);
             }
 
-            var s = sessionStoreModelResult.Value;
-
-            return ConstructSession(s);
+            return ConstructSession(sessionStoreModelResult.Value);
         }
 
         public async Task<Result<SessionStoreModel>> ChangeContainerAsync(Guid sessionGuid, string containerName, CancellationToken token)

@@ -117,8 +117,7 @@ namespace CeUpgrader.SaveLoadProviders
             var libSettingsType = libSettingsTypeResult.Value;
             // The library's settings type must have a public parameterless constructor and derive
             // from ProtocolSettings, otherwise this throws.
-            var settings = (ProtocolSettings)Activator.CreateInstance(libSettingsType);
-            return settings;
+            return (ProtocolSettings)Activator.CreateInstance(libSettingsType);
         }
 
         public static string SerializeSettings(ProtocolSettings settings)
@@ -126,8 +125,7 @@ namespace CeUpgrader.SaveLoadProviders
             var settingsType = settings.GetType();
             // Serialises with the runtime type so properties of the library-specific subclass are
             // written, not just the base ones.
-            var jsonSettings = JsonConvert.SerializeObject(settings, settingsType, new JsonSerializerSettings());
-            return jsonSettings;
+            return JsonConvert.SerializeObject(settings, settingsType, new JsonSerializerSettings());
         }
 
         public Result<ProtocolSettings> DeserializeSettings(string libName, string jsonSettings)
