@@ -21,7 +21,7 @@ namespace CeUpgrChannelTcpIpDirect
         private string _currentDeviceAddress;
 
         //Время ожидания готовности прибора к принятию соединений
-        private static readonly TimeSpan _reflectionTime = TimeSpan.FromSeconds(3);
+        private static readonly TimeSpan _deviceReadyTime = TimeSpan.FromSeconds(3);
         /// <summary>
         /// Holds only the first BeginRead; later reads are chained from DataReceived.
         /// </summary>
@@ -73,7 +73,7 @@ namespace CeUpgrChannelTcpIpDirect
                     _asyncResult = StartListen(_client.GetStream());
 
                     //Даем прибору "время отойти"
-                    await Task.Delay(_reflectionTime, token);
+                    await Task.Delay(_deviceReadyTime, token);
                 }
 
                 // Reports the live socket state after the pause, so a device that dropped the link
