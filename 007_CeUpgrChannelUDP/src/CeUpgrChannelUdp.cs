@@ -135,18 +135,18 @@ namespace CeUpgrChannelUDP
 		{
 			try
 			{
-				var localEp = new IPEndPoint(IPAddress.Any, 0);
-				var c = ar.AsyncState as UdpClient;
-				if (c == null)
+				var remoteEp = new IPEndPoint(IPAddress.Any, 0);
+				var client = ar.AsyncState as UdpClient;
+				if (client == null)
 				{
 					return;
 				}
-				var byteBuffer = c.EndReceive(ar, ref localEp);
+				var byteBuffer = client.EndReceive(ar, ref remoteEp);
 				_logger.Debug($"This {device_IPv6}");
-				_logger.Debug($"From {localEp}");
+				_logger.Debug($"From {remoteEp}");
 				_logger.RawMessages("<<" + BitConverter.ToString(byteBuffer));
 				// Empty responses are ignored; keep waiting for the original response
-				if (localEp.Address.ToString().ToLowerInvariant() == device_IPv6 && byteBuffer.Length != 0)
+				if (remoteEp.Address.ToString().ToLowerInvariant() == device_IPv6 && byteBuffer.Length != 0)
 				{
 					_resultBuffer = byteBuffer.AsMemory();
 					_resetEvent.Set();
@@ -155,7 +155,7 @@ namespace CeUpgrChannelUDP
 
 				// Re-arms the receive after every datagram, including ignored ones, so one listen
 				// loop runs until a socket error or disconnect.
-				c.BeginReceive(new AsyncCallback(DataReceived), ar.AsyncState);
+				client.BeginReceive(new AsyncCallback(DataReceived), ar.AsyncState);
 			}
 			catch (SocketException e)
 			{
