@@ -23,7 +23,7 @@ namespace CeUpgrDevice838
         /// bytes will not fit in it.
         /// </summary>
         private readonly Memory<byte> _receiveBuffer = new byte[BUFFER_SIZE]; // буфер ответа
-        private int ptrSizeToSend = 512; // размер блока передачи
+        private int _blockSize = 512; // размер блока передачи
         /// <summary>
         /// Holds blocks whose last send failed; a later successful send of the same block removes
         /// it, and a clear empties the list.
@@ -32,17 +32,17 @@ namespace CeUpgrDevice838
         private string _currentDeviceName = String.Empty;
         private int currentBlock=0;
 
-        public CE838(IConnectionLib _con, ILogger logger) : base(_con, logger)
+        public CE838(IConnectionLib channel, ILogger logger) : base(channel, logger)
         {
         }
 
         public override Result<int, Error> LoadContainer(FirmwareContainer container)
         {
             _hexFile = new HexFile(container.FirmwareBytesMemory);
-            ptrSizeToSend = container.BlockSize;
+            _blockSize = container.BlockSize;
             // Always adds one block, so an image that is an exact multiple of the block size also
             // counts one block with no data. Example: 1024 bytes with 512-byte blocks gives 3.
-            int quantityOfBlocks = _hexFile.HexBytes.Length / ptrSizeToSend + 1;
+            int quantityOfBlocks = _hexFile.HexBytes.Length / _blockSize + 1;
             _logger.Info(string.Format("Размер прошивки {0} CRC {1}", _hexFile.HexBytes.Length, _hexFile.CRC16));
             return (Result<int, Error>)quantityOfBlocks;
 
@@ -59,12 +59,12 @@ namespace CeUpgrDevice838
             // The CRC covers only the payload, starts from 0xFFFF and is appended low byte first,
             // because BitConverter follows host byte order (little-endian on x86 and ARM).
             var crc = Utils.Crc16Ccitt00(buffer.Span, Utils.MSG_INITIAL_CRC16);
-            Memory<byte> temp = new byte[buffer.Length + 2];
-            buffer.CopyTo(temp);
-            byte[] temp2 = BitConverter.GetBytes(crc);
-            temp.Span[temp.Span.Length - 2] = temp2[0];
-            temp.Span[temp.Span.Length - 1] = temp2[1];
-            return await Channel.SendAsync(Utils.Util_data_to_slip(temp), token);
+            Memory<byte> frame = new byte[buffer.Length + 2];
+            buffer.CopyTo(frame);
+            byte[] crcBytes = BitConverter.GetBytes(crc);
+            frame.Span[frame.Span.Length - 2] = crcBytes[0];
+            frame.Span[frame.Span.Length - 1] = crcBytes[1];
+            return await Channel.SendAsync(Utils.Util_data_to_slip(frame), token);
         }
         private async Task<Result<Memory<byte>, Error>> SendAndReceive(Memory<byte> buffer,
             CancellationToken token, bool isNeedAnswer = true)
@@ -75,10 +75,10 @@ namespace CeUpgrDevice838
                 // caller's token is linked in, so cancelling either one stops the wait.
                 using var cts = new CancellationTokenSource(Settings.Timeout);
                 using var registration = token.Register(() => { cts.Cancel(); });
-                var waitRes = await SendAsync(buffer, cts.Token);
-                if (waitRes.IsFailure)
+                var sendRes = await SendAsync(buffer, cts.Token);
+                if (sendRes.IsFailure)
                 {
-                    return waitRes.Error;
+                    return sendRes.Error;
                 }
 
                 var receiveRes = await Channel.ReceiveAsync(cts.Token);
@@ -100,16 +100,16 @@ namespace CeUpgrDevice838
                     return receiveRes.Error;
                 }
 
-                var temp = receiveRes.Value;
-                Memory<byte> result = Utils.Util_slip_to_data(temp);
+                var chunk = receiveRes.Value;
+                Memory<byte> result = Utils.Util_slip_to_data(chunk);
                 // A single read may already hold a complete, CRC-valid reply. If it does not, the
                 // chunks are joined in _receiveBuffer and decoded again after each new read.
                 if (CheckAnswer(result.Span))
                 {
                     return result;
                 }
-                temp.CopyTo(_receiveBuffer.Slice(0, temp.Length)); // копируем принятый буфер
-                int offset = temp.Length;
+                chunk.CopyTo(_receiveBuffer.Slice(0, chunk.Length)); // копируем принятый буфер
+                int offset = chunk.Length;
                 do
                 {
                     // Cancellation here throws, and the catch below reports it as a connection
@@ -124,9 +124,9 @@ namespace CeUpgrDevice838
                         }
                         return receiveRes.Error;
                     }
-                    temp = receiveRes.Value;
-                    temp.CopyTo(_receiveBuffer.Slice(offset, temp.Length + offset - offset));
-                    offset += temp.Length;
+                    chunk = receiveRes.Value;
+                    chunk.CopyTo(_receiveBuffer.Slice(offset, chunk.Length + offset - offset));
+                    offset += chunk.Length;
                     // The whole buffer is decoded from its start each time, so a frame split
                     // inside an escape sequence still decodes correctly once the rest of it
                     // arrives.
@@ -164,11 +164,11 @@ namespace CeUpgrDevice838
             {
                 return receiveRes.Error;
             }
-            var temp = receiveRes.Value;
+            var reply = receiveRes.Value;
             // The four version fields are reply bytes 2 to 5, printed as decimal numbers. The
             // reply must be at least 6 bytes long, even though CheckAnswer only guarantees 4.
-            var version = new DeviceVersion(temp.Span[2].ToString(), temp.Span[3].ToString(),
-                temp.Span[4].ToString(), temp.Span[5].ToString());
+            var version = new DeviceVersion(reply.Span[2].ToString(), reply.Span[3].ToString(),
+                reply.Span[4].ToString(), reply.Span[5].ToString());
             _logger.Info("Версия: " + version.ToString());
             return version;
         }
@@ -205,16 +205,16 @@ namespace CeUpgrDevice838
             // Header layout: command in bytes 0 and 1, address as 4 bytes low first, length as 2
             // bytes low first, then the data. The last block is zero-padded up to the full buffer
             // size.
-            Memory<byte> buffer = new byte[ptrSizeToSend + 8];
+            Memory<byte> buffer = new byte[_blockSize + 8];
             buffer.Span[0] = 0x42;
             buffer.Span[1] = 0x80;
             // Example: block 3 with 512-byte blocks gives address 1536 and the bytes 00 06 00 00.
             // The length uses only 16 bits, so blocks over 65535 bytes would be cut short.
-            int adr = ptrSizeToSend * block;
+            int adr = _blockSize * block;
             int length = _hexFile.HexBytes.Length - adr;
-            if (length > ptrSizeToSend)
+            if (length > _blockSize)
             {
-                length = ptrSizeToSend;
+                length = _blockSize;
             }
             buffer.Span[2] = (byte)adr;
             buffer.Span[3] = (byte)(adr >> 8);
@@ -254,13 +254,13 @@ namespace CeUpgrDevice838
         public override Task<Result<uint, Error>> RequestUploadState(CancellationToken token)
         {
             // Reports the start address of the last successful block, not the end of that block.
-            return  Task.FromResult(Result.Success< uint, Error>((uint)(currentBlock*ptrSizeToSend)));
+            return  Task.FromResult(Result.Success< uint, Error>((uint)(currentBlock*_blockSize)));
         }
 
         public override async Task<Result<Boolean, Error>> RequestApply(TimeSpan deferredTime, CancellationToken token)
         {
             var buffer = new byte[8];
-            int l = _hexFile.HexBytes.Length;
+            int length = _hexFile.HexBytes.Length;
             int crc = _hexFile.CRC16;
             _logger.Info("Формируем запрос на применение прошивки");
             _logger.Info(string.Format("Размер прошивки {0} CRC {1}", _hexFile.HexBytes.Length, crc));
@@ -270,10 +270,10 @@ namespace CeUpgrDevice838
             // first.
             buffer[2] = (byte)(crc);
             buffer[3] = (byte)(crc >> 8);
-            buffer[4] = (byte)(l);
-            buffer[5] = (byte)(l >> 8);
-            buffer[6] = (byte)(l >> 16);
-            buffer[7] = (byte)(l >> 24);
+            buffer[4] = (byte)(length);
+            buffer[5] = (byte)(length >> 8);
+            buffer[6] = (byte)(length >> 16);
+            buffer[7] = (byte)(length >> 24);
             _logger.Info("Команда на применение отправлена");
             // Sent without requiring an answer. A timeout is the expected result here, and any
             // reply that passes CheckAnswer is treated as a failure.
@@ -283,8 +283,8 @@ namespace CeUpgrDevice838
                 return sendRes.Error;
             }
 
-            var temp = sendRes.Value;
-            if(temp.IsEmpty == false)
+            var reply = sendRes.Value;
+            if(reply.IsEmpty == false)
             {
                 return Error.DeviceError("Ошибка применения");
             }

@@ -65,14 +65,14 @@ namespace CeUpgrDevice838
         #region Check crc-reply
         internal static bool CheckMessageCRC(ReadOnlySpan<byte> buffer)
         {
-            Span<byte> temp = stackalloc byte[2];
-            int l = buffer.Length;
+            Span<byte> crcBytes = stackalloc byte[2];
+            int length = buffer.Length;
             // The last two bytes of a reply carry its CRC, high byte first; it is reversed before
             // being read as little-endian. The buffer must be at least 2 bytes long.
-            int start = l - 2;
-            buffer.Slice(start, l - start).CopyTo(temp);
-            temp.Reverse();
-            ushort currentCrc = BitConverter.ToUInt16(temp);
+            int start = length - 2;
+            buffer.Slice(start, length - start).CopyTo(crcBytes);
+            crcBytes.Reverse();
+            ushort currentCrc = BitConverter.ToUInt16(crcBytes);
             var calcCrc = Crc16Ccitt00(buffer.Slice(0, buffer.Length - 2), MSG_INITIAL_CRC16);
             return (currentCrc == calcCrc);
         }
@@ -95,30 +95,30 @@ namespace CeUpgrDevice838
         {
             // Each payload byte 0xC0 becomes DB DC and each 0xDB becomes DB DD, so a 0xC0 only
             // ever appears at the two frame ends.
-            ArrayList tab = new ArrayList();
+            ArrayList frame = new ArrayList();
             // начало пакета
-            tab.Add((byte)0xC0);
+            frame.Add((byte)0xC0);
             //тело пакета							
             for (int i = 0; i < buff.Length; i++)
             {
-                byte temp = buff.Span[i];
-                if (temp == 0xC0)
+                byte value = buff.Span[i];
+                if (value == 0xC0)
                 {
-                    tab.Add((byte)0xDB);
-                    tab.Add((byte)0xDC);
+                    frame.Add((byte)0xDB);
+                    frame.Add((byte)0xDC);
                     continue;
                 }
-                if(temp == 0xDB)
+                if(value == 0xDB)
                 {
-                    tab.Add((byte)0xDB);
-                    tab.Add((byte)0xDD);
+                    frame.Add((byte)0xDB);
+                    frame.Add((byte)0xDD);
                     continue;
                 }
-                tab.Add(temp);
+                frame.Add(value);
             }
             //конец пакета
-            tab.Add((byte)0xC0);
-            return (byte[])tab.ToArray(typeof(byte));
+            frame.Add((byte)0xC0);
+            return (byte[])frame.ToArray(typeof(byte));
         }
 
         internal static Memory<byte> Util_slip_to_data(Memory<byte> buffer)
@@ -129,7 +129,7 @@ namespace CeUpgrDevice838
                 return buffer;
             }
             Memory<byte> output = new byte[buffer.Length];
-            bool flag = false;
+            bool escaped = false;
             int j = 0;
             if(buffer.Span[0] == 0xc0)
             {
@@ -142,7 +142,7 @@ namespace CeUpgrDevice838
             }
             for(int i = 0;i<buffer.Length;i++)
             {
-                if (flag)
+                if (escaped)
                 {
                     switch (buffer.Span[i])
                     {
@@ -160,14 +160,14 @@ namespace CeUpgrDevice838
                             break;
                     }
                     j++;
-                    flag = false;
+                    escaped = false;
                 }
                 else
                 {
                     // A DB as the very last byte is dropped, because no byte follows it.
                     if(buffer.Span[i] == 0xDB)
                     {
-                        flag = true;
+                        escaped = true;
                         continue;
                     }
                     output.Span[j] = buffer.Span[i];
