@@ -44,7 +44,7 @@ namespace CeUpgrDevice838
             // counts one block with no data. Example: 1024 bytes with 512-byte blocks gives 3.
             int quantityOfBlocks = _hexFile.HexBytes.Length / _blockSize + 1;
             _logger.Info(string.Format("Размер прошивки {0} CRC {1}", _hexFile.HexBytes.Length, _hexFile.CRC16));
-            return (Result<int, Error>)quantityOfBlocks;
+            return quantityOfBlocks;
 
         }
 
@@ -185,7 +185,6 @@ namespace CeUpgrDevice838
 
             // The device memory was cleared, so earlier failures no longer apply.
             _missedBlocks.Clear();
-            var temp = receiveRes.Value;
 
             return true;
         }
