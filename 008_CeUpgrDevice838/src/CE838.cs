@@ -125,7 +125,7 @@ namespace CeUpgrDevice838
                         return receiveRes.Error;
                     }
                     chunk = receiveRes.Value;
-                    chunk.CopyTo(_receiveBuffer.Slice(offset, chunk.Length + offset - offset));
+                    chunk.CopyTo(_receiveBuffer.Slice(offset, chunk.Length));
                     offset += chunk.Length;
                     // The whole buffer is decoded from its start each time, so a frame split
                     // inside an escape sequence still decodes correctly once the rest of it
@@ -221,9 +221,8 @@ namespace CeUpgrDevice838
             buffer.Span[5] = (byte)(adr >> 24);
             buffer.Span[6] = (byte)(length);
             buffer.Span[7] = (byte)(length >> 8);
-            // The slice length is just length, because adr + length - adr cancels out. On the
-            // extra block past the end of the image, length is 0 and only the header is sent.
-            _hexFile.HexBytes.Slice(adr, adr + length - adr).CopyTo(buffer.Slice(8, buffer.Length - 8));
+            // On the extra block past the end of the image, length is 0 and only the header is sent.
+            _hexFile.HexBytes.Slice(adr, length).CopyTo(buffer.Slice(8, buffer.Length - 8));
             var sendRes = await SendAndReceive(buffer, token, true);
             if (sendRes.IsFailure)
             {
