@@ -186,12 +186,12 @@ namespace ceUpgrDeviceM1
                     return result.Error;
 
                 DeviceVersion res;
-                var str = result.Value;
-                string deviceAddress = Encoding.UTF8.GetString(str.Span);
+                var reply = result.Value;
+                string replyText = Encoding.UTF8.GetString(reply.Span);
                 // The reply is read as text with "%6:" first, then 8 hex characters of version and
                 // 16 of address. Shorter replies throw and are reported as a device error.
-                String Major = deviceAddress.Trim('\0').Substring(3, 8);
-                String DeviceAddress = deviceAddress.Trim('\0').Substring(11, 16);
+                String version = replyText.Trim('\0').Substring(3, 8);
+                String DeviceAddress = replyText.Trim('\0').Substring(11, 16);
                 DeviceAddress = ReverseString(DeviceAddress); // Делаем перестановку байтов
                 // Reversing the whole string and then swapping each character pair reverses the
                 // byte order while keeping each hex pair intact. Example: "01020304" becomes
@@ -211,14 +211,14 @@ namespace ceUpgrDeviceM1
 
                 // Each two hex characters form one version part. Example: "010203" becomes 1.2.3.
                 // The remaining characters of the version field are ignored.
-                String firstBytes = (Convert.ToInt32(Major.Substring(0, 2), 16)).ToString();
-                String secondBytes = (Convert.ToInt32(Major.Substring(2, 2), 16)).ToString();
-                String thirsBytes = (Convert.ToInt32((Major.Substring(4, 2)), 16)).ToString();
+                String firstBytes = (Convert.ToInt32(version.Substring(0, 2), 16)).ToString();
+                String secondBytes = (Convert.ToInt32(version.Substring(2, 2), 16)).ToString();
+                String thirdBytes = (Convert.ToInt32((version.Substring(4, 2)), 16)).ToString();
 
 
-                Major = firstBytes + "." + secondBytes + "." + thirsBytes;
-                res = new DeviceVersion(firstBytes, secondBytes, thirsBytes, "0");
-                _logger.Info($"Версия " + Major);
+                version = firstBytes + "." + secondBytes + "." + thirdBytes;
+                res = new DeviceVersion(firstBytes, secondBytes, thirdBytes, "0");
+                _logger.Info($"Версия " + version);
                 return res;
             }
             catch (Exception e)
@@ -245,19 +245,19 @@ namespace ceUpgrDeviceM1
             // caller's token does not cut it short.
             await Task.Delay(5000);
 
-            UInt16 v_crc = (UInt16)Crc16.BtlCrc16(_vec);
-            UInt16 f_crc = (UInt16)Crc16.BtlCrc16(_hexFileToSend);
+            UInt16 vectorsCrc = (UInt16)Crc16.BtlCrc16(_vec);
+            UInt16 fileCrc = (UInt16)Crc16.BtlCrc16(_hexFileToSend);
 
             StringBuilder cmd = new StringBuilder();
             // BitConverter gives little-endian bytes on the usual platforms, so Reverse puts each
             // CRC in big-endian order. The image CRC goes first, then the vector CRC, for example
             // "%4:ABCD1234\r\n".
-            foreach (var _byte in BitConverter.GetBytes(f_crc).Reverse()) 
+            foreach (var _byte in BitConverter.GetBytes(fileCrc).Reverse()) 
             {
                 string s = _byte.ToString("X2");
                 cmd.Append(s);
             }
-            foreach (var _byte in BitConverter.GetBytes(v_crc).Reverse())
+            foreach (var _byte in BitConverter.GetBytes(vectorsCrc).Reverse())
             {
                 string s = _byte.ToString("X2");
                 cmd.Append(s);
@@ -281,18 +281,18 @@ namespace ceUpgrDeviceM1
         }
 
         /// <summary>
-        /// Expects a non-empty span. An empty chunk throws on arr[0], and a one-byte span throws on
+        /// Expects a non-empty span. An empty chunk throws on reply[0], and a one-byte span throws on
         /// the slice. Only the final byte is tested, although two bytes are sliced.
         /// </summary>
-        private bool CheckAnswer(Span<byte> arr)
+        private bool CheckAnswer(Span<byte> reply)
 
         {
-            if (arr[0] == '%')
+            if (reply[0] == '%')
             {
-                var share = arr.Length;
-                var sroke = share - 2;
-                var store = arr.Slice(sroke, share - sroke);
-                if (store[^1] == '\r' || store[^1] == '\n')
+                var length = reply.Length;
+                var tailStart = length - 2;
+                var tail = reply.Slice(tailStart, length - tailStart);
+                if (tail[^1] == '\r' || tail[^1] == '\n')
                     return true;
                 
             }
@@ -359,7 +359,7 @@ namespace ceUpgrDeviceM1
         {
             try
             {
-                var _command = new StringBuilder(cmdSendBlockHeader);
+                var command = new StringBuilder(cmdSendBlockHeader);
               
                 // The bytes after "%1:" are sent as uppercase hex text, so each block goes over
                 // the wire at twice its binary length plus CRLF. Block numbers outside _hexList
@@ -368,13 +368,13 @@ namespace ceUpgrDeviceM1
                 {
 
                     String s = _byte.ToString("X2");
-                    _command.Append(s);
+                    command.Append(s);
                 }
-                _command.Append("\r\n");
+                command.Append("\r\n");
 
-                var _command1 = Encoding.UTF8.GetBytes(_command.ToString());
+                var commandBytes = Encoding.UTF8.GetBytes(command.ToString());
 
-                var result = await Channel.SendAsync(_command1, token);
+                var result = await Channel.SendAsync(commandBytes, token);
 
                 if (result.IsFailure)
                     return result.Error;
@@ -434,15 +434,15 @@ namespace ceUpgrDeviceM1
             return sb.ToString();
         }
 
-        private Byte Chksum(Byte[] str)
+        private Byte Chksum(Byte[] bytes)
         {
-            Byte b = 0;
-            for (int i = 0; i < str.Length; i++)
+            Byte sum = 0;
+            for (int i = 0; i < bytes.Length; i++)
             {
-                b += str[i];
+                sum += bytes[i];
             }
-            b = (Byte)(~b + 1);
-            return b;
+            sum = (Byte)(~sum + 1);
+            return sum;
         }
 
         public static Byte[] FromHex(string hex)
