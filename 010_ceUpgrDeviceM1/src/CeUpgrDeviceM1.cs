@@ -245,8 +245,8 @@ namespace ceUpgrDeviceM1
             // caller's token does not cut it short.
             await Task.Delay(5000);
 
-            UInt16 vectorsCrc = (UInt16)Crc16.BtlCrc16(_vec);
-            UInt16 fileCrc = (UInt16)Crc16.BtlCrc16(_hexFileToSend);
+            UInt16 vectorsCrc = Crc16.BtlCrc16(_vec);
+            UInt16 fileCrc = Crc16.BtlCrc16(_hexFileToSend);
 
             StringBuilder cmd = new StringBuilder();
             // BitConverter gives little-endian bytes on the usual platforms, so Reverse puts each
@@ -254,13 +254,11 @@ namespace ceUpgrDeviceM1
             // "%4:ABCD1234\r\n".
             foreach (var _byte in BitConverter.GetBytes(fileCrc).Reverse()) 
             {
-                string s = _byte.ToString("X2");
-                cmd.Append(s);
+                cmd.Append(_byte.ToString("X2"));
             }
             foreach (var _byte in BitConverter.GetBytes(vectorsCrc).Reverse())
             {
-                string s = _byte.ToString("X2");
-                cmd.Append(s);
+                cmd.Append(_byte.ToString("X2"));
             }
 
             var command = String.Format("%4:{0}\r\n", cmd);
@@ -367,8 +365,7 @@ namespace ceUpgrDeviceM1
                 foreach (var _byte in _hexList[block].Skip(3))
                 {
 
-                    String s = _byte.ToString("X2");
-                    command.Append(s);
+                    command.Append(_byte.ToString("X2"));
                 }
                 command.Append("\r\n");
 
@@ -441,8 +438,7 @@ namespace ceUpgrDeviceM1
             {
                 sum += bytes[i];
             }
-            sum = (Byte)(~sum + 1);
-            return sum;
+            return (Byte)(~sum + 1);
         }
 
         public static Byte[] FromHex(string hex)
