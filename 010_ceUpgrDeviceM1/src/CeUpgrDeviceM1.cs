@@ -166,7 +166,7 @@ namespace ceUpgrDeviceM1
 
                     }
                     readBuffer = answer.Value;
-                    readBuffer.CopyTo(_receiveBuffer.Slice(offset, (readBuffer.Length+offset)- offset));
+                    readBuffer.CopyTo(_receiveBuffer.Slice(offset, readBuffer.Length));
                     offset += readBuffer.Length;
                 } while (!CheckAnswer(_receiveBuffer.Slice(0, offset).Span));
                 return _receiveBuffer.Slice(0, offset);
@@ -448,7 +448,7 @@ namespace ceUpgrDeviceM1
             for (int i = 0; i < raw.Length; i++)
             {
                 int value_pos = i * 2;
-                raw[i] = Convert.ToByte(hex.Substring(value_pos, value_pos + 2 - value_pos), 16);
+                raw[i] = Convert.ToByte(hex.Substring(value_pos, 2), 16);
             }
             return raw;
         }
