@@ -189,10 +189,10 @@ namespace CeUpgrChannel838
                     // in one read are not reassembled.
                     var buff = _receiveBuffer[..bytesRead];
                     _logger.RawMessages($"{_currentDeviceAddress} << {BitConverter.ToString(buff)}");
-                    var s = ParseMessage(buff);
-                    if (s.IsSuccess)
+                    var parsed = ParseMessage(buff);
+                    if (parsed.IsSuccess)
                     {
-                        _resultBuffer = s.Value;
+                        _resultBuffer = parsed.Value;
                         resetEvent.Set();
                     }
                 }

@@ -31,15 +31,15 @@ namespace CeUpgrChannel838
         /// </summary>
         private (
             bool ContinueReceiv, 
-            Helpers.MessageCodes ErrorCode ) CheckAnswer(Span<byte> _message)
+            Helpers.MessageCodes ErrorCode ) CheckAnswer(Span<byte> rawMessage)
         {
 
-            if (_message.Length <= 2)
+            if (rawMessage.Length <= 2)
                 return (false, Helpers.MessageCodes.HashError);
 
             // Unescaped frame layout: type byte, flag byte, two more bytes, 8-byte big-endian
             // address at offset 4, payload, 2-byte CRC.
-            var message = Helpers.Util_slip_to_data(_message);
+            var message = Helpers.Util_slip_to_data(rawMessage);
 
             if(message.Length < 1)
                 return (false, Helpers.MessageCodes.ServiceMessage);

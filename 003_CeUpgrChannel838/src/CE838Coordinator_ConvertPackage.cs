@@ -81,10 +81,10 @@ namespace CeUpgrChannel838
             if (_settings.WorkWith == DeviceType.Coordinator)
                 return data;
 
-            var _data = Helpers.Util_slip_to_data(data.Span);
+            var unescaped = Helpers.Util_slip_to_data(data.Span);
             // Drops the 12-byte reply header (type, three bytes, 8-byte address, for every type, as
             // CheckAnswer reads it) and the 2-byte CRC; only requests have a 10-byte M1 or NCP header.
-            var dataWithoutHeader = _data[12..^2];
+            var dataWithoutHeader = unescaped[12..^2];
 
             return dataWithoutHeader.ToArray();
         }

@@ -125,28 +125,28 @@ namespace CeUpgrChannel838
         internal static byte[] Util_data_to_slip(byte[] buff)
         {
 
-            ArrayList arry = new ArrayList();
-            arry.Add((byte)0xC0);
+            ArrayList frame = new ArrayList();
+            frame.Add((byte)0xC0);
             for (var i = 0; i < buff.Length; i++)
             {
                 var res = buff[i]; //don't mess with vars.
                 switch (res)
                 {
                     case 0xC0:
-                        arry.Add((byte)0xDB);
-                        arry.Add((byte)0xDC);
+                        frame.Add((byte)0xDB);
+                        frame.Add((byte)0xDC);
                         break;
                     case 0xDB:
-                        arry.Add((byte)0xDB);
-                        arry.Add((byte)0xDD);
+                        frame.Add((byte)0xDB);
+                        frame.Add((byte)0xDD);
                         break;
                     default:
-                        arry.Add(buff[i]);
+                        frame.Add(buff[i]);
                         break;
                 }
             }
-            arry.Add((byte)0xC0);
-            return (byte[])arry.ToArray(typeof(byte));
+            frame.Add((byte)0xC0);
+            return (byte[])frame.ToArray(typeof(byte));
         }
 
         /// <summary>
@@ -155,7 +155,7 @@ namespace CeUpgrChannel838
         /// </summary>
         internal static Span<byte> Util_slip_to_data(Span<byte> buffer)
         {
-            var txbuff = new byte[buffer.Length];
+            var output = new byte[buffer.Length];
             int outpos = 0;
             bool replace = false;
 
@@ -173,15 +173,15 @@ namespace CeUpgrChannel838
                     switch (buffer[i])
                     {
                         case 0xDC:
-                            txbuff[outpos] = 0xC0;
+                            output[outpos] = 0xC0;
                             break;
                         case 0xDD:
-                            txbuff[outpos] = 0xDB;
+                            output[outpos] = 0xDB;
                             break;
                         default:
                             //bad formating.. assuming just add 0xDB and itself. 
-                            txbuff[outpos++] = 0xDB;
-                            txbuff[outpos] = buffer[i];
+                            output[outpos++] = 0xDB;
+                            output[outpos] = buffer[i];
                             break;
                     }
                     outpos++;
@@ -195,14 +195,14 @@ namespace CeUpgrChannel838
                     }
                     else
                     {
-                        txbuff[outpos] = buffer[i];
+                        output[outpos] = buffer[i];
                         outpos++;
                     }
                 }
             }
 
             // A trailing lone 0xDB is dropped.
-            return txbuff.AsSpan()[..outpos];
+            return output.AsSpan()[..outpos];
         }
 
     }
