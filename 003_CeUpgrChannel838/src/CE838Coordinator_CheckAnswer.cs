@@ -19,7 +19,7 @@ namespace CeUpgrChannel838
             foreach (var range in Helpers.SplitListByC0(buffer))
             {
                 var answer = CheckAnswer(buffer.AsSpan(range));
-                if (answer.ContinueReceiv)
+                if (answer.Accepted)
                     return buffer.AsMemory(range);
                 code = answer.ErrorCode;
             }
@@ -27,10 +27,10 @@ namespace CeUpgrChannel838
         }
 
         /// <summary>
-        /// Classifies a raw framed reply; ContinueReceiv true means the reply is accepted.
+        /// Classifies a raw framed reply; Accepted true means the reply is taken.
         /// </summary>
         private (
-            bool ContinueReceiv, 
+            bool Accepted, 
             Helpers.MessageCodes ErrorCode ) CheckAnswer(Span<byte> rawMessage)
         {
 
