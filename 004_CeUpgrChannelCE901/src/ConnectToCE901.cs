@@ -89,12 +89,12 @@ namespace CeUpgrChannelCE901
 
             // ACK followed by option select "051", which the meter answers with a P0 password
             // prompt.
-            var bufferNext = new byte[] { 0x06, (byte)'0', (byte)'5', (byte)'1', 0x0D, 0x0A };
+            var optionSelect = new byte[] { 0x06, (byte)'0', (byte)'5', (byte)'1', 0x0D, 0x0A };
 
-            var resCommand2 = await SendAndReceiveRetries(bufferNext, _regex_P0, token);
-			if (resCommand2.IsFailure)
+            var resOption = await SendAndReceiveRetries(optionSelect, _regex_P0, token);
+			if (resOption.IsFailure)
 			{
-				return resCommand2.Error;
+				return resOption.Error;
 			}
 
 			_logger.Debug("P1\x0002(*password*)");
@@ -149,19 +149,19 @@ namespace CeUpgrChannelCE901
 				return true;
 			}
 
-			var resultCommand1 = await IECCommandWrite("IDPAS", mac, token);
-			if (resultCommand1.IsFailure)
-				return resultCommand1.Error;
+			var resultIdpas = await IECCommandWrite("IDPAS", mac, token);
+			if (resultIdpas.IsFailure)
+				return resultIdpas.Error;
 			
 
-			var resultCommand2 = await IECCommandWrite("CONPS", blePass, token);
-			if (resultCommand2.IsFailure)
-				return resultCommand2.Error;
+			var resultConps = await IECCommandWrite("CONPS", blePass, token);
+			if (resultConps.IsFailure)
+				return resultConps.Error;
 					
 
-			var resultCommand3 = await IECCommandWrite("APPLY", string.Empty, token);
-			if (resultCommand3.IsFailure)
-				return resultCommand3.Error;
+			var resultApply = await IECCommandWrite("APPLY", string.Empty, token);
+			if (resultApply.IsFailure)
+				return resultApply.Error;
 			
 			// Gives the module time to join after APPLY before program mode is entered again to
 			// poll RSSI.
@@ -174,18 +174,18 @@ namespace CeUpgrChannelCE901
 				return resPM.Error;
 			}
 
-			Result<bool, Error> resultCheckRSSI1 = await CheckConnect(token);
+			Result<bool, Error> resultCheckConnect = await CheckConnect(token);
 
             await EndProgramMode(token);
-			return resultCheckRSSI1;
+			return resultCheckConnect;
 		}
 
 		internal async Task<Result<bool, Error>> CheckRSSI(CancellationToken token)
 		{
-			Result<bool, Error> resultSetProgramMode2 = await SetProgramMode(token);
-			if (resultSetProgramMode2.IsFailure)
+			Result<bool, Error> resultSetProgramMode = await SetProgramMode(token);
+			if (resultSetProgramMode.IsFailure)
 			{
-				return resultSetProgramMode2.Error;
+				return resultSetProgramMode.Error;
 			}
 			var checkResult = await RSSIState(token);
 
@@ -269,10 +269,10 @@ namespace CeUpgrChannelCE901
 		/// </summary>
 		private string GetInfoFromBrackets(string str)
 		{
-			int ind1 = str.IndexOf("(");
-			int ind2 = str.LastIndexOf(")");
+			int openIndex = str.IndexOf("(");
+			int closeIndex = str.LastIndexOf(")");
 
-			return str.Substring(ind1 + 1, ind2 - ind1 - 1);
+			return str.Substring(openIndex + 1, closeIndex - openIndex - 1);
 		}
 		
 		internal async Task<Result<bool, Error>> CheckConnectedDevice(string mac, CancellationToken token)
@@ -365,19 +365,19 @@ namespace CeUpgrChannelCE901
 		/// already set. Those bits cancel in pairs, so the recomputed parity bit comes out the
 		/// same.
 		/// </summary>
-		private static Memory<byte> ToParity7bit(Memory<byte> array)
+		private static Memory<byte> ToParity7bit(Memory<byte> buffer)
 		{
-			for (int i = 0; i < array.Length; i++)
+			for (int i = 0; i < buffer.Length; i++)
 			{
-				int res = array.Span[i] & 0x7F;
+				int parity = buffer.Span[i] & 0x7F;
 
-				res ^= res >> 4;
-				res ^= res >> 2;
-				res ^= res >> 1;
+				parity ^= parity >> 4;
+				parity ^= parity >> 2;
+				parity ^= parity >> 1;
 
-				array.Span[i] |= (byte)((res & 1) << 7);
+				buffer.Span[i] |= (byte)((parity & 1) << 7);
 			}
-			return array;
+			return buffer;
 		}
 
 		/// <summary>
