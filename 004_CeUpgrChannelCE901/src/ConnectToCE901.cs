@@ -330,11 +330,11 @@ namespace CeUpgrChannelCE901
 			// This is one past the last ETX. If ETX is the final byte, it can only be valid when
 			// the byte before it is also ETX (a checksum that happens to equal 3). Otherwise the
 			// reply is still missing its checksum.
-			int indOfLastETX = msg.LastIndexOf((byte)3) + 1;
+			int indOfLastETX = msg.LastIndexOf(ETX) + 1;
 
 			if (indOfLastETX == msg.Length)
 			{
-				if (msg[indOfLastETX - 2] == 3)
+				if (msg[indOfLastETX - 2] == ETX)
 				{
 					indOfLastETX--;
 				}
@@ -346,11 +346,11 @@ namespace CeUpgrChannelCE901
 
 			for (int i = 0; i < msg.Length; i++)
 			{
-				if (msg[i] == 2 || msg[i] == 1)
+				if (msg[i] == STX || msg[i] == SOH)
 					isSTXSOH = true;
 
 				// This is true only when exactly one byte, the checksum, follows the last ETX.
-				if (msg[i] == 3 && msg.Length - 1 == indOfLastETX)
+				if (msg[i] == ETX && msg.Length - 1 == indOfLastETX)
 					isETX = true;
 			}
 
