@@ -204,9 +204,7 @@ namespace CeUpgrChannelCE901
 				return result.Error;
 			}
 
-			string resultController = result.Value;
-
-			var match = _regex_RSSI_.Match(resultController);
+			var match = _regex_RSSI_.Match(result.Value);
 			// Any RSSI value other than the single digit "0" counts as a link.
 			return match.Groups[1].Value != "0";
 		}
@@ -282,9 +280,7 @@ namespace CeUpgrChannelCE901
 			{
 				return result.Error;
 			}
-			var resultRead = result.Value;
-			
-			string macRead = GetInfoFromBrackets(resultRead);
+			string macRead = GetInfoFromBrackets(result.Value);
 			_logger.Debug("IDPAS: " + macRead);
 			
 			return macRead == mac;
@@ -476,8 +472,7 @@ namespace CeUpgrChannelCE901
 						memory = _receiveBuffer.Slice(0, offset);
 					} while (!CheckAnswer(memory.Span));
 
-					memory = _receiveBuffer.Slice(0, offset);
-					return memory;
+					return _receiveBuffer.Slice(0, offset);
 				}
 			}
 			catch(Exception ex)
