@@ -466,7 +466,7 @@ namespace CeUpgrChannelCE901
 						var memoryNext = res.Value;
 						RemoveParity(memoryNext.Span);
 
-						memoryNext.CopyTo(_receiveBuffer.Slice(offset, memoryNext.Length + (offset - offset)));
+						memoryNext.CopyTo(_receiveBuffer.Slice(offset, memoryNext.Length));
 						offset += memoryNext.Length;
 
 						memory = _receiveBuffer.Slice(0, offset);
