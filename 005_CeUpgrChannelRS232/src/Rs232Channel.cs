@@ -103,14 +103,14 @@ namespace CeUpgrChannelRS232
                 // Copies only the bytes actually read into a new array, so the returned memory
                 // stays valid after the shared receive buffer is reused. A read of 0 yields an
                 // empty result.
-                var receiveBuffer = _receiveBuffer[..read];
-                _logger.RawMessages($"{_serialPort.PortName} << {BitConverter.ToString(receiveBuffer)}");
-                return receiveBuffer.AsMemory();
+                var received = _receiveBuffer[..read];
+                _logger.RawMessages($"{_serialPort.PortName} << {BitConverter.ToString(received)}");
+                return received.AsMemory();
             }
-            catch (OperationCanceledException e1)
+            catch (OperationCanceledException e)
             {
                 _logger.Info($"{_settings.PortName} Получение отменено");
-                return Error.ConnectionError(e1);
+                return Error.ConnectionError(e);
             }
             catch (Exception e)
             {
