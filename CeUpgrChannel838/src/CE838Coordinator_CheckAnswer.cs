@@ -19,7 +19,7 @@ namespace CeUpgrChannel838
             foreach (var range in Helpers.SplitListByC0(buffer))
             {
                 var answer = CheckAnswer(buffer.AsSpan(range));
-                if (answer.ContinueReceiv)
+                if (answer.Accepted)
                     return buffer.AsMemory(range);
                 code = answer.ErrorCode;
             }
@@ -27,19 +27,19 @@ namespace CeUpgrChannel838
         }
 
         /// <summary>
-        /// Classifies a raw framed reply; ContinueReceiv true means the reply is accepted.
+        /// Classifies a raw framed reply; Accepted true means the reply is taken.
         /// </summary>
         private (
-            bool ContinueReceiv, 
-            Helpers.MessageCodes ErrorCode ) CheckAnswer(Span<byte> _message)
+            bool Accepted, 
+            Helpers.MessageCodes ErrorCode ) CheckAnswer(Span<byte> rawMessage)
         {
 
-            if (_message.Length <= 2)
+            if (rawMessage.Length <= 2)
                 return (false, Helpers.MessageCodes.HashError);
 
             // Unescaped frame layout: type byte, flag byte, two more bytes, 8-byte big-endian
             // address at offset 4, payload, 2-byte CRC.
-            var message = Helpers.Util_slip_to_data(_message);
+            var message = Helpers.Util_slip_to_data(rawMessage);
 
             if(message.Length < 1)
                 return (false, Helpers.MessageCodes.ServiceMessage);
