@@ -27,7 +27,7 @@ namespace CeUpgrChannel838
                     Array.Reverse(address_M1);
                     message_M1.AddRange(address_M1);
                     message_M1.AddRange(data);
-                    ushort crc16_M1 = Helpers.Crc16Ccitt(message_M1.ToArray());
+                    ushort crc16_M1 = Helpers.Crc16(message_M1.ToArray());
                     message_M1.Add((byte)crc16_M1);
                     message_M1.Add((byte)(crc16_M1 >> 8));
                     return Helpers.Util_data_to_slip(message_M1.ToArray());
@@ -41,7 +41,7 @@ namespace CeUpgrChannel838
                     Array.Reverse(address_NCP);
                     message_NCP.AddRange(address_NCP);
                     message_NCP.AddRange(data);
-                    ushort crc16_NCP = Helpers.Crc16Ccitt(message_NCP.ToArray());
+                    ushort crc16_NCP = Helpers.Crc16(message_NCP.ToArray());
                     message_NCP.Add((byte)crc16_NCP);
                     message_NCP.Add((byte)(crc16_NCP >> 8));
                     return Helpers.Util_data_to_slip(message_NCP.ToArray());
@@ -57,7 +57,7 @@ namespace CeUpgrChannel838
                     Array.Reverse(address_Meter);
                     message_Meter.AddRange(address_Meter);
                     message_Meter.AddRange(data);
-                    ushort crc16_Meter = Helpers.Crc16Ccitt(message_Meter.ToArray());
+                    ushort crc16_Meter = Helpers.Crc16(message_Meter.ToArray());
                     message_Meter.Add((byte)crc16_Meter);
                     message_Meter.Add((byte)(crc16_Meter >> 8));
                     return Helpers.Util_data_to_slip(message_Meter.ToArray());

@@ -62,7 +62,7 @@ namespace CeUpgrChannel838
             return crc16Table;
         }  // CreateCRC16Table
 
-        public static ushort Crc16Ccitt(Span<byte> bytes)
+        public static ushort Crc16(Span<byte> bytes)
         {
             ushort reminder = _initialValue;
             for (int i = 0; i < bytes.Length; i++)
@@ -82,7 +82,7 @@ namespace CeUpgrChannel838
         /// </summary>
         internal static bool CheckHash(Span<byte> bytes)
         {
-            return bytes.Length >= 2 && Crc16Ccitt(bytes[..^2]) == (bytes[^2] << 8 | bytes[^1]);
+            return bytes.Length >= 2 && Crc16(bytes[..^2]) == (bytes[^2] << 8 | bytes[^1]);
         }
 
         /// <summary>
