@@ -58,7 +58,7 @@ namespace CeUpgrDevice838
         {
             // The CRC covers only the payload, starts from 0xFFFF and is appended low byte first,
             // because BitConverter follows host byte order (little-endian on x86 and ARM).
-            var crc = Utils.Crc16Ccitt00(buffer.Span, Utils.MSG_INITIAL_CRC16);
+            var crc = Utils.Crc16(buffer.Span, Utils.MSG_INITIAL_CRC16);
             Memory<byte> frame = new byte[buffer.Length + 2];
             buffer.CopyTo(frame);
             byte[] crcBytes = BitConverter.GetBytes(crc);

@@ -9,7 +9,7 @@ namespace CeUpgrDevice838
             HexBytes = memory;
             // Uses initial value 0, while message frames use 0xFFFF; this value is what
             // RequestApply sends.
-            CRC16 = Utils.Crc16Ccitt00(HexBytes.Span, 0);
+            CRC16 = Utils.Crc16(HexBytes.Span, 0);
         }
 
         public ushort CRC16 { get; }

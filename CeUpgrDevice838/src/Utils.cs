@@ -11,7 +11,7 @@ namespace CeUpgrDevice838
         // значение crc по умолчанию при формировании и проверке crc последоватеьности
         internal const ushort MSG_INITIAL_CRC16 = 0xFFFF;
         //Вычисляет crc16 без модуля ccitt00
-        public static ushort Crc16Ccitt00(ReadOnlySpan<byte> bytes, ushort initialValue = 0)
+        public static ushort Crc16(ReadOnlySpan<byte> bytes, ushort initialValue = 0)
         {
 
             //1) Init: 0000H
@@ -73,7 +73,7 @@ namespace CeUpgrDevice838
             buffer.Slice(start, length - start).CopyTo(crcBytes);
             crcBytes.Reverse();
             ushort currentCrc = BitConverter.ToUInt16(crcBytes);
-            var calcCrc = Crc16Ccitt00(buffer.Slice(0, buffer.Length - 2), MSG_INITIAL_CRC16);
+            var calcCrc = Crc16(buffer.Slice(0, buffer.Length - 2), MSG_INITIAL_CRC16);
             return (currentCrc == calcCrc);
         }
         #endregion
