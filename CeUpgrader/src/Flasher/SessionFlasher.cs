@@ -220,8 +220,6 @@ namespace CeUpgrader.Flasher
                     }
                     foreach (var hashGroup in availableSettings)
                     {
-                        if (!CheckDeviceListForUpdate(hashGroup.Value)) continue;
-                            
                         token.ThrowIfCancellationRequested();
 
                         var connSetResult = _libProvider.GetSettingsByHash(hashGroup.Key);
